@@ -1,0 +1,13 @@
+namespace Melmebex.BankProcessing.Selnevel.Communication.Protocol
+{
+    internal enum ePrintCommandType
+    {
+        StartPrint = 0x01,
+
+        EndPring,
+
+        PrintLines,
+
+        Scrolling
+    }
+}

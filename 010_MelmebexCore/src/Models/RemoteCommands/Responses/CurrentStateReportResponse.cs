@@ -1,0 +1,6 @@
+namespace Melmebex.Core.Models.RemoteCommands.Responses
+{
+    public class CurrentStateReportResponse : CashierInfoBase
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Melmebex.FiscalRegister.Mercury.JsonDto
+{
+    class LastFnDocInfo : FnDocInfo
+    {
+        [JsonProperty("fnNum")]
+        public string FnNum { get; set; }
+
+        [JsonProperty("dateTime"), JsonConverter(typeof(HumanDateTimeJsonConverter))]
+        public DateTime LastFnDocDate { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Melmebex.FiscalRegister.Mercury.Enums;
+
+namespace Melmebex.FiscalRegister.Mercury.JsonDto
+{
+    class StatusResponse
+    {
+        [JsonProperty("status")]
+        public eFnStatus FnStatus { get; set; }
+
+        [JsonProperty("fnNum")]
+        public string FnNum { get; set; }
+
+        [JsonProperty("lastDoc")]
+        public ShortFnDocInfo LastDoc { get; set; }
+
+        [JsonProperty("unsignedDocs")]
+        public UnsignedDocsInfo UnsignedDocsInfo { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+internal struct HuffmanCode
+{
+    public int Symbol;
+    public int Length;
+}

@@ -1,0 +1,10 @@
+using System;
+
+[Flags]
+internal enum AccessFlags
+{
+    Access1 = 1,
+    Access2 = 2,
+    Access4 = 4,
+    Access8 = 8,
+}

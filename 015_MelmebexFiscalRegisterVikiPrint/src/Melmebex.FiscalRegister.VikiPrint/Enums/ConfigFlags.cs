@@ -1,0 +1,13 @@
+using System;
+
+[Flags]
+internal enum ConfigFlags
+{
+    Config1 = 1,
+    Config2 = 2,
+    Config4 = 4,
+    Config8 = 8,
+    Config16 = 16,
+    Config32 = 32,
+    Config64 = 64,
+}

@@ -1,0 +1,9 @@
+internal enum OperationMode
+{
+    Mode0 = 0,
+    Mode1 = 1,
+    Mode2 = 2,
+    Mode3 = 3,
+    Mode4 = 4,
+    Mode8 = 8,
+}

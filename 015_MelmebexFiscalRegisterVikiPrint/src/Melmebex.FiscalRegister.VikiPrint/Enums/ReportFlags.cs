@@ -1,0 +1,10 @@
+using System;
+
+[Flags]
+internal enum ReportFlags
+{
+    Report1 = 1,
+    Report2 = 2,
+    Report16 = 16,
+    Report32 = 32,
+}
