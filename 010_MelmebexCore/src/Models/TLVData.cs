@@ -153,7 +153,7 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
                 }
                 else if (tagType == typeof(Double))
                 {
-                    BitConverter.ToDouble(bytesInHexFormat, 4);
+                    Value = BitConverter.ToDouble(bytesInHexFormat, 4);
                 }
                 else if (tagType == typeof(DateTime))
                 {

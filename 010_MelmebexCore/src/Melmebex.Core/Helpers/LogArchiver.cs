@@ -41,7 +41,7 @@ namespace Melmebex.Core.Helpers
 			}
 			watcher = new FileSystemWatcher(directory);
 			watcher.Renamed += new RenamedEventHandler(this.OnLogRenamed);
-			watcher.NotifyFilter = (NotifyFilters.LastAccess | NotifyFilters.Size);
+			watcher.NotifyFilter = (NotifyFilters.FileName | NotifyFilters.LastAccess | NotifyFilters.Size);
 			watcher.Filter = "*.log";
 			watcher.EnableRaisingEvents = true;
 			watcher.Created += new FileSystemEventHandler(this.OnLogCreated);

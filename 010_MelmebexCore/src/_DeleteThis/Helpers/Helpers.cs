@@ -28,7 +28,7 @@ namespace Melmebex.Core.Helpers
 
     #endregion
 
-    public class Helpers
+    public static class Helpers
     {
         #region Fields
 
@@ -70,7 +70,7 @@ namespace Melmebex.Core.Helpers
             return result;
         }
 
-        public static bool IsValidEmail(string emailaddress)
+        public static bool IsValidEmail(this string emailaddress)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace Melmebex.Core.Helpers
             }
         }
 
-        public static bool IsCorrectPhoneNumber(string phone)
+        public static bool IsCorrectPhoneNumber(this string phone)
         {
             return _phoneRegex.IsMatch(phone);
         }
@@ -252,7 +252,7 @@ namespace Melmebex.Core.Helpers
             return true;
         }
 
-        public static void DeleteFiles(List<FileInfo> files)
+        public static void DeleteFiles(this List<FileInfo> files)
         {
             if (files == null || files.Any() == false)
             {
@@ -465,7 +465,7 @@ namespace Melmebex.Core.Helpers
             return result;
         }
 
-        public static T ConvertJObject<T>(object obj)
+        public static T ConvertJObject<T>(this object obj)
         {
             try
             {
@@ -598,7 +598,7 @@ namespace Melmebex.Core.Helpers
                 return false;
             }
 
-            if (registrationInfo.Type != FiscalizationForm.RegistrationType.Registration)
+            if (registrationInfo.Type != RegistrationType.Registration)
             {
                 if (registrationInfo.Device.FnNumber != fiscalRegisterResult.FnNumber?.TrimEnd('\0'))
                 {
@@ -714,7 +714,7 @@ namespace Melmebex.Core.Helpers
                         {
                             try
                             {
-                                var jObjectDataCommand = cmd["d"];
+                                var jObjectDataCommand = cmd["id"];
                                 RemoteCommand basicCommand = TryCatchToObject<RemoteCommand>(cmd);
                                 Guid? id = TryCatchToObject<Guid?>(jObjectDataCommand);
 

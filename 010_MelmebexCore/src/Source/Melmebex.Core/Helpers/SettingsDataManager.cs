@@ -74,8 +74,9 @@ namespace Melmebex.Core.Helpers
 			{
 				try
 				{
+					var json = JsonConvert.SerializeObject(Settings, Formatting.Indented);
 					_logger.Debug("SaveSettings to: " + _settingsFile);
-					File.WriteAllText(_settingsFile, JsonConvert.SerializeObject(Settings, Formatting.Indented));
+					File.WriteAllText(_settingsFile, json);
 				}
 				catch (Exception ex)
 				{

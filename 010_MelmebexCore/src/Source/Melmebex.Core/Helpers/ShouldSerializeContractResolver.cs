@@ -19,7 +19,7 @@ namespace Melmebex.Core.Helpers
 				jProperty.ShouldSerialize =
 					instance =>
 					{
-						var propValue = instance.GetType().GetProperty(member.Name).GetValue(instance, null) as string;
+						var propValue = jProperty.ValueProvider.GetValue(instance) as string;
 						return string.IsNullOrWhiteSpace(propValue) == false;
 					};
 			}
@@ -28,7 +28,7 @@ namespace Melmebex.Core.Helpers
 				jProperty.ShouldSerialize =
 					instance =>
 					{
-						var propValue = Convert.ToDateTime(instance.GetType().GetProperty(member.Name).GetValue(instance, null));
+						var propValue = Convert.ToDateTime(jProperty.ValueProvider.GetValue(instance));
 						return propValue != default(DateTime);
 					};
 			}

@@ -34,7 +34,7 @@ namespace Melmebex.Core.Models.RemoteCommands.Requests
 
 		public override string ToString()
 		{
-			return this.ToJson(unescapeUnicode: true, formatting: true, ignoreNullValues: true, failSafe: false);
+			return this.ToJson(ignoreNullValues: true);
 		}
 	}
 }

@@ -6,7 +6,6 @@ using Melmebex.Core.Enums.Devices;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.RemoteCommands;
-using Melmebex.Core.Models.RemoteCommands.Commands;
 using Melmebex.Core.Models.RemoteCommands.Requests;
 
 namespace Melmebex.Core.Models.Devices.FiscalRegister

@@ -39,9 +39,9 @@ namespace Melmebex.Core.Models.RemoteCommands.Responses
                 switch (type.Value)
                 {
                     case eBarcodeType.EAN13:
-                        if (barcode.Content.Length != 12)
+                        if (barcode.Content.Length != 13)
                         {
-                            result.Error = $"Error barcode {barcode.BarcodeType.Value} - invalid size: {barcode.Content} must be {12}!";
+                            result.Error = $"Error barcode {barcode.BarcodeType.Value} - invalid size: {barcode.Content} must be {13}!";
                             return false;
                         }
                         if (barcode.Content.Any(e => !char.IsDigit(e)))

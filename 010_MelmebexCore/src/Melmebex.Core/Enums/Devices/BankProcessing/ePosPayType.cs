@@ -1,0 +1,11 @@
+namespace Melmebex.Core.Enums.Devices.BankProcessing
+{
+    /// <summary>
+    /// Тип операции оплаты картой
+    /// </summary>
+    public enum ePosPayType
+    {
+        Sale,
+        Refund
+    }
+}

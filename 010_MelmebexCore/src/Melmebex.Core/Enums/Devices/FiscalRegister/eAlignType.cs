@@ -1,0 +1,12 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Выравнивание текста
+    /// </summary>
+    public enum eAlignType
+    {
+        Left,
+        Center,
+        Right
+    }
+}

@@ -1,0 +1,16 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Тип штрихкода
+    /// </summary>
+    public enum eBarcodeType
+    {
+        None,
+        EAN13,
+        EAN8,
+        CODE39,
+        ITF,
+        CODE128,
+        QR
+    }
+}

@@ -1,0 +1,11 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Тип элемента печати
+    /// </summary>
+    public enum ePrintType
+    {
+        SimpleText,
+        Barcode
+    }
+}

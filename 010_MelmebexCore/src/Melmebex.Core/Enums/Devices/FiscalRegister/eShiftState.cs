@@ -1,0 +1,12 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Состояние смены
+    /// </summary>
+    public enum eShiftState
+    {
+        Closed,
+        Opened,
+        Expired
+    }
+}

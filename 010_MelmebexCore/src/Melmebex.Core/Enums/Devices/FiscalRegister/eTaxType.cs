@@ -1,0 +1,25 @@
+using System.ComponentModel;
+
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Ставка НДС
+    /// </summary>
+    public enum eTaxType
+    {
+        [Description("НДС 20%")]
+        Vat20 = 1,
+        [Description("НДС 10%")]
+        Vat10 = 2,
+        [Description("НДС 20/120")]
+        Vat120 = 3,
+        [Description("НДС 10/110")]
+        Vat110 = 4,
+        [Description("НДС 0%")]
+        Vat0 = 5,
+        [Description("Без НДС")]
+        VatNo = 6,
+        [Description("По отделу")]
+        Department = 7
+    }
+}

@@ -1,0 +1,12 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Перенос текста
+    /// </summary>
+    public enum eWrapType
+    {
+        NoWrap,
+        ByWords,
+        ByLetters
+    }
+}

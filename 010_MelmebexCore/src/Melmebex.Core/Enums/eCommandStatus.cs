@@ -1,0 +1,12 @@
+namespace Melmebex.Core.Enums
+{
+    /// <summary>
+    /// Статус выполнения удалённой команды
+    /// </summary>
+    public enum eCommandStatus
+    {
+        Success,
+        Error,
+        Failed
+    }
+}

@@ -1,0 +1,25 @@
+namespace Melmebex.Core.Helpers
+{
+    /// <summary>
+    /// Константы приложения
+    /// </summary>
+    public static class Consts
+    {
+        public const string MELMEBEX_SERVER_URL = "https://api.melmebex.example";
+        public const string SETTINGS_FILE_NAME = "Settings.json";
+        public const string LOGS_FOLDER_NAME = "Logs";
+        public const string UPDATER_FOLDER_NAME = "Updater";
+        public const string UPDATER_RELATIVE_PATH = "Updater/Melmebex.Updater.exe";
+        public const int NUMBER_OF_LOGS_TO_KEEP = 30;
+        public const int SCAN_FOLDERS_INTERVAL_IN_MILLIS = 60 * 60 * 1000;
+
+        /// <summary>
+        /// Настройки печати слипа банковского терминала по умолчанию
+        /// </summary>
+        public static class BankProcessingSettings
+        {
+            public const int DEFAULT_SLIP_COUNT = 2;
+            public const uint DEFAULT_PRINT_DELAY = 0;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Melmebex.Core.Models.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Настройки подключения фискального регистратора
+    /// </summary>
+    public class FiscalRegisterSettings
+    {
+    }
+}
