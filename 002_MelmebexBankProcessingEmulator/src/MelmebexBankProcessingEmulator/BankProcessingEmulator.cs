@@ -4,6 +4,7 @@ using NLog;
 using Melmebex.Core.Enums;
 using Melmebex.Core.Enums.Devices;
 using Melmebex.Core.Enums.Devices.BankProcessing;
+using Melmebex.Core.Enums.Devices.Emulator;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
@@ -285,7 +286,7 @@ namespace Melmebex.BankProcessing.Emulator
       var result = new BankTransactionInfo
       {
         Amount = amount.HasValue ? (decimal)amount.Value / 100 : decimal.Zero,
-        AuthCode = Helpers.RandomNumericString(6),
+        AuthCode = authCode ?? Helpers.RandomNumericString(6),
         CardNo = e == OperationKind.Report || e == OperationKind.ReportFull || e == OperationKind.ReportDetail ? null
           : string.Format("{0} **** **** {1}", Helpers.RandomNumericString(4), Helpers.RandomNumericString(4)),
         CardValidThru = DateTime.Now.AddYears(1).ToString("MM/yy"),
@@ -305,15 +306,17 @@ namespace Melmebex.BankProcessing.Emulator
           : Settings.EmulatorSettings.Merchant,
         ReceiptNumber = e == OperationKind.Success ? ++_receiptNumber : 0,
         RRN = (e == OperationKind.Report || e == OperationKind.ReportFull || e == OperationKind.ReportDetail) ? null :
-          Helpers.RandomNumericString(14),
+          rrn ?? Helpers.RandomNumericString(14),
       };
+      if (result.ResponseCode != "00")
+        result.Error = result.ResponseText;
       result.Slip = GenerateSlip(e, result);
       return result;
     }
 
     private string GenerateSlip(OperationKind e, BankTransactionInfo transactionInfo)
     {
-      var stub = Settings.EmulatorSettings;
+      var stub = Settings?.EmulatorSettings;
 
       int lineLength = stub != null ? (int)stub.LineLength : 32;
       var receiptBuilder = new ReceiptBuilder(lineLength);
@@ -388,6 +391,8 @@ namespace Melmebex.BankProcessing.Emulator
           return "Служебная";
         case OperationKind.Cancel:
           return StringTable.LookupString(13692);
+        case OperationKind.Refund:
+          return "Возврат";
         case OperationKind.RefundService:
           return StringTable.LookupString(13654);
         case OperationKind.Report:

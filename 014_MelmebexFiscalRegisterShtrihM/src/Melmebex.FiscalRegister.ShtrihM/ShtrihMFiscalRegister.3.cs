@@ -8,7 +8,6 @@ using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
 using Melmebex.Core.Models.RemoteCommands;
-using Melmebex.Core.Models.RemoteCommands.FiscalRegister;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -63,7 +62,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     }
                     error = string.Empty;
                     //Признак агента может быть заполнен только в ФФД 1.2
-                    if (info.Positions.Any(x => x.AgentPositionSign != eAgentSign.Dont) && lastResult.FfdVersionValue
+                    if (info.Positions.Any(x => x.AgentPositionSign != eAgentTaskSign.NONE) && lastResult.FfdVersionValue
                         >= eFfdMode.Ffd120)
                     {
                         Options fnOptions = (Options)ReadFnValue(1060, 1, 20);
@@ -158,7 +157,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                             //Тег 1226 (ИНН поставщика)
                             SendFnTag(1226, eFnTagType.String, position.SupplierInn, true, ref error);
                             //Тег 1222
-                            if (position.AgentPositionSign != eAgentSign.Dont)
+                            if (position.AgentPositionSign != eAgentTaskSign.NONE)
                             {
                                 SendFnTag(1222, eFnTagType.Byte, (int)position.AgentPositionSign, true, ref error);
                                 Dictionary<int, string> agentSignDictionary = BuildAgentFields(position);

@@ -7,12 +7,10 @@ using NLog;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
-using Melmebex.Core.Extensions;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Melmebex.Core.Models.Products;
 
 namespace Melmebex.FiscalRegister.ShtrihM
 {
@@ -64,7 +62,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     {
                         result = (new OfdExchangeStatusResult
                         {
-                            Error = error
+                            Error = driverError
                         });
                         return result;
                     }
@@ -72,7 +70,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     {
                         result = (new OfdExchangeStatusResult
                         {
-                            Error = error
+                            Error = driverError
                         });
                         return result;
                     }
@@ -123,9 +121,9 @@ namespace Melmebex.FiscalRegister.ShtrihM
             }
             if (!string.IsNullOrEmpty(inn))
             {
-                if (inn.Length != 8 || inn.Any(c => !char.IsDigit(c)))
+                if (inn.Length != 12 || inn.Any(c => !char.IsDigit(c)))
                 {
-                    errors = "Пароль может состоять только из 8 цифр";
+                    errors = "ИНН кассира может состоять только из 12 цифр";
                     return false;
                 }
             }

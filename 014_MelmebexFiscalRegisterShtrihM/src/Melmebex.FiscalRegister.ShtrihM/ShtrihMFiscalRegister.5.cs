@@ -5,20 +5,11 @@ using Melmebex.Core.Enums.Devices;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Melmebex.Core.Utils;
 using Melmebex.FiscalRegister.ShtrihM.Enums;
 using Newtonsoft.Json;
-using Melmebex.Core.Models.Exceptions;
 using NLog;
-using Melmebex.Core.Models.Currency;
-using Melmebex.Core.Models.Receipt;
 using Melmebex.Core.Devices.Interfaces;
-using Melmebex.Core.Models.Devices.FiscalRegister.Result;
-using Melmebex.Core.Models.Devices.FiscalRegister.Settings;
 using DrvFRLib;
-using Melmebex.Core.Models.Devices.Channels;
-using Melmebex.Core.Models.Windows;
-using Melmebex.Core.DispatchService.Client;
 
 namespace Melmebex.FiscalRegister.ShtrihM
 {
@@ -340,7 +331,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
         {
             switch (system)
             {
-                case eReceiptType.сashIncome:
+                case eReceiptType.cashIncome:
                 case eReceiptType.cashlessIncome:
                     return 0;
                 case eReceiptType.cashWithdraw:
@@ -366,7 +357,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
         {
             switch (system)
             {
-                case eReceiptType.сashIncome:
+                case eReceiptType.cashIncome:
                 case eReceiptType.cashlessIncome:
                     return 1;
                 case eReceiptType.cashWithdraw:

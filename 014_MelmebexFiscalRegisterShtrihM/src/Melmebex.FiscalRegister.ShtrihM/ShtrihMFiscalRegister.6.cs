@@ -179,12 +179,13 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     result = new CloseShiftResult() { Error = result1 };
                     return result;
                 }
+                ShiftOperations shiftOperations = BuildShiftOperations();
                 if (!InvokeDeviceFunction(driver.FNCloseSession, ref result1, false, null)) {
                     result = new CloseShiftResult() { Error = result1 };
                     return result;
                 }
                 CloseShiftResult shiftResult = new CloseShiftResult(GetLastDocumentResult(result1));
-                shiftResult.ShiftOperations = BuildShiftOperations();
+                shiftResult.ShiftOperations = shiftOperations;
                 logger.Debug($"Требуются повторные попытки {nameof(CloseShift2)}: " + Extensions.ToJson(shiftResult.ShiftOperations, false, false, false, true));
                 UpdateResult(shiftResult, false);
                 logger.Info(string.Format("Есть незаполненные данные в {0}", shiftResult));
@@ -211,7 +212,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     DisconnectDriver();
                     if (driver == null)
                     {
-                        driver = (DrvFR)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("0DD687BA-E4F0-4E95-9B8F-8137F14F53EA")));
+                        driver = new DrvFR();
                     }
                     if (!TryConnect(out errorMsg))
                     {

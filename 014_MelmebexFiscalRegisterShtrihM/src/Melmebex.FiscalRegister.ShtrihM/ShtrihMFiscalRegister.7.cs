@@ -8,14 +8,12 @@ using NLog;
 
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
-using Melmebex.Core.Exceptions.Device;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
 using Melmebex.Core.Models.Fiscalization;
 using Melmebex.Core.Resources;
 
-using PrinterOutData = Melmebex.FiscalRegister.PrinterOutDataShtrih.PrinterOutData;
 
 namespace Melmebex.FiscalRegister.ShtrihM
 {

@@ -41,7 +41,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
         private static readonly string comErrorMessage;
         private static readonly int ReconnectDelay;
         private static readonly int CutCheckMode;
-        private static Regex markingCodePattern;
+        private static Regex markingCodePattern = new Regex(@"^(?!01\d{14})");
         private object lockObject = new object();
         private BaseFiscalRegisterResult lastResult;
         private FnReceiptsCache receiptsCache;
@@ -73,7 +73,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
             {
                 receiptsCache = new FnReceiptsCache();
                 ModelName = Name;
-                driver = (DrvFR)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid(ShtrihM_DRIVER_APPID)));
+                driver = new DrvFR();
                 if (String.IsNullOrEmpty(jsonSettings))
                 {
                     State = eDeviceStatus.Error;
@@ -148,7 +148,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                         State = eDeviceStatus.CheckingAvailable;
                         InvokeDeviceFunction(driver.Disconnect, ref description, false, null);
                         driver = null;
-                        driver = (DrvFR)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid(ShtrihM_DRIVER_APPID)));
+                        driver = new DrvFR();
                         ConfigureConnection();
                     }
                     else if (Settings.ReleaseConnection)

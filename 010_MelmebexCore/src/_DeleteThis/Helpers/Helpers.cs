@@ -275,7 +275,7 @@ namespace Melmebex.Core.Helpers
 
         public static string RandomNumericString(int length)
         {
-            return new string(Enumerable.Repeat(ALLOWED_CHARS, length)
+            return new string(Enumerable.Repeat("0123456789", length)
               .Select(s => s[_random.Next(s.Length)])
               .ToArray());
         }

@@ -25,7 +25,7 @@ internal static class FiscalExtensions
         if (regParams.OfflineMode)
             result |= (Permissions)IntConstants.ez(2);
 
-        if (regParams.AutoMode)
+        if (!string.IsNullOrEmpty(regParams.AutoMode))
             result |= (Permissions)IntConstants.ez(3);
 
         if (regParams.Service)

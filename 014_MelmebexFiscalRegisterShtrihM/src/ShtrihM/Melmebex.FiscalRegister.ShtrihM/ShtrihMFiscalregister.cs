@@ -254,8 +254,8 @@ namespace Melmebex.FiscalRegister.ShtrihM
 					result.FfdVersion = GetFfdVersionName(deviceFfdVersion);
 					if (registrationInfo.Type == RegistrationType.Registration)
 					{
-						if (result.FfdVersionValue == 11 && registrationInfo.Parameters.FfdVersionEnum < eFfdVersion.ffd1_05 ||
-						   result.FfdVersionValue < 11 && registrationInfo.Parameters.FfdVersionEnum == eFfdVersion.ffd1_05)
+						if (result.FfdVersionValue == eFfdMode.Ffd110 && registrationInfo.Parameters.FfdVersionEnum < eFfdVersion.ffd1_05 ||
+						   result.FfdVersionValue < eFfdMode.Ffd110 && registrationInfo.Parameters.FfdVersionEnum == eFfdVersion.ffd1_05)
 							result.Error = "Версия перерегистрируемого ФН - " + registrationInfo.Parameters.FfdVersion;
 						else
 						{

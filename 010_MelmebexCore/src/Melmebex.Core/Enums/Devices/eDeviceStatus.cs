@@ -9,6 +9,17 @@ namespace Melmebex.Core.Enums.Devices
         Ready,
         Busy,
         Error,
-        Off
+        Off,
+        Connecting,
+        Unknown,
+        Ok = Ready,
+        OK = Ready,
+        Online = Ready,
+        Idle = Ready,
+        ConnectionEstablished = Ready,
+        Working = Busy,
+        Offline = Off,
+        Connection = Connecting,
+        CheckingAvailable = Connecting
     }
 }

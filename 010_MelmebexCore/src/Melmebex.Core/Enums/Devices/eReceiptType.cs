@@ -11,6 +11,18 @@ namespace Melmebex.Core.Enums.Devices
         BUY_RETURN,
         SELL_CORRECTION,
         BUY_CORRECTION,
-        BUYBACK_CORRECTION
+        BUYBACK_CORRECTION,
+        SELL_RETURN_CORRECTION,
+
+        // Написания драйвера Штрих-М: тип чека и его коррекция
+        cashIncome = SELL,
+        cashlessIncome = SELL_CORRECTION,
+        cashWithdraw = SELL_RETURN,
+        cashlessWithdraw = SELL_RETURN_CORRECTION,
+        income = BUY,
+        incomeCorrection = BUY_CORRECTION,
+        withdraw = BUY_RETURN,
+        withdrawCorrection = BUYBACK_CORRECTION,
+        Purchase = BUY
     }
 }

@@ -50,7 +50,8 @@ namespace Melmebex.FiscalRegister.ShtrihM.Enums
         /// <summary>
         /// Нет активного фискального документа
         /// </summary>
-        NoFnDoc = 0   
+        NoFnDoc = 0,
+        NONE = NoFnDoc
     }
 
     /// <summary>
@@ -121,7 +122,10 @@ namespace Melmebex.FiscalRegister.ShtrihM.Enums
         /// <summary>
         /// 15 Фискальный подкладной документ сформирован
         /// </summary>
-        FicalDocGenerated = 15
+        FicalDocGenerated = 15,
+        DataOutput = Data,
+        DataPartsLeft = Data,
+        RegistrationWithOpenDoc = OpenedReceipt
     }
 
     /// <summary>
@@ -152,6 +156,10 @@ namespace Melmebex.FiscalRegister.ShtrihM.Enums
         /// <summary>
         /// Выполнение команды, связанной с заполнением буфера печати
         /// </summary>
-        PrintOperation = 5
+        PrintOperation = 5,
+        ReopenMode = PassiveNoPaper,
+        ContinuePrintMode = AfterActiveNoPaper,
+        PrintReport = PrintFiscalOrder,
+        IssuingCoupon = PrintOperation
     }
 }

@@ -7,6 +7,21 @@ namespace Melmebex.Core.Enums.Devices.BankProcessing
     {
         Short,
         Detail,
-        Full
+        Full,
+
+        // Написания других драйверов
+        ShortReport = Short,
+        CurrentReport = Short,
+        ltX = Short,
+        Cash = Short,
+        Detailed = Detail,
+        FullReport = Detail,
+        ClosedShiftReport = Detail,
+        CashAndCards = Detail,
+        Reconciliation = Full,
+        Total = Full,
+        TotalForTheDay = Full,
+        ltZ = Full,
+        None = Full
     }
 }

@@ -6,6 +6,9 @@ namespace Melmebex.Core.Enums.Devices.BankProcessing
     public enum ePosPayType
     {
         Sale,
-        Refund
+        Refund,
+        Unsigned,
+        Preauth_ReInet,
+        Undefined
     }
 }

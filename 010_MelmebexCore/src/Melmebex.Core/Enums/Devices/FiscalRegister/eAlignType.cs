@@ -7,6 +7,8 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
     {
         Left,
         Center,
-        Right
+        Right,
+        LEFT = Left,
+        RIGHT = Right
     }
 }

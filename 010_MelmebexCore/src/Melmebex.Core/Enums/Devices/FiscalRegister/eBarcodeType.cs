@@ -11,6 +11,9 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         CODE39,
         ITF,
         CODE128,
-        QR
+        QR,
+        PDF417,
+        UPCA,
+        Graph
     }
 }

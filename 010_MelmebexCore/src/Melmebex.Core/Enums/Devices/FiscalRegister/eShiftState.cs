@@ -7,6 +7,9 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
     {
         Closed,
         Opened,
-        Expired
+        Expired,
+        Open = Opened,
+        CLOSED = Closed,
+        EXPIRED = Expired
     }
 }

@@ -20,6 +20,19 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         [Description("Без НДС")]
         VatNo = 6,
         [Description("По отделу")]
-        Department = 7
+        Department = 7,
+
+        // Написания других драйверов
+        Vat18 = Vat20,
+        Vat118 = Vat120,
+        VatWithout = VatNo,
+        // Штрих-М (MapTaxType): ставка по номеру налоговой группы ККТ
+        Common = Department,
+        OnlyENVD = Vat20,
+        Simplyfied = Vat10,
+        OnlyEsx = Vat0,
+        SimplyOrPatent = VatNo,
+        OnlyPatent = Vat120,
+        OnlyUTII = Vat110
     }
 }

@@ -1,16 +1,15 @@
 using System;
+using Melmebex.Core.Enums.Devices.FiscalRegister;
 
 namespace Melmebex.Core.Models.Devices.FiscalRegister
 {
     /// <summary>
     /// Базовый результат операции фискального регистратора
     /// </summary>
-    public class BaseFiscalRegisterResult
+    public class BaseFiscalRegisterResult : BaseDeviceResult
     {
         #region Public Properties
 
-        public string Error { get; set; }
-        public bool Success { get; set; }
         public string Kkm { get; set; }
         public string ModelName { get; set; }
         public string SerialNumber { get; set; }
@@ -28,6 +27,24 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
         public uint LineLength { get; set; }
         public DateTime? DateTimeKkm { get; set; }
         public DateTime? DateTimeSystem { get; set; }
+
+        /// <summary>
+        /// Версия ФФД числом для сравнения с <see cref="eFfdMode"/> ("1.05" - 105, "1.2" - 120)
+        /// </summary>
+        public int FfdVersionValue
+        {
+            get
+            {
+                switch (FfdVersion)
+                {
+                    case "1.0": return eFfdMode.Ffd100;
+                    case "1.05": return eFfdMode.Ffd105;
+                    case "1.1": return eFfdMode.Ffd110;
+                    case "1.2": return eFfdMode.Ffd120;
+                    default: return 0;
+                }
+            }
+        }
 
         #endregion Public Properties
     }

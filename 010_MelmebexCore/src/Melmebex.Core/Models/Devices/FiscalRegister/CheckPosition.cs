@@ -17,6 +17,15 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
         [JsonProperty("quantity")]
         public decimal Quantity { get; set; }
 
+        [JsonProperty("measureType")]
+        public eMeasureType MeasureType { get; set; }
+
+        [JsonProperty("paymentMethod")]
+        public ePaymentMethodType PaymentMethod { get; set; }
+
+        [JsonProperty("paymentObject")]
+        public ePaymentObject PaymentObject { get; set; }
+
         [JsonProperty("tax")]
         public eTaxType Tax { get; set; }
 

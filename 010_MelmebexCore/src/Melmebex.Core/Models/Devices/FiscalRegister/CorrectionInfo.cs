@@ -1,3 +1,7 @@
+using System;
+using Newtonsoft.Json;
+using Melmebex.Core.Enums.Devices.FiscalRegister;
+
 namespace Melmebex.Core.Models.Devices.FiscalRegister
 {
     /// <summary>
@@ -5,5 +9,13 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
     /// </summary>
     public class CorrectionInfo
     {
+        [JsonProperty("correctionType")]
+        public eCheckCorrectionType CorrectionType { get; set; }
+
+        [JsonProperty("correctionBaseNumber")]
+        public string CorrectionBaseNumber { get; set; }
+
+        [JsonProperty("correctionBaseDocDate")]
+        public DateTime CorrectionBaseDocDate { get; set; }
     }
 }

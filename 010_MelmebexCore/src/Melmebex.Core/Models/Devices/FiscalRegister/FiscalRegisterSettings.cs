@@ -1,3 +1,6 @@
+using Melmebex.Core.Enums;
+using Melmebex.Core.Models.Devices.Emulator;
+
 namespace Melmebex.Core.Models.Devices.FiscalRegister
 {
     /// <summary>
@@ -5,5 +8,23 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
     /// </summary>
     public class FiscalRegisterSettings
     {
+        #region Public Properties
+
+        /// <summary>
+        /// Освобождать порт после каждой операции
+        /// </summary>
+        public bool ReleaseConnection { get; set; }
+        public eConnectionType ConnectionType { get; set; }
+        public eCOMPort SerialPort { get; set; }
+        public eBaudValues Baud { get; set; }
+        public string IP { get; set; }
+        public int Port { get; set; }
+
+        /// <summary>
+        /// Начальное состояние эмулятора ФР
+        /// </summary>
+        public FiscalRegisterEmulatorSettings EmulatorSettings { get; set; }
+
+        #endregion Public Properties
     }
 }

@@ -9,5 +9,11 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
     {
         [JsonProperty("initialCode")]
         public string InitialCode { get; set; }
+
+        /// <summary>
+        /// Результат проверки кода маркировки
+        /// </summary>
+        [JsonProperty("validationResult")]
+        public Enums.Devices.FiscalRegister.eMarkingCodeOnlineValidationResult ValidationResult { get; set; }
     }
 }

@@ -18,6 +18,21 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
 
         #region Public Methods
 
+        /// <summary>
+        /// Заполнить реквизиты фискального документа (номер, дата, признак, смена) и ошибку
+        /// </summary>
+        public void FillLiteStatusInfo(FiscalRegisterDocumentResult document)
+        {
+            if (document == null)
+                return;
+            FdNumber = document.FdNumber;
+            FdDate = document.FdDate;
+            FiscalSign = document.FiscalSign;
+            ShiftNumber = document.ShiftNumber;
+            if (!string.IsNullOrEmpty(document.Error))
+                Error = document.Error;
+        }
+
         public override string ToString()
         {
             return this.ToJson(true);

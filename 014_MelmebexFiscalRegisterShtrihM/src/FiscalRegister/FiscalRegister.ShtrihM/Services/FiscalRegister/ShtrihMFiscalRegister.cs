@@ -6,11 +6,9 @@ using DrvFRLib;
 using NLog;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
-using Melmebex.Core.Exceptions.AppExceptions;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Melmebex.Core.Models.Dto.FiscalRegister;
 using Melmebex.Core.Models.RemoteCommands.Responses;
 using Melmebex.FiscalRegister.ShtrihM.Resources;
 
@@ -125,7 +123,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
                         case ReceiptTags.FdDateTime:
                             result.FdDate = DateTime.Parse(tlvData.ValueString);
                             break;
-                        case ReceiptTags.DocNumberInShift:
+                        case ReceiptTags.FdNumber:
                             result.FdNumber = uint.Parse(tlvData.ValueString);
                             break;
                         case ReceiptTags.FD:

@@ -1,0 +1,16 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Состояние фискального накопителя (фаза жизни ФН и состояние смены)
+    /// </summary>
+    public enum eFiscalStatus
+    {
+        Initialized = 0,
+        ReadyForFiscalization = 1,
+        FiscalMode = 3,
+        PostFiscalMode = 7,
+        CloseShift = 16,
+        OpenShift = 17,
+        ModeInternetNotConfigured = 18
+    }
+}

@@ -1,0 +1,13 @@
+namespace Melmebex.Core.Enums.Devices
+{
+    /// <summary>
+    /// Тип устройства
+    /// </summary>
+    public enum eDeviceType
+    {
+        FiscalRegister,
+        FiscalRegisterViaService,
+        BankProcessing,
+        FISCAL_REGISTER = FiscalRegister
+    }
+}
