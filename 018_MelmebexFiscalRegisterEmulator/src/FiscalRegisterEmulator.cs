@@ -24,6 +24,8 @@ namespace Melmebex.FiscalRegister.Emulator
     {
         #region Private members
 
+        private const string NOT_INITIALIZED_ERROR = "Эмулятор ФР не инициализирован";
+
         private static readonly Logger m_Logger = LogManager.GetCurrentClassLogger();
         private readonly object _lock = new object();
         private readonly Random _random = new Random();
@@ -106,7 +108,7 @@ namespace Melmebex.FiscalRegister.Emulator
         public override PollDeviceInfo Ping(bool forced = false)
         {
             var ready = IsInitialized && !IsDisposed;
-            return new PollDeviceInfo { Result = ready, Error = ready ? null : "Эмулятор ФР не инициализирован" };
+            return new PollDeviceInfo { Result = ready, Error = ready ? null : NOT_INITIALIZED_ERROR };
         }
 
         protected override void DoCheck()
@@ -341,9 +343,6 @@ namespace Melmebex.FiscalRegister.Emulator
                 return Run(new FiscalRegisterDocumentResult(), r => check.Error);
             return Run(new FiscalRegisterDocumentResult(), r =>
             {
-                var error = CheckRegistrationState(registrationInfo);
-                if (error != null)
-                    return error;
                 var parameters = registrationInfo.Parameters;
                 _kkt.RegNumber = registrationInfo.Device.RegistrationNumber;
                 _kkt.CompanyName = parameters.CompanyName;
@@ -374,7 +373,7 @@ namespace Melmebex.FiscalRegister.Emulator
         {
             var result = new DeviceResult<eFiscalStatus?>();
             if (!IsInitialized)
-                result.Error = "Эмулятор ФР не инициализирован";
+                result.Error = NOT_INITIALIZED_ERROR;
             else
                 result.Value = string.IsNullOrEmpty(_kkt.RegNumber) ? eFiscalStatus.ReadyForFiscalization : eFiscalStatus.FiscalMode;
             return result;
@@ -386,7 +385,7 @@ namespace Melmebex.FiscalRegister.Emulator
             lock (_lock)
             {
                 if (!IsInitialized)
-                    result.Error = "Эмулятор ФР не инициализирован";
+                    result.Error = NOT_INITIALIZED_ERROR;
                 else if (_shiftState != eShiftState.Closed)
                     result.Error = "Нельзя сбросить настройки ККТ при открытой смене";
                 else
@@ -407,7 +406,7 @@ namespace Melmebex.FiscalRegister.Emulator
         {
             lock (_lock)
             {
-                var error = IsInitialized ? operation(result) : "Эмулятор ФР не инициализирован";
+                var error = IsInitialized ? operation(result) : NOT_INITIALIZED_ERROR;
                 if (string.IsNullOrEmpty(error))
                 {
                     FillDeviceInfo(result);

@@ -196,7 +196,7 @@ namespace DrvFRLib
             ECRMode = e.Mode;
             ECRAdvancedMode = 0;
             Date = e.Now.Date;
-            Time = new DateTime(1899, 12, 30).Add(e.Now.TimeOfDay);
+            Time = OleTime(e.Now);
             ECRBuild = 22117;
             ECRSoftVersion = "C.1";
             INN = e.Inn;
@@ -221,6 +221,9 @@ namespace DrvFRLib
         }));
 
         public int SetTime() => Run(e => e.SessionOpen ? 22 : Do(() => e.ClockShift = e.Now.Date + Time.TimeOfDay - DateTime.Now));
+
+        /// <summary>Время суток, как его отдаёт COM-драйвер: на нулевую дату OLE</summary>
+        private static DateTime OleTime(DateTime dateTime) => new DateTime(1899, 12, 30).Add(dateTime.TimeOfDay);
 
         private static int Do(Action action)
         {
@@ -280,7 +283,7 @@ namespace DrvFRLib
         private static void CashMove(Ecr e, decimal sum, int register)
         {
             e.Cash += sum;
-            e.OperationRegisters[register] = e.OperationRegisters.TryGetValue(register, out int n) ? n + 1 : 1;
+            e.Count(register);
             e.Add(e.CashRegisters, register + 1, Math.Abs(sum));
         }
 
@@ -324,7 +327,7 @@ namespace DrvFRLib
             MessageCount = e.Documents.Count - e.SentToOfd;
             DocumentNumber = first?.Number ?? 0;
             Date = first?.DateTime.Date ?? new DateTime(2000, 1, 1);
-            Time = new DateTime(1899, 12, 30).Add(first?.DateTime.TimeOfDay ?? TimeSpan.Zero);
+            Time = OleTime(first?.DateTime ?? DateTime.MinValue);
             return 0;
         });
 
@@ -334,7 +337,7 @@ namespace DrvFRLib
             if (doc == null)
                 return 8;
             Date = doc.DateTime.Date;
-            Time = new DateTime(1899, 12, 30).Add(doc.DateTime.TimeOfDay);
+            Time = OleTime(doc.DateTime);
             FiscalSignAsString = doc.FiscalSign;
             return 0;
         });
@@ -490,7 +493,7 @@ namespace DrvFRLib
             decimal[] sums = { cash, card, prepaid, credit, other };
             for (int i = 0; i < sums.Length; i++)
                 e.Add(e.CashRegisters, first + i, sums[i]);
-            e.OperationRegisters[first + 5] = e.OperationRegisters.TryGetValue(first + 5, out int n) ? n + 1 : 1;
+            e.Count(first + 5);
             e.ReceiptNumber++;
             var tlv = new List<byte[]>
             {

@@ -102,6 +102,9 @@ namespace DrvFRLib
 
         public void Add(Dictionary<int, decimal> regs, int reg, decimal value) => regs[reg] = (regs.TryGetValue(reg, out decimal v) ? v : 0) + value;
 
+        /// <summary>Счётчик операций в операционном регистре</summary>
+        public void Count(int reg) => OperationRegisters[reg] = (OperationRegisters.TryGetValue(reg, out int n) ? n : 0) + 1;
+
         public static byte[] Tlv(int tag, byte[] value) =>
             BitConverter.GetBytes((ushort)tag).Concat(BitConverter.GetBytes((ushort)value.Length)).Concat(value).ToArray();
 
