@@ -58,9 +58,12 @@ namespace Melmebex.FiscalRegister.ShtrihM
 
 					if (InvokeDeviceFunction(new Func<int>(driver.FNGetCurrentSessionParams), ref error2, false, null))
 					{
-						res.FdLastDoc = (uint)driver.FNCurrentDocument;
 						res.ShiftNumber = (uint)driver.SessionNumber;
 						res.ShiftState = (eShiftState)(EnsureReadyState() ? 2 : driver.FNSessionState);
+					}
+					if (InvokeDeviceFunction(new Func<int>(driver.FNGetStatus), ref error2, false, null))
+					{
+						res.FdLastDoc = (uint)driver.DocumentNumber;
 					}
 					if (InvokeDeviceFunction(new Func<int>(driver.FNGetSerial), ref error2, false, null))
 					{

@@ -125,10 +125,13 @@ namespace Melmebex.Tests.ShtrihM
             Assert.True(_fr.OpenShift("Иванов", Inn, true, null).Success);
             Assert.True(_fr.CashIncome(500m, "Иванов", Inn).Success);
             Assert.True(_fr.CashOutcome(200m, "Иванов", Inn).Success);
-            Assert.Equal(300m, _fr.GetFullInformation().CashBalance);
+            var sale = _fr.RegisterCheck(Check(Guid.NewGuid())).Single();
+            Assert.True(_fr.XReport().Success);
+            var info = _fr.GetFullInformation();
+            Assert.Equal((400m, sale.FdNumber.Value), (info.CashBalance, info.FdLastDoc));
 
             Assert.Equal("CashOutcome: Не хватает наличности в кассе", _fr.CashOutcome(1000m, "Иванов", Inn).Error);
-            Assert.Equal(300m, _fr.GetFullInformation().CashBalance);
+            Assert.Equal(400m, _fr.GetFullInformation().CashBalance);
         }
 
         [Fact]
