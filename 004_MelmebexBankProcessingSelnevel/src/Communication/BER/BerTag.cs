@@ -24,16 +24,21 @@ namespace Melmebex.BankProcessing.Selnevel.Communication.BER
                 Tag == eTag.OperationData ||
                 Tag == eTag.SlipTLV;
 
-            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd().ToArray();
-            TagBytes = new byte[data.Length + codeBytes.Length + (isContainer ? 0 : 1)];
-            Array.Copy(codeBytes, 0, TagBytes, 0, codeBytes.Length);
-            TagBytes[codeBytes.Length] = (byte)(data.Length);
-            Array.Copy(BytesData, 0, TagBytes, codeBytes.Length + (isContainer ? 0 : 1), BytesData.Length);
+            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd((byte)0).ToArray();
+            TagBytes = Encode(codeBytes, BytesData);
 
             if (isContainer && TagBytes.Length > 3)
             {
                 InnerTags.AddRange(Helper.ReadTags(BytesData, 0, BytesData.Length));
             }
+        }
+
+        /// <summary>
+        /// Контейнер из вложенных тегов
+        /// </summary>
+        public BerTag(int code, params BerTag[] innerTags)
+            : this(code, innerTags.SelectMany(t => t.TagBytes).ToArray())
+        {
         }
 
         public BerTag(int code, byte data)
@@ -45,11 +50,8 @@ namespace Melmebex.BankProcessing.Selnevel.Communication.BER
                 Tag == eTag.OperationData ||
                 Tag == eTag.SlipTLV;
 
-            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd().ToArray();
-            TagBytes = new byte[BytesData.Length + codeBytes.Length + (isContainer ? 0 : 1)];
-            Array.Copy(codeBytes, 0, TagBytes, 0, codeBytes.Length);
-            TagBytes[codeBytes.Length] = 1;
-            Array.Copy(BytesData, 0, TagBytes, codeBytes.Length + (isContainer ? 0 : 1), BytesData.Length);
+            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd((byte)0).ToArray();
+            TagBytes = Encode(codeBytes, BytesData);
 
             if (isContainer && TagBytes.Length > 3)
             {
@@ -61,11 +63,31 @@ namespace Melmebex.BankProcessing.Selnevel.Communication.BER
         {
             Code = code;
             BytesData = Encoding.ASCII.GetBytes(data);
-            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd().ToArray();
-            TagBytes = new byte[BytesData.Length + codeBytes.Length + 1];
-            Array.Copy(codeBytes, 0, TagBytes, 0, codeBytes.Length);
-            TagBytes[codeBytes.Length] = (byte)(data.Length);
-            Array.Copy(BytesData, 0, TagBytes, codeBytes.Length + 1, BytesData.Length);
+            byte[] codeBytes = System.BitConverter.GetBytes(code).ToList().ReverseWithTrimEnd((byte)0).ToArray();
+            TagBytes = Encode(codeBytes, BytesData);
+        }
+
+        /// <summary>
+        /// Код тега, длина (BER: один байт до 127, иначе 0x80|n и n байт длины) и данные
+        /// </summary>
+        private static byte[] Encode(byte[] codeBytes, byte[] data)
+        {
+            using (var ms = new System.IO.MemoryStream())
+            using (var bw = new System.IO.BinaryWriter(ms))
+            {
+                bw.Write(codeBytes);
+                if (data.Length > 0x7F)
+                {
+                    int size = Helper.SizeOfValue(data.Length);
+                    bw.Write((byte)(0x80 | size));
+                    bw.WriteInvers(BitConverter.GetBytes(data.Length), 0, size);
+                }
+                else
+                    bw.Write((byte)data.Length);
+                bw.Write(data);
+                bw.Flush();
+                return ms.ToArray();
+            }
         }
 
         public string AsASCII { get { return BytesData.Length == 0 ? string.Empty : Encoding.ASCII.GetString(BytesData); } }

@@ -31,7 +31,7 @@ namespace Melmebex.BankProcessing.Selnevel.Communication
                 ResponseCode = transaction.ResponseCode,
                 CardNo = transaction.CardNumber,
                 Cardholder = transaction.NameOnCard,                
-                Error = result != null && result.ResultCode == SelnevelResultCode.Success
+                Error = result != null && result.ResultCode == Protocol.eOperationResult.Success
                     ? string.Empty
                     : result?.Transaction?.Message,
                 CardValidThru = string.Empty
