@@ -64,7 +64,8 @@ namespace Melmebex.BankProcessing.Syvenex
             this.mCancel = new CancellationTokenSource();
             Task.Factory.StartNew(() =>
             {
-                this.RaiseAcquiringReport(type, commandId);
+                lock (this.mSync)
+                    this.RaiseAcquiringReport(type, commandId);
             }, this.mCancel.Token);
         }
 

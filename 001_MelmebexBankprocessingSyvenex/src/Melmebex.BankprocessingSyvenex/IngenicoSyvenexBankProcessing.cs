@@ -185,8 +185,13 @@ namespace Melmebex.BankProcessing.Syvenex
                 this.Settings = jsonSettings.JsonToObject<BankProcessingSettings>(false, false, false);
                 this.ParseLogMessages();
                 string lastExecutingAssemblyPath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                this.mСonnectionFilePath = System.IO.Path.Combine(lastExecutingAssemblyPath, "connect.ini");
+                this.mСonnectionFilePath = string.IsNullOrEmpty(this.Settings.ConnectionFilePath) ? System.IO.Path.Combine(lastExecutingAssemblyPath, "connect.ini") : this.Settings.ConnectionFilePath;
                 IngenicoSyvenexBankProcessing._logger.Debug("Загружено: порт={0}, скорость={1}, код={2}", (object)this.mCOMPort, (object)this.mBaudValue, (object)this.mСonnectionFilePath);
+                if (startPeriodicPing)
+                {
+                    this.CheckPeriod = this.mForcedCheckSec * 1000;
+                    this.RunCheckTask();
+                }
                 if (this.Settings.LastConnectionStatus)
                 {
                     this.State = eDeviceStatus.Ready;
@@ -260,7 +265,7 @@ namespace Melmebex.BankProcessing.Syvenex
                             this.SerialNumber = string.Format("SerialNumber-{0}", (object)this.mSerialNumber);
                         }
                         this.mLastCheckDateTime = DateTime.Now;
-                        bool isReady = this.State == eDeviceStatus.Ready;
+                        bool isReady = result.Code == 0;
                         if (this.Settings.LastConnectionStatus != isReady)
                         {
                             this.Settings.LastConnectionStatus = isReady;
@@ -287,6 +292,19 @@ namespace Melmebex.BankProcessing.Syvenex
                     Error = error
                 };
             }
+        }
+
+        /// <summary>
+        /// Загрузка параметров подключения из настроек: COM-порт и скорость обмена
+        /// </summary>
+        /// <returns>Текст ошибки настроек (пустая строка - настройки верны)</returns>
+        private string ParseLogMessages()
+        {
+            if (!Enum.IsDefined(typeof(eCOMPort), this.Settings.SerialPort))
+                return "Не задан COM-порт терминала";
+            this.mCOMPort = this.Settings.SerialPort;
+            this.mBaudValue = this.Settings.Baud;
+            return string.Empty;
         }
     }
 }

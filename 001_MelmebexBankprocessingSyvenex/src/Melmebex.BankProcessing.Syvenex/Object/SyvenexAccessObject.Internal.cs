@@ -44,7 +44,7 @@ partial class BankTerminalConnection : IDisposable
     this.eRecType = eRecType ?? (bIsRx ? eReconciliationTypes.VISA : eReconciliationTypes.MCARD);
     this.dicPrice = dicPrice ?? new Dictionary<int, int>();
     Log.Debug(string.Format(ResourceStore.LookupString(21594), port, baud, bIsRx, eRecType));
-    stateFile = new StateFile(sCertificate);
+    stateFile = new StateFile(Path.ChangeExtension(sCertificate, ".state"));
     port_ = new SerialPort(port.ToString(), (int)baud <= 0 ? ConfigValues.gx(11) : (int)baud, Parity.None, 8, StopBits.One);
     port_.ReadTimeout = port_.WriteTimeout = ConfigValues.gx(13);
   }
