@@ -1,7 +1,13 @@
 using System;
-using Melmebex.FiscalRegister.Mercury.Dto;
+using Melmebex.FiscalRegister.Mercury.JsonDto;
 using Melmebex.FiscalRegister.Mercury.Enums;
 using Newtonsoft.Json;
+using CheckInfo = Melmebex.FiscalRegister.Mercury.JsonDto.ShiftResponse;
+using DateTimeConverterJson = Melmebex.FiscalRegister.Mercury.DateTimeReadConverter;
+using eMercuryRegistrationReason = Melmebex.Core.Models.Fiscalization.RegistrationReason;
+using FnInfo = Melmebex.FiscalRegister.Mercury.JsonDto.StatusResponse;
+using FnModeInfo = global::KktModes;
+using ShiftInfo = Melmebex.FiscalRegister.Mercury.JsonDto.ZReportStatusResponse;
 
 namespace Melmebex.FiscalRegister.Mercury
 {

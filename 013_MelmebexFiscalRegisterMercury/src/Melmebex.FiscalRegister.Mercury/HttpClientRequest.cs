@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -10,7 +11,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using NLog;
-using Melmebex.Core.Entity;
 
 namespace Melmebex.FiscalRegister.Mercury
 {
@@ -92,7 +92,7 @@ namespace Melmebex.FiscalRegister.Mercury
                         stream.Write(data, 0, data.Length);
 
                         Stopwatch sw = new Stopwatch();
-                        StringBuilder str = new StringBuilder();
+                        MemoryStream str = new MemoryStream();
                         stream.ReadTimeout = timeout;
                         sw.Start();
 
@@ -104,13 +104,13 @@ namespace Melmebex.FiscalRegister.Mercury
 
                                 int bytes = stream.Read(buffer, 0, buffer.Length);
 
-                                var delta = Encoding.UTF8.GetString(buffer, 0, bytes);
-                                str.Append(delta);
+                                str.Write(buffer, 0, bytes);
                             }
 
-                            var current = str.ToString();
+                            // ответ сервиса, как и запрос: 4 байта длины (big-endian), затем JSON этой длины
+                            var current = str.ToArray();
 
-                            if (current.Contains("ErrorCodePoco") && current.Contains("\"ErrorMessage\":null"))
+                            if (current.Length >= len.Length && current.Length - len.Length >= BitConverter.ToInt32(current.Take(len.Length).Reverse().ToArray(), 0))
                             {
                                 break;
                             }
@@ -120,7 +120,7 @@ namespace Melmebex.FiscalRegister.Mercury
 
                         try
                         {
-                            response = str.ToString();
+                            response = Encoding.UTF8.GetString(str.ToArray());
 
                             Logger.Log(verbose ? LogLevel.Trace : LogLevel.Debug, "Thread: {0}. Server URL: {1} Response body: {2}", Thread.CurrentThread.ManagedThreadId, resourceUri, response);
 

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using BaseResponse = Melmebex.FiscalRegister.Mercury.JsonDto.ResponseBase;
 
 namespace Melmebex.FiscalRegister.Mercury
 {

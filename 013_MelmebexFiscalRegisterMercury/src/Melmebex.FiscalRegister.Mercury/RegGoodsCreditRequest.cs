@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Melmebex.Core.Entity;
+using RegGoodsRequest = Melmebex.FiscalRegister.Mercury.ReceiptItem;
 
 namespace Melmebex.FiscalRegister.Mercury
 {

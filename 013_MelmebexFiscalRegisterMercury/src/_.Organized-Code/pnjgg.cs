@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using HumanDateTimeJsonConverter = Melmebex.FiscalRegister.Mercury.DateTimeReadConverter;
 
 namespace Melmebex.FiscalRegister.Mercury.JsonDto
 {

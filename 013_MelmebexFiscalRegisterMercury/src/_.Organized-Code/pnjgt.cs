@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Melmebex.FiscalRegister.Mercury.Enums;
+using UnsignedDocsInfo = Melmebex.FiscalRegister.Mercury.UnsentDocsInfo;
 
 namespace Melmebex.FiscalRegister.Mercury.JsonDto
 {

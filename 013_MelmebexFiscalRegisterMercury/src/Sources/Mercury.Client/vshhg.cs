@@ -1,6 +1,9 @@
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.FiscalRegister.Mercury.Enums;
 using System;
+using ePaymentMethod = Melmebex.Core.Enums.Devices.FiscalRegister.ePaymentMethodType;
+using eTaxType = Melmebex.FiscalRegister.Mercury.Enums.eTaxType;
+using ReceiptItemBase = Melmebex.FiscalRegister.Mercury.RequestWithAuth;
 
 namespace Melmebex.FiscalRegister.Mercury
 {

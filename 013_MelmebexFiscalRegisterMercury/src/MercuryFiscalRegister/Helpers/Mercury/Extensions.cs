@@ -12,37 +12,35 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
 {
     internal static class Extensions
     {
-        /// <summary>Конвертация кодов: В тип кодов Mercury</summary>
-        public static eMercuryBarcodeType GetBarcodeType(this eBarcodeType type)
+        /// <summary>Конвертация кодов 1.1 ФЗ: В тип кодов Mercury</summary>
+        public static eMercury119FBarcodeType GetBarcodeType119F(this eBarcodeType type)
         {
             switch (type)
             {
                 case eBarcodeType.CODE128:
-                    return eMercuryBarcodeType.CODE128;
+                    return eMercury119FBarcodeType.CODE_128;
                 default:
-                    return eMercuryBarcodeType.EAN13;
+                    return eMercury119FBarcodeType.EAN_13;
             }
         }
-        /// <summary>Конвертация кодов 1.1 ФЗ: В тип кодов Mercury</summary>
-        public static eMercury119FBarcodeType GetBarcodeType119F(this eBarcodeType barcode)
+        /// <summary>Конвертация кодов: В тип кодов Mercury</summary>
+        public static eMercuryBarcodeType GetBarcodeType(this eBarcodeType barcode)
         {
             switch (barcode)
             {
                 case eBarcodeType.EAN8:
-                    return Enums.eMercury119FBarcodeType.EAN8;
+                    return Enums.eMercuryBarcodeType.EAN_8;
                 case eBarcodeType.EAN13:
-                    return Enums.eMercury119FBarcodeType.EAN13;
-                case eBarcodeType.GS1_DATABAR:
-                    return Enums.eMercury119FBarcodeType.GS1_DATABAR;
+                    return Enums.eMercuryBarcodeType.EAN_13;
                 default:
-                    return Enums.eMercury119FBarcodeType.UPCA;
+                    return Enums.eMercuryBarcodeType.NotSupported;
             }
         }
 
         /// <summary>Конвертация кодов признаков агента: В тип MERCURY</summary>
         public static int[] GetAgentSignTypes(this eAgentSign agentSignType)
         {
-            var agentSignTypes = agentSignType.GetEnumFlagsAsList();
+            var agentSignTypes = agentSignType.GetEnumFlagsAsList().Where(at => at != eAgentSign.Undefined);
             return agentSignTypes.Select(at => (int)at.GetMercuryAgentSign()).ToArray();
         }
         /// <summary>Конвертация кодов систем налогообложения: В массив кодов Mercury</summary>
@@ -61,25 +59,25 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
                 switch (mercuryAgentSignTypes[i])
                 {
                     case 0:
-                        agentSignType |= eAgentSign.NONE;
+                        agentSignType |= eAgentSign.BankPayingAgent;
                         break;
                     case 1:
-                        agentSignType |= eAgentSign.BANK_PAYING_AGENT;
+                        agentSignType |= eAgentSign.BankPayingSubagent;
                         break;
                     case 2:
-                        agentSignType |= eAgentSign.BANK_PAYING_SUBAGENT;
+                        agentSignType |= eAgentSign.PayingAgent;
                         break;
                     case 3:
-                        agentSignType |= eAgentSign.PAYMENT_AGENT;
+                        agentSignType |= eAgentSign.PayingSubagent;
                         break;
                     case 4:
-                        agentSignType |= eAgentSign.PAYMENT_SUBAGENT;
+                        agentSignType |= eAgentSign.Attorney;
                         break;
                     case 5:
-                        agentSignType |= eAgentSign.ATTORNEY;
+                        agentSignType |= eAgentSign.CommissionAgent;
                         break;
                     case 6:
-                        agentSignType |= eAgentSign.COMMISSION_AGENT;
+                        agentSignType |= eAgentSign.Agent;
                         break;
                 }
             }
@@ -95,22 +93,22 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
                 switch (mercuryTaxationTypes[i])
                 {
                     case 0:
-                        taxationCode |= eTaxationType.ОСН;
+                        taxationCode |= eTaxationType.Osn;
                         break;
                     case 1:
-                        taxationCode |= eTaxationType.УСН_Д;
+                        taxationCode |= eTaxationType.UsnIncome;
                         break;
                     case 2:
-                        taxationCode |= eTaxationType.УСН_ДР;
+                        taxationCode |= eTaxationType.UsnIncomeOutcome;
                         break;
                     case 3:
-                        taxationCode |= eTaxationType.ЕНВД;
+                        taxationCode |= eTaxationType.Envd;
                         break;
                     case 4:
-                        taxationCode |= eTaxationType.ЕСХН;
+                        taxationCode |= eTaxationType.Esn;
                         break;
                     case 5:
-                        taxationCode |= eTaxationType.ПСН;
+                        taxationCode |= eTaxationType.Patent;
                         break;
                 }
             }
@@ -121,24 +119,24 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
         {
             switch (type)
             {
-                case eReceiptType.Sale:
-                    return eCheckType.KM_SALE;
-                case eReceiptType.Refund:
-                    return eCheckType.KM_SALE_RETURN;
-                case eReceiptType.Purchase:
-                    return eCheckType.KM_PURCHASE;
-                case eReceiptType.PurchaseRefund:
-                    return eCheckType.KM_PURCHASE_RETURN;
-                case eReceiptType.Correction_Sale:
-                    return eCheckType.KM_CORRECTION_SALE;
-                case eReceiptType.Correction_Refund:
-                    return eCheckType.KM_CORRECTION_SALE_RETURN;
-                case eReceiptType.Correction_Purchase:
-                    return eCheckType.KM_CORRECTION_PURCHASE;
-                case eReceiptType.Correction_PurchaseRefund:
-                    return eCheckType.KM_CORRECTION_PURCHASE_RETURN;
+                case eReceiptType.SELL:
+                    return eCheckType.Sell;
+                case eReceiptType.SELL_RETURN:
+                    return eCheckType.SellReturn;
+                case eReceiptType.BUY:
+                    return eCheckType.Buy;
+                case eReceiptType.BUY_RETURN:
+                    return eCheckType.BuyReturn;
+                case eReceiptType.SELL_CORRECTION:
+                    return eCheckType.SellCorrection;
+                case eReceiptType.SELL_RETURN_CORRECTION:
+                    return eCheckType.SellReturnCorrection;
+                case eReceiptType.BUY_CORRECTION:
+                    return eCheckType.BuyCorrection;
+                case eReceiptType.BUYBACK_CORRECTION:
+                    return eCheckType.BuyReturnCorrection;
                 default:
-                    return eCheckType.KM_SALE;
+                    return eCheckType.Sell;
             }
         }
         /// <summary>Конвертация кодов системы налогообложения: В тип кодов Mercury</summary>
@@ -146,20 +144,20 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
         {
             switch (type)
             {
-                case eTaxationType.ОСН:
-                    return eTaxSystem.ОСН;
-                case eTaxationType.УСН_Д:
-                    return eTaxSystem.УСН_Д;
-                case eTaxationType.УСН_ДР:
-                    return eTaxSystem.УСН_ДР;
-                case eTaxationType.ЕНВД:
-                    return eTaxSystem.ЕНВД;
-                case eTaxationType.ЕСХН:
-                    return eTaxSystem.ЕСХН;
-                case eTaxationType.ПСН:
-                    return eTaxSystem.ПСН;
+                case eTaxationType.Osn:
+                    return eTaxSystem.Osn;
+                case eTaxationType.UsnIncome:
+                    return eTaxSystem.UsnIncome;
+                case eTaxationType.UsnIncomeOutcome:
+                    return eTaxSystem.UsnIncomeOutcome;
+                case eTaxationType.Envd:
+                    return eTaxSystem.Envd;
+                case eTaxationType.Esn:
+                    return eTaxSystem.Esn;
+                case eTaxationType.Patent:
+                    return eTaxSystem.Patent;
                 default:
-                    return eTaxSystem.ОСН;
+                    return eTaxSystem.Osn;
             }
         }
         /// <summary>Конвертация кодов ставки НДС: В тип кодов Mercury</summary>
@@ -167,41 +165,40 @@ namespace Melmebex.FiscalRegister.Mercury.Helpers.Mercury
         {
             switch (type)
             {
-                case eTaxType.НДС_0:
-                    return Enums.eTaxType.TAX_0;
-                case eTaxType.НДС_10:
-                    return Enums.eTaxType.TAX_10;
-                case eTaxType.НДС_20:
-                    return Enums.eTaxType.TAX_20;
-                case eTaxType.НДС_10_110:
-                    return Enums.eTaxType.TAX_10_110;
-                case eTaxType.НДС_20_120:
-                    return Enums.eTaxType.TAX_20_120;
-                case eTaxType.Без_НДС:
+                case eTaxType.Vat0:
+                    return Enums.eTaxType.Vat0;
+                case eTaxType.Vat10:
+                    return Enums.eTaxType.Vat10;
+                case eTaxType.Vat20:
+                    return Enums.eTaxType.Vat20;
+                case eTaxType.Vat110:
+                    return Enums.eTaxType.Vat110;
+                case eTaxType.Vat120:
+                    return Enums.eTaxType.Vat120;
+                case eTaxType.VatNo:
                 default:
-                    return Enums.eTaxType.TAX_NONE;
+                    return Enums.eTaxType.VatNo;
             }
         }
         /// <summary>Конвертация кодов признаков агента: В тип кодов Mercury</summary>
         public static Enums.eAgentSign GetMercuryAgentSign(this eAgentSign agentSign)
         {
-            if (agentSign == (eAgentSign)0) return Enums.eAgentSign.NONE;
             switch (agentSign)
             {
-                case eAgentSign.NONE:
-                    return Enums.eAgentSign.NONE;
-                case eAgentSign.BANK_PAYING_AGENT:
-                    return Enums.eAgentSign.BANK_PAYING_AGENT;
-                case eAgentSign.BANK_PAYING_SUBAGENT:
-                    return Enums.eAgentSign.BANK_PAYING_SUBAGENT;
-                case eAgentSign.PAYMENT_AGENT:
-                    return Enums.eAgentSign.PAYMENT_AGENT;
-                case eAgentSign.PAYMENT_SUBAGENT:
-                    return Enums.eAgentSign.PAYMENT_SUBAGENT;
-                case eAgentSign.ATTORNEY:
-                    return Enums.eAgentSign.ATTORNEY;
+                case eAgentSign.BankPayingAgent:
+                    return Enums.eAgentSign.BankPayingAgent;
+                case eAgentSign.BankPayingSubagent:
+                    return Enums.eAgentSign.BankPayingSubagent;
+                case eAgentSign.PayingAgent:
+                    return Enums.eAgentSign.PayingAgent;
+                case eAgentSign.PayingSubagent:
+                    return Enums.eAgentSign.PayingSubagent;
+                case eAgentSign.Attorney:
+                    return Enums.eAgentSign.Attorney;
+                case eAgentSign.CommissionAgent:
+                    return Enums.eAgentSign.ComissionAgent;
                 default:
-                    return Enums.eAgentSign.COMMISSION_AGENT;
+                    return Enums.eAgentSign.OtherAgent;
             }
         }
     }

@@ -1,3 +1,8 @@
+using pnjhb = Melmebex.FiscalRegister.Mercury.OwnerInfo;
+using pnjhf = Melmebex.FiscalRegister.Mercury.RequestWithLogin;
+using pnjhp = global::UserAttribute;
+using pnjhq = Melmebex.FiscalRegister.Mercury.FnKktInfo;
+
 internal class RegistrationRequest : pnjhf
 {
     private System.DateTime dateTime;
@@ -131,6 +136,7 @@ internal class RegistrationRequest : pnjhf
             orAttribute = value;
         }
     }
+[Newtonsoft.Json.JsonPropertyAttribute("reason")]
     public System.Nullable<int> mlxwy
     {
         get

@@ -1,3 +1,5 @@
+using pnjhf = Melmebex.FiscalRegister.Mercury.RequestWithLogin;
+
 internal class OpenCheckRequest : pnjhf
 {
     private Melmebex.FiscalRegister.Mercury.Enums.eCheckType checkType;

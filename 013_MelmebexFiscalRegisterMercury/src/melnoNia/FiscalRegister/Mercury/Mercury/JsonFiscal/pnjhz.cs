@@ -1,3 +1,5 @@
+using pnjhe = Melmebex.FiscalRegister.Mercury.RequestWithAuth;
+
 internal class MarkCodeCheckRequest : pnjhe
 {
     private string markCode;

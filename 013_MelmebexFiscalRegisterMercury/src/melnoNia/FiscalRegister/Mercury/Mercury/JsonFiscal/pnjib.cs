@@ -1,3 +1,5 @@
+using pnjhe = Melmebex.FiscalRegister.Mercury.RequestWithAuth;
+
 internal class CloseCheckRequest : pnjhe
 {
     private string sendCheckTo;

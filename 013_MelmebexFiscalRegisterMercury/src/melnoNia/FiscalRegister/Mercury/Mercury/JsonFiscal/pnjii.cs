@@ -1,0 +1,7 @@
+internal class pnjii : Newtonsoft.Json.Converters.IsoDateTimeConverter
+{
+    public pnjii(string format)
+    {
+        DateTimeFormat = format;
+    }
+}
