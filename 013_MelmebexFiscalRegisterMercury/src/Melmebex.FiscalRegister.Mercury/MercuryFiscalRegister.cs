@@ -545,10 +545,18 @@ namespace Melmebex.FiscalRegister.Mercury
             result.FirmwareVersion = deviceState.ProgramVer;
             result.DriverVersion = SoftwareVersion;
             result.LineLength = deviceState.Cpl?.FirstOrDefault() ?? 0;
-            var status = Send<ResponseKkmInfo>(eCommandType.GetStatus);
-            result.CashBalance = status.ShiftInfo.CashInSafe / 100m;
-            result.DateTimeKkm = status.DateTime;
             result.DateTimeSystem = DateTime.Now;
+            // операция уже выполнена: без ответа на запрос состояния она не становится ошибкой
+            try
+            {
+                var status = Send<ResponseKkmInfo>(eCommandType.GetStatus);
+                result.CashBalance = status.ShiftInfo.CashInSafe / 100m;
+                result.DateTimeKkm = status.DateTime;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex, "Не удалось прочитать состояние ККТ Меркурий");
+            }
         }
 
         private void FillDocument(FiscalRegisterDocumentResult result, uint shiftNumber, uint fdNumber, string fiscalSign)
