@@ -134,10 +134,10 @@ namespace Melmebex.BankProcessing.InPas
                 ProcessingFlag = (int)eProcessingFlag.CardAuthorization,
                 TerminalID = TerminalId,
             };
-            if (cardPayInfo.Type == eOperationCode.Sale) dcPacket.ReferenceNumber = TerminalId + DateTime.Now.ToString("hhmmss");
+            if (cardPayInfo.Type == ePosPayType.Sale) dcPacket.ReferenceNumber = TerminalId + DateTime.Now.ToString("HHmmss");
             Task.Factory.StartNew(() =>
             {
-                var isOk = InvokeCommand(dcPacket, cardPayInfo.CommandId, cardPayInfo.Type == eOperationCode.Sale ? dcPacket.ReferenceNumber : null);
+                var isOk = InvokeCommand(dcPacket, cardPayInfo.CommandId);
                 Logger.Debug($"Sale result: {(isOk ? "Ok" : "Error")}");
             });
         }
@@ -188,10 +188,10 @@ namespace Melmebex.BankProcessing.InPas
                     CurrencyCode = CurrencyCode,
                     Amount = refundCardPayInfo.Amount.ToString(),
                     TerminalID = TerminalId,
-                    ReferenceNumber = refundCardPayInfo.Type != eOperationCode.Sale ? refundCardPayInfo.RRN : TerminalId + DateTime.Now.ToString("hhmmss"),
+                    ReferenceNumber = refundCardPayInfo.Type != ePosPayType.Sale ? refundCardPayInfo.RRN : TerminalId + DateTime.Now.ToString("HHmmss"),
                     AuthorizationCode = refundCardPayInfo.AuthorizationCode,
                 };
-                if (refundCardPayInfo.Type == eOperationCode.Sale)
+                if (refundCardPayInfo.Type == ePosPayType.Sale)
                 {
                     var additionalData = "ADDITIONAL_DATA";
                     dcPacket.AdditionalData = "ADDITIONAL_DATA_PREFIX" + additionalData;
@@ -279,14 +279,14 @@ namespace Melmebex.BankProcessing.InPas
                             || request.ProcessingFlag == (int)eProcessingFlag.CardAuthorizedCompletionReversal
                             || request.ProcessingFlag == (int)eProcessingFlag.CardAuthorizationReversal)
                         {
-                            response.AuthorizationCode = authorizationCode;
-                            response.ReferenceNumber = request.ReferenceNumber;
+                            if (string.IsNullOrEmpty(response.AuthorizationCode)) response.AuthorizationCode = authorizationCode;
+                            if (string.IsNullOrEmpty(response.ReferenceNumber)) response.ReferenceNumber = request.ReferenceNumber;
                         }
                         var bpoResult = ParseCheckResult(response, commandId);
                         dcLink.FreeResources();
                         return bpoResult;
                     }
-                    finally { if (dcLink != null) ((IDisposable)dcLink).Dispose(); }
+                    finally { (dcLink as IDisposable)?.Dispose(); }
                 }
                 catch (Exception ex)
                 {
@@ -373,7 +373,7 @@ namespace Melmebex.BankProcessing.InPas
                     {
                         OperationCode = (int)eOperationCode.Sale,
                         CurrencyCode = CurrencyCode,
-                        Amount = result.Amount.ToString(),
+                        Amount = ((int)(result.Amount * 100)).ToString(),
                         ProcessingFlag = (int)eProcessingFlag.CardAuthorizedComplition,
                         AuthorizationCode = result.AuthCode,
                         TerminalID = TerminalId,
@@ -387,7 +387,7 @@ namespace Melmebex.BankProcessing.InPas
                     {
                         OperationCode = (int)eOperationCode.Refund,
                         CurrencyCode = CurrencyCode,
-                        Amount = result.Amount.ToString(),
+                        Amount = ((int)(result.Amount * 100)).ToString(),
                         ProcessingFlag = (int)eProcessingFlag.CardAuthorizationReversal,
                         AuthorizationCode = result.AuthCode,
                         ReferenceNumber = result.RRN,
