@@ -98,7 +98,9 @@ namespace Melmebex.BankProcessing.PBFUtility
         {
             if (operation != eOperationCode.Ping && string.IsNullOrEmpty(terminalId))
             {
+                var command = currentCommand;
                 Ping();
+                currentCommand = command;
                 Thread.Sleep(1000);
             }
 

@@ -31,7 +31,7 @@ namespace Melmebex.BankProcessing.PBFUtility
         public BankTransactionInfo TransactionInfo { get; set; }
 
         [JsonIgnore]
-        public bool IsSuccess => Event == eBankProcessingOperationEvents.AcquiringResultSuccess &&
+        public bool IsSuccess => (Event == eBankProcessingOperationEvents.AcquiringResultSuccess || Event == eBankProcessingOperationEvents.AcquiringResultOk) &&
                 (TransactionInfo == null || TransactionInfo.Success);
     }
 }
