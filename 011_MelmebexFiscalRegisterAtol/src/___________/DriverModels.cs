@@ -5,7 +5,7 @@ namespace Melmebex.FiscalRegister.Atol.Models
     class XReport
     {
         [JsonProperty("shiftTotals")]
-        public ShiftTotals ShiftInfo { get; set; }
+        public ShiftInfoStatusResult ShiftInfo { get; set; }
     }
 
     class SumTotal

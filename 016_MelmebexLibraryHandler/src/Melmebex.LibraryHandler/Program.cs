@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Diagnostics;
+using System.IO;
+using System.Management;
 using Melmebex.LibraryHandlerService;
 using NLog;
 
@@ -15,7 +17,7 @@ internal class Program
     {
         try
         {
-            LogFactory logFactory = LogManager.LoadConfiguration("NLog.config");
+            LogFactory logFactory = LogManager.LoadConfiguration(Melmebex.Core.Helpers.Extensions.GetFullPath("NLog.config"));
             _logger = LogManager.GetCurrentClassLogger();
 
             _logger.Info($"Запуск приложения{(args.Length > 0 ? ". Вх. параметры: " + string.Join(" ", args) : string.Empty)}");
@@ -61,8 +63,11 @@ internal class Program
     {
         try
         {
-            var proc = Process.GetProcessesByName(AssemblyName);
-            return proc.FirstOrDefault();
+            // программа, запустившая службу: служба завершается вместе с ней
+            var parentId = File.Exists("/proc/self/stat")
+                ? int.Parse(File.ReadAllText("/proc/self/stat").Split(')').Last().Split(' ')[2])
+                : Convert.ToInt32(new ManagementObject($"win32_process.handle='{Process.GetCurrentProcess().Id}'")["ParentProcessId"]);
+            return Process.GetProcessById(parentId);
         }
         catch (Exception e)
         {

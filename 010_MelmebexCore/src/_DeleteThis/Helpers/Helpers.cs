@@ -469,7 +469,7 @@ namespace Melmebex.Core.Helpers
         {
             try
             {
-                if (obj is JObject jObject)
+                if (obj is JToken jObject)
                 {
                     return jObject.ToObject<T>();
                 }

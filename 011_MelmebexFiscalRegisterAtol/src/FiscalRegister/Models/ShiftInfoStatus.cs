@@ -1,18 +1,19 @@
 using Newtonsoft.Json;
+using Melmebex.FiscalRegister.Atol.Models;
 
 internal class ShiftInfoStatusResult
 {
     [JsonProperty("cashDrawer")]
-    public CashDrawerStatus CashDrawer { get; set; }
+    public SumTotal CashDrawer { get; set; }
 
     [JsonProperty("income")]
-    public ShiftCashFlowStatus Income { get; set; }
+    public ShiftInfo Income { get; set; }
 
     [JsonProperty("outcome")]
-    public ShiftCashFlowStatus Outcome { get; set; }
+    public ShiftInfo Outcome { get; set; }
 
     [JsonProperty("receipts")]
-    public ShiftReceiptsStatus Receipts { get; set; }
+    public ReportTotals Receipts { get; set; }
 
     [JsonProperty("shiftNumber")]
     public int ShiftNumber { get; set; }

@@ -34,8 +34,8 @@ namespace Melmebex.FiscalRegister.Atol
 		private static readonly int DriverDefaultInternetTimeout;
 		private static readonly int MarkOnlineValidationTimeout;
 		private static readonly int ErrorCodeNotFountFileForCorrectOperation;
-		private static readonly int OkpServerAddressSettingId;
-		private static readonly int OkpServerPortSettingId;
+		private static readonly int OkpServerAddressSettingId = 1;
+		private static readonly int OkpServerPortSettingId = 2;
 		
 		#endregion
 		
@@ -63,7 +63,7 @@ namespace Melmebex.FiscalRegister.Atol
 
 		public AtolFiscalRegister()
 		{
-			_lockTimeout = 0;
+			_lockTimeout = 60000;
 			_fnLockObject = new object();
 			Settings = new FiscalRegisterSettings();
 			Logger.Debug("Инициализация объекта");
@@ -233,7 +233,7 @@ namespace Melmebex.FiscalRegister.Atol
 			{
 				if (Settings.ReleaseConnection)
 					DisconnectFromDevice();
-				Monitor.Exit(_fnLockObject);
+				if (Monitor.IsEntered(_fnLockObject)) Monitor.Exit(_fnLockObject);
 				Logger.Trace($@"Ping finished");
 			}
 		}
@@ -265,7 +265,7 @@ namespace Melmebex.FiscalRegister.Atol
 				
 				if (Settings.ReleaseConnection)
 					DisconnectFromDevice();
-				Monitor.Exit(_fnLockObject);
+				if (Monitor.IsEntered(_fnLockObject)) Monitor.Exit(_fnLockObject);
 				Logger.Trace(@"Return from CloseShift");
 			}
 		}
@@ -315,7 +315,7 @@ namespace Melmebex.FiscalRegister.Atol
 			{
 				if (Settings.ReleaseConnection)
 					DisconnectFromDevice();
-				Monitor.Exit(_fnLockObject);
+				if (Monitor.IsEntered(_fnLockObject)) Monitor.Exit(_fnLockObject);
 				Logger.Trace(@"Return from ValidateMarkingCodes");
 			}
 		}
@@ -350,7 +350,7 @@ namespace Melmebex.FiscalRegister.Atol
 			{
 				if (Settings.ReleaseConnection)
 					DisconnectFromDevice();
-				Monitor.Exit(_fnLockObject);
+				if (Monitor.IsEntered(_fnLockObject)) Monitor.Exit(_fnLockObject);
 				Logger.Trace(@"Return from SetDateTime");
 			}
 		}
@@ -386,22 +386,22 @@ namespace Melmebex.FiscalRegister.Atol
 				
 				if (Helpers.CheckRegistrationInfo(registrationInfo, registrationErrorResult, out getErrorInfo))
 				{
-					var registrationJson = Mappers.ToRegistrationRequest(registrationInfo).ToJson(true, false, false, true);
+					var registrationJson = registrationInfo.ToFiscalRegistration().ToJson(true, false, false, true);
 
-               var registrationData = GetJsonApiResult<RegistrationResponse>(registrationJson, ref getErrorInfo, new[] {ErrorCodeNotFountFileForCorrectOperation});
+               var registrationData = GetJsonApiResult<FiscalizationResult>(registrationJson, ref getErrorInfo, new[] {ErrorCodeNotFountFileForCorrectOperation});
 
 					if (string.IsNullOrEmpty(getErrorInfo) && registrationInfo.OKP != null)
 					{
-						var networkInfo = new NetworkSettings();
+						var networkInfo = new FiscalRegistrationRequestTemplate();
 						if (!string.IsNullOrEmpty(registrationInfo.OKP.Server))
-							networkInfo.Settings.Add(new OneNetworkSetting(OkpServerAddressSettingId, registrationInfo.OKP.Server));
+							networkInfo.DeviceParameters.Add(new DeviceParameter(OkpServerAddressSettingId, registrationInfo.OKP.Server));
 						if(registrationInfo.OKP.Port >=0 && registrationInfo.OKP.Port <= 65535)
-						   networkInfo.Settings.Add(new OneNetworkSetting(OkpServerPortSettingId, registrationInfo.OKP.Port.ToString()));
+						   networkInfo.DeviceParameters.Add(new DeviceParameter(OkpServerPortSettingId, registrationInfo.OKP.Port.ToString()));
 
-						if (networkInfo.Settings.Any())
+						if (networkInfo.DeviceParameters.Any())
 						{
 							var networkError = string.Empty;
-							var networkData = GetJsonApiResult<NetworkSettings>(networkInfo.ToJson(false, false, false, true), ref networkError, null);
+							var networkData = GetJsonApiResult<FiscalRegistrationRequestTemplate>(networkInfo.ToJson(false, false, false, true), ref networkError, null);
 						}
 
 					}
@@ -426,7 +426,7 @@ namespace Melmebex.FiscalRegister.Atol
 			{
 				if (Settings.ReleaseConnection)
 					DisconnectFromDevice();
-				Monitor.Exit(_fnLockObject);
+				if (Monitor.IsEntered(_fnLockObject)) Monitor.Exit(_fnLockObject);
 				Logger.Trace(@"Return from Registration");
 			}
 		}
@@ -666,15 +666,15 @@ namespace Melmebex.FiscalRegister.Atol
 					var requestJson = @"{""type"": ""getFnDocument"", " + string.Format(@"""fiscalDocumentNumber"": {0}", documentNumber) + @"}";
 					attemptsLeft -= 1;
 					documentNumber -= 1;
-					var documentResponse = GetJsonApiResult<FnDocumentResponse>(requestJson, ref getErrorInfo, null);
+					var documentResponse = GetJsonApiResult<FiscalRegistrationDocument>(requestJson, ref getErrorInfo, null);
 
-					if (documentResponse?.Document == null || !string.IsNullOrEmpty(getErrorInfo))
+					if (documentResponse?.DocumentTLV == null || !string.IsNullOrEmpty(getErrorInfo))
 					{
 						Logger.Warn($"Не удалось получить документ {documentNumber}: {getErrorInfo}");
 						continue;
 					}
 
-					var saleResult = documentResponse.Document.ToSaleResult();
+					var saleResult = documentResponse.DocumentTLV.ToSaleResult();
 					FillDeviceInfo(saleResult);
 					_particularFnReceiptsCache.AddDoc(saleResult, false);
 					if (saleResult.CommandId == commandId)

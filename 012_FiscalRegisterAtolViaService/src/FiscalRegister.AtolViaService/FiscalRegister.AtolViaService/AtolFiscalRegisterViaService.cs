@@ -22,9 +22,7 @@ using Melmebex.Core.Models.RemoteCommands.Responses;
 using Melmebex.Core.Models.Devices.FiscalRegister;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Fiscalization;
-using Melmebex.Core.Models.Database.Product;
 using Melmebex.Core.Devices.Interfaces;
-using Melmebex.Core.Models.Devices.Scale;
 
 using eDeviceType = Melmebex.Core.Enums.Devices.eDeviceType;
 using Devices = Melmebex.Core.Models.Devices;
@@ -34,13 +32,13 @@ namespace Melmebex.FiscalRegister.AtolViaService
     public class AtolFiscalRegisterViaService : GenericDevice<IFiscalRegister>, IFiscalRegister
     {
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
-        private static readonly string commandsPath = @"Commands";
+        private static readonly string commandsPath = @"kkt_command";
         private const int serviceCommunicationPort = 8889;
         private const string unexpectedErrorMessage = "Непредвиденная ошибка библиотеки АТОЛ. Отключите кассу из розетки на 15 сек → Подключите кассу в розетку и включите кнопкой, если она есть → Повторите операцию";
         private const string handlerTimeoutMessage = "Превышено время ожидания ответа от обработчика библиотеки АТОЛ. Отключите кассу из розетки на 15 сек → Подключите кассу в розетку и включите кнопкой, если она есть → Повторите операцию";
         private const string libraryTimeoutMessage = "Превышено время ожидания ответа от библиотеки АТОЛ. Отключите кассу из розетки на 15 сек → Подключите кассу в розетку и включите кнопкой, если она есть → Повторите операцию";
         private const string noHandlerConnectionMessage = "Нет связи с обработчиком библиотеки АТОЛ. Перезагрузите Продуман.Драйвер → Повторите операцию.";
-        private const string serviceHost = "127.0.0.1";
+        private const string serviceHost = "localhost";
 
         private WebApiClient webApiClient;
 
@@ -82,6 +80,7 @@ namespace Melmebex.FiscalRegister.AtolViaService
                 Settings = JsonConvert.DeserializeObject<FiscalRegisterSettings>(jsonSettings);
                 
                 Singleton<CommunicationServiceManager>.Instance.ServiceDevice = Name;
+                Singleton<CommunicationServiceManager>.Instance.Init();
                 Singleton<CommunicationServiceManager>.Instance.Start(false, 5, true);
                 Singleton<CommunicationServiceManager>.Instance.ServiceStateChanged += OnServiceStateChanged;
                 State = eDeviceStatus.Connecting;
@@ -96,9 +95,9 @@ namespace Melmebex.FiscalRegister.AtolViaService
 
                 InternalRequest(new CommunicationServiceRequest(eCommandType.SetFiscalRegisterSettings, Settings), out CommunicationServiceResponse<PollDeviceInfo> response, 3);
                
-                log.Log(response.Data.Result ? LogLevel.Info : LogLevel.Warn, response.Data.Result ? "Касса подключена" : "Касса не подключена");
+                result = response.Data ?? new PollDeviceInfo { Result = false, Error = response.Error };
+                log.Log(result.Result ? LogLevel.Info : LogLevel.Warn, result.Result ? "Касса подключена" : "Касса не подключена");
                 IsInitialized = true;
-                result = response.Data;
             }
             catch(Exception ex)
             {
@@ -297,7 +296,7 @@ namespace Melmebex.FiscalRegister.AtolViaService
         {
             log.Debug($"ResetSettings() =>");
 
-            InternalRequest(new CommunicationServiceRequest(eCommandType.GetFnState), out CommunicationServiceResponse<BaseDeviceResult> response);
+            InternalRequest(new CommunicationServiceRequest(eCommandType.ResetSettings), out CommunicationServiceResponse<BaseDeviceResult> response);
             this.Mapp(response);
             log.Debug($"ResetSettings() <= {response.Data?.ToJson(false, false, false, true)}");
 
@@ -477,9 +476,8 @@ namespace Melmebex.FiscalRegister.AtolViaService
 
             log.Debug("Dispose()");
             Singleton<CommunicationServiceManager>.Instance.ServiceStateChanged -= OnServiceStateChanged;
-            Singleton<CommunicationServiceManager>.Instance.Stop();
-
             this.InternalRequest<string, CommunicationServiceRequest>(new CommunicationServiceRequest(eCommandType.Disconnect), out var _, 0);
+            Singleton<CommunicationServiceManager>.Instance.Stop();
 
             webApiClient?.Dispose();
             base.Dispose();

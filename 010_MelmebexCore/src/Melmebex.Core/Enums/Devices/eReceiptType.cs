@@ -23,6 +23,8 @@ namespace Melmebex.Core.Enums.Devices
         incomeCorrection = BUY_CORRECTION,
         withdraw = BUY_RETURN,
         withdrawCorrection = BUYBACK_CORRECTION,
-        Purchase = BUY
+        Purchase = BUY,
+        // АТОЛ
+        Sell = SELL
     }
 }

@@ -14,6 +14,7 @@ namespace Melmebex.Core.Models.Fiscalization
         [Description("Перерегистрация ККТ")]
         Reregistration = 3,
         [Description("Перерегистрация в связи со сменой ФФД")]
-        ChangingFfd = 4
+        ChangingFfd = 4,
+        ReRegistration = Reregistration
     }
 }

@@ -12,7 +12,7 @@ internal class FiscalRegistrationDocumentResult
     public FiscalRegistrationOrganization OrgInfo { get; set; }
 
     [JsonProperty("device")]
-    public FiscalRegistrationDevice DeviceInfo { get; set; }
+    public Melmebex.FiscalRegister.Atol.Serialization.Models.InfoContainers.AtolRegistrationInfo DeviceInfo { get; set; }
 
     [JsonProperty("ofd")]
     public FiscalRegistrationOrgInfo OfdInfo { get; set; }
@@ -102,5 +102,5 @@ internal class FiscalRegistrationOrganization
     public Melmebex.Core.Enums.Devices.FiscalRegister.eTaxationType TaxationTypes { get; set; }
 
     [JsonProperty("agents")]
-    public AgentSign? Agents { get; set; }
+    public Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign? Agents { get; set; }
 }

@@ -36,7 +36,7 @@ internal class DeviceParameter
 internal class FiscalRegistrationDocument
 {
     [JsonProperty("documentTLV")]
-    public FiscalRegistrationTlv DocumentTLV { get; set; }
+    public Melmebex.FiscalRegister.Atol.Serialization.Models.Reports.Response.Receipt DocumentTLV { get; set; }
 }
 
 internal static class FiscalRegistrationExtensions
@@ -50,16 +50,16 @@ internal static class FiscalRegistrationExtensions
             Type = form.Type,
             Reason = form.Ffd1_05Reason,
             Icl = !form.Print,
-            DeviceInfo = new FiscalRegistrationDevice
+            DeviceInfo = new Melmebex.FiscalRegister.Atol.Serialization.Models.InfoContainers.AtolRegistrationInfo
             {
                 FnNumber = form.Device?.FnNumber,
-                RegistrationNumber = form.Device?.RegistrationNumber,
+                RegNumber = form.Device?.RegistrationNumber,
                 SerialNumber = form.Device?.SerialNumber,
                 OfdChannel = OfdRegistrationChannel.Ethernet,
-                AutoMode = form.Parameters.AutoMode,
-                Bso = form.Parameters.Bso,
+                AutoMode = !string.IsNullOrEmpty(form.Parameters.AutoMode),
+                BSO = form.Parameters.Bso,
                 Encryption = form.Parameters.Encryption,
-                Excise = form.Parameters.Excise,
+                Exise = form.Parameters.Excise,
                 FfdVersion = form.Parameters.FfdVersion,
                 Gambling = form.Parameters.Gambling,
                 Insurance = form.Parameters.Insurance,
@@ -71,8 +71,8 @@ internal static class FiscalRegistrationExtensions
                 Service = form.Parameters.Service,
                 MachineNumber = form.Parameters.MachineNumber,
                 MachineInstallation = form.Parameters.MachineInstallation,
-                InstallPlace = form.Parameters.InstallPlace,
-                FnsUrl = form.Parameters.OfflineMode ? string.Empty : form.Parameters.FnsUrl,
+                PaymentsAddress = form.Parameters.InstallPlace,
+                FNSUrl = form.Parameters.OfflineMode ? string.Empty : form.Parameters.FnsUrl,
                 TaxationType = form.Parameters.TaxationTypes.FirstOrDefault()
             },
             OperatorInfo = new FiscalRegistrationOperator
@@ -83,7 +83,7 @@ internal static class FiscalRegistrationExtensions
             OrgInfo = new FiscalRegistrationOrganization
             {
                 Address = form.Parameters.InstallAddress,
-                Agents = form.Parameters.Agents == default(Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign) ? null : (AgentSign?)form.Parameters.Agents,
+                Agents = form.Parameters.Agents == default(Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign) ? null : (Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign?)form.Parameters.Agents,
                 Email = form.Parameters.EmailSender,
                 Name = form.Parameters.CompanyName,
                 Vatin = form.Parameters.CompanyInn,

@@ -131,6 +131,8 @@ namespace Melmebex.LibraryHandlerService
 
                             var responseObj = ProcessRequest(request);
 
+                            response.StatusCode = responseObj != null ? (int) HttpStatusCode.OK : (int) HttpStatusCode.InternalServerError;
+
                             if (responseObj != null)
                             {
                                 response.ContentType = "application/json";
@@ -143,8 +145,6 @@ namespace Melmebex.LibraryHandlerService
                             }
 
                             _logger.Info($"Отправка ответа: {(responseObj == null ? "ответ отсутствует" : responseObj.ToJson(true, false, false, true))}");
-
-                            response.StatusCode = responseObj != null ? (int) HttpStatusCode.OK : (int) HttpStatusCode.InternalServerError;
                         }
                     }
                     else

@@ -14,6 +14,12 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         QR,
         PDF417,
         UPCA,
-        Graph
+        Graph,
+        DataMatrix,
+        // АТОЛ
+        Ean8 = EAN8,
+        Ean13 = EAN13,
+        QrCode = QR,
+        Code128 = CODE128
     }
 }

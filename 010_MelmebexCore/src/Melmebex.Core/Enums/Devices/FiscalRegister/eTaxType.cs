@@ -33,6 +33,8 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         OnlyEsx = Vat0,
         SimplyOrPatent = VatNo,
         OnlyPatent = Vat120,
-        OnlyUTII = Vat110
+        OnlyUTII = Vat110,
+        // АТОЛ
+        NoVat = VatNo
     }
 }

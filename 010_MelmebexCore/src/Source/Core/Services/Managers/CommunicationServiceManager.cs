@@ -31,7 +31,7 @@ namespace Melmebex.Core
         #region .Process.
 
         private string path = Extensions.GetFullPath(@"DLLs/" + LibraryHandlerExe);
-        private string psPath = Extensions.GetFullPath(@"bin/" + CommunicationServiceStateFile);
+        private string psPath = Extensions.GetFullPath(@"DLLs/" + CommunicationServiceStateFile);
         #endregion //Process.
 
         private string device;
@@ -106,6 +106,7 @@ namespace Melmebex.Core
         public void Init()
         {
             var psFolderPath = Path.GetDirectoryName(psPath);
+            this.fs?.Dispose();
 
             this.fs = new FileSystemWatcher(psFolderPath);
             this.fs.Filter = "*";
@@ -231,7 +232,7 @@ namespace Melmebex.Core
         {
             try
             {
-                var json = Helpers.Helpers.ReadFileWithUnlockWait(psPath, 3);
+                var json = Helpers.Helpers.ReadFileWithUnlockWait(psPath, 3000);
 
                 ServiceState ss = null;
                 if (json != null)

@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Melmebex.Core.Helpers;
-using Melmebex.Core.Modules.FiscalRegister.Models;
 using Melmebex.FiscalRegister.Atol.Models;
 
 namespace Melmebex.FiscalRegister.Atol.Serialization.JsonConverters

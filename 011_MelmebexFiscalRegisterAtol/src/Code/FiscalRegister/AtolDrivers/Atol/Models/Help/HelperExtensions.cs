@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Melmebex.Core.Models.Fiscalization.Enums;
 
 namespace Melmebex.FiscalRegister.Atol.Models.Help
 {

@@ -1,0 +1,7 @@
+/// <summary>
+/// Канал обмена с ОФД, указываемый при регистрации ККТ
+/// </summary>
+internal enum OfdRegistrationChannel
+{
+    Ethernet
+}
