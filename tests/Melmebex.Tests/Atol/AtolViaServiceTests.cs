@@ -68,9 +68,9 @@ namespace Melmebex.Tests.Atol
             return condition();
         }
 
-        /// <summary>Процессы службы этой сборки (под Mono имя процесса - mono, поэтому по командной строке)</summary>
+        /// <summary>Процессы службы из этого каталога (под Mono имя процесса - mono, поэтому по командной строке)</summary>
         protected static List<Process> ServiceProcesses() => Directory.GetDirectories("/proc")
-            .Where(d => int.TryParse(Path.GetFileName(d), out _) && File.Exists(d + "/cmdline") && TryRead(d + "/cmdline").Contains("Melmebex.LibraryHandler.exe"))
+            .Where(d => int.TryParse(Path.GetFileName(d), out _) && File.Exists(d + "/cmdline") && TryRead(d + "/cmdline").Contains(InDlls("Melmebex.LibraryHandler.exe")))
             .Select(d => TryGetProcess(int.Parse(Path.GetFileName(d)))).Where(p => p != null).ToList();
 
         private static Process TryGetProcess(int id)
@@ -98,9 +98,10 @@ namespace Melmebex.Tests.Atol
             }
         }
 
-        protected Process StartServiceAlone(string command = "mono DLLs/Melmebex.LibraryHandler.exe")
+        /// <summary>Запустить службу отдельно (mono DLLs/Melmebex.LibraryHandler.exe из каталога программы) из процесса sh</summary>
+        protected Process StartServiceAlone()
         {
-            var process = Process.Start(new ProcessStartInfo("sh", $"-c \"{command}; true\"") { UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo("sh", $"-c \"mono {InDlls("Melmebex.LibraryHandler.exe")}; true\"") { UseShellExecute = false });
             Assert.True(Wait(ServiceListens), "служба не запустилась");
             return process;
         }
@@ -215,6 +216,18 @@ namespace Melmebex.Tests.Atol
             Assert.True(results[0].Success);
             Assert.Equal((id, sale.FdNumber, sale.FiscalSign), (results[1].CommandId, results[1].FdNumber, results[1].FiscalSign));
             Assert.Equal(3u, _fr.GetFullInformation().FdLastDoc);
+        }
+
+        [Fact]
+        public void ReceiptTheDeviceRefusesIsCancelledAndTheNextOneIsMade()
+        {
+            // возврат прихода наличными при пустом денежном ящике
+            var refund = Check(Guid.NewGuid());
+            refund.Type = eReceiptType.SELL_RETURN;
+            Assert.Equal("closeReceipt Недостаточно наличности в денежном ящике", _fr.RegisterCheck(refund).Single().Error);
+            var sale = _fr.RegisterCheck(Check(Guid.NewGuid())).Single();
+            Assert.True(sale.Success, sale.Error);
+            Assert.Equal(3u, sale.FdNumber.Value);
         }
 
         [Fact]
