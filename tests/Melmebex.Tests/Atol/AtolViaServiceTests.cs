@@ -416,7 +416,10 @@ namespace Melmebex.Tests.Atol
         {
             var parent = StartServiceAlone();
             using (var client = new HttpClient())
+            try
             {
+                // как WebApiClient программы: без keep-alive (ответ службы закрывает соединение)
+                client.DefaultRequestHeaders.ConnectionClose = true;
                 HttpResponseMessage Post(string path, eCommandType type, object data) =>
                     client.PostAsync($"http://localhost:{Port}/{path}", new StringContent(JsonConvert.SerializeObject(new CommunicationServiceRequest(type, data)), Encoding.UTF8)).Result;
 
@@ -428,9 +431,11 @@ namespace Melmebex.Tests.Atol
                 Assert.Equal("0000000001037151", JsonConvert.DeserializeObject<FullStatus>(status.Content.ReadAsStringAsync().Result).RegNumber);
                 Assert.Equal(HttpStatusCode.NotFound, Post("Commands", eCommandType.IsDeviceAvaliable, true).StatusCode);
             }
-
-            // программа, запустившая службу, завершилась: служба завершается сама (проверяет Dispose)
-            parent.Kill();
+            finally
+            {
+                // программа, запустившая службу, завершилась: служба завершается сама (проверяет Dispose)
+                parent.Kill();
+            }
         }
     }
 }
