@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -28,6 +29,35 @@ namespace Melmebex.BankProcessing.Sberbank
         public static PtrProc NativeProcedureU;
         public static PtrArgProc NativeProcedureV;
         public static BufferWriteProc NativeProcedureW;
+
+        #endregion
+
+        #region Library exports
+
+        // Типы операций (TType) и имена функций библиотеки терминала
+        public const int ProcSlot1 = 1;
+        public const int ProcSlot2 = 2;
+        public const int ProcSlot4 = 4;
+        public const int ProcSlot14 = 14;
+        public const int ProcSlot15 = 15;
+
+        /// <summary>
+        ///     Загрузить библиотеку терминала, путь к которой (от папки файла) записан в файле <paramref name="endpointDataPath"/>
+        /// </summary>
+        public static void LoadNativeProcs(string endpointDataPath)
+        {
+            var libraryPath = Path.Combine(Path.GetDirectoryName(endpointDataPath), File.ReadAllText(endpointDataPath).Trim());
+            logger.Debug("Загрузка библиотеки терминала: {0}", libraryPath);
+            if (!File.Exists(libraryPath))
+                throw new FileNotFoundException("Не найдена библиотека терминала " + libraryPath, libraryPath);
+
+            NativeProcedureH = (FreeHandleProc) Kernel32Native.GetDelegate<FreeHandleProc>(libraryPath, "close_batch");
+            NativeProcedureI = (GetHandleProc) Kernel32Native.GetDelegate<GetHandleProc>(libraryPath, "batch_report");
+            NativeProcedureJ = (StringBuilderProc) Kernel32Native.GetDelegate<StringBuilderProc>(libraryPath, "terminal_number");
+            NativeProcedureL = (StringNativeProc) Kernel32Native.GetDelegate<StringNativeProc>(libraryPath, "card_operation");
+            NativeProcedureQ = (VoidProc) Kernel32Native.GetDelegate<VoidProc>(libraryPath, "terminal_close");
+            NativeProcedureR = (ByteProc) Kernel32Native.GetDelegate<ByteProc>(libraryPath, "terminal_state");
+        }
 
         #endregion
 

@@ -261,6 +261,8 @@ internal class SberbankPaymentClient : IDisposable
                     ReceiptNumber = (long) answerAuth9.TransNumber,
                     TerminalNo = (TerminalNumber ?? string.Empty).Replace("\0", "").Trim()
                 };
+                if (answerAuth9.ErrorCode != 0)
+                    bankTransactionInfo.Error = string.Format(Literals.RESULT_CODE_FORMAT, bankTransactionInfo.ResponseText, answerAuth9.ErrorCode);
                 bankTransactionInfo.Slip = BuildSlip(bankTransactionInfo, eCommandType.Payment);
                 if (mTaskCanceler.IsCancellationRequested)
                 {
@@ -301,7 +303,7 @@ internal class SberbankPaymentClient : IDisposable
                     TType = NativeLoader.ProcSlot2,
                     Amount = (uint) aAmount
                 };
-                authAnswer6.RRN = string.IsNullOrEmpty(aAuthCode) ? null : aAuthCode.PadRight(10, '\0').ToCharArray();
+                authAnswer6.RRN = string.IsNullOrEmpty(aAuthCode) ? null : aAuthCode.PadRight(13, '\0').ToCharArray();
                 IntPtr pointerAnswer = Marshal.AllocHGlobal(Marshal.SizeOf(authAnswer6));
                 if (pointerAnswer == IntPtr.Zero)
                 {
@@ -351,6 +353,8 @@ internal class SberbankPaymentClient : IDisposable
                     ReceiptNumber = (long) authAnswer.TransNumber,
                     TerminalNo = (TerminalNumber ?? string.Empty).Replace("\0", "").Trim()
                 };
+                if (authAnswer.ErrorCode != 0)
+                    bankTransactionInfo.Error = string.Format(Literals.RESULT_CODE_FORMAT, bankTransactionInfo.ResponseText, authAnswer.ErrorCode);
                 bankTransactionInfo.Slip = BuildSlip(bankTransactionInfo, eCommandType.Annulation);
                 if (mTaskCanceler.IsCancellationRequested)
                 {
@@ -496,7 +500,7 @@ internal class SberbankPaymentClient : IDisposable
         int indexString = aInputString.IndexOfAny(lines);
         if (indexString > 0)
         {
-            return aInputString.Substring(0, indexString).Trim(new[] {'\n', '\r'});
+            return aInputString.Trim(new[] {'\n', '\r'});
         }
         return aInputString;
     }

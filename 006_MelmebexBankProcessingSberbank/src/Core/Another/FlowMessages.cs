@@ -12,5 +12,14 @@ namespace Melmebex.BankProcessing.Sberbank.External
         Reconciliation = 5,
         Ping = 8,
         Report = 9,
+        Annulation = 2,
+
+        // Написания клиента терминала и драйвера
+        Payment = Sale,
+        Refund = Return,
+        DayEnd = Reconciliation,
+        Init = Ping,
+        Cancellation = Annulation,
+        PaymentResult = DayEnd,
     }
 }

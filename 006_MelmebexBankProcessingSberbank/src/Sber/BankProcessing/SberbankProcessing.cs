@@ -8,7 +8,6 @@ using Melmebex.Core.Enums.Devices.BankProcessing;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.BankProcessing;
-using Melmebex.Core.Models.Devices.Interfaces;
 using IBankProcessing = Melmebex.Core.Devices.Interfaces.IBankProcessing;
 
 namespace Melmebex.BankProcessing.Sberbank
@@ -104,14 +103,13 @@ namespace Melmebex.BankProcessing.Sberbank
                 Settings.ConnectionFilePath = string.IsNullOrEmpty(Settings.ConnectionFilePath) ? _endpointPath : Settings.ConnectionFilePath;
 
                 State = eDeviceStatus.NotInit;
+                string bankModel;
+                var connected = InitNativeBankProcessing(out bankModel);
                 if (Settings.LastConnectionStatus == false)
                 {
-                    string bankModel;
-                    InitNativeBankProcessing(out bankModel);
-
-                    State = eDeviceStatus.Online;
+                    State = connected ? eDeviceStatus.Online : eDeviceStatus.Offline;
                     IsInitialized = true;
-                    return new PollDeviceInfo { Result = true};
+                    return new PollDeviceInfo { Result = connected, Error = bankModel };
                 }
 
                 var result = Ping();
@@ -177,7 +175,17 @@ namespace Melmebex.BankProcessing.Sberbank
             if (_lastPollDataCheck.AddSeconds(_secondsInterval) > DateTime.Now)
                 return;
 
-            State = Ping(throwAll: false).Result ? eDeviceStatus.Online : eDeviceStatus.Offline;
+            State = Ping(forced: false).Result ? eDeviceStatus.Online : eDeviceStatus.Offline;
+        }
+
+        /// <summary>
+        ///     Проверка связи: состояние терминала и его номер
+        /// </summary>
+        public override PollDeviceInfo Ping(bool forced = false)
+        {
+            var ready = _sberbank?.ExecuteCommand(eCommandType.Init) ?? false;
+            State = ready ? eDeviceStatus.Online : eDeviceStatus.Offline;
+            return new PollDeviceInfo { Result = ready, Error = ready ? null : "Терминал не готов" };
         }
 
         #endregion

@@ -5,15 +5,9 @@ namespace Melmebex.Core.Models.Devices.BankProcessing
     /// <summary>
     /// Результат операции банковского терминала
     /// </summary>
-    public class BankTransactionInfo
+    public class BankTransactionInfo : BaseDeviceResult
     {
         #region Public Properties
-
-        /// <summary>
-        /// Текст ошибки (пусто, если операция успешна)
-        /// </summary>
-        public string Error { get; set; }
-        public bool Success => string.IsNullOrEmpty(Error);
 
         /// <summary>
         /// Текст слипа
