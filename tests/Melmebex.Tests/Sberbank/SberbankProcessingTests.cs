@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using Melmebex.BankProcessing.Sberbank;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices;
 using Melmebex.Core.Enums.Devices.BankProcessing;
-using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices.BankProcessing;
 using Xunit;
 
@@ -16,41 +14,15 @@ namespace Melmebex.Tests.Sberbank
     /// загруженной собственным загрузчиком драйвера через прослойку kernel32 (stubs/Kernel32Shim).
     /// Папка вывода тестов - папка заменителя: в ней библиотека и EndpointData.txt с её именем
     /// </summary>
-    public class SberbankProcessingTests : IDisposable
+    public class SberbankProcessingTests : BankProcessingDriverTests
     {
         private static readonly string LibraryFolder = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly BlockingCollection<(string Event, BankProcessingEventArgs Args)> _events = new BlockingCollection<(string, BankProcessingEventArgs)>();
-        private readonly Guid _commandId = Guid.NewGuid();
-        private IBankProcessing _device;
 
-        private IBankProcessing Create(bool lastConnectionStatus = false, string folder = null)
-        {
-            _device = new SberbankProcessing();
-            _device.OperationChanged += (s, e) => _events.Add((nameof(_device.OperationChanged), e));
-            _device.ReconciliationFinish += (s, e) => _events.Add((nameof(_device.ReconciliationFinish), e));
-            var settings = new BankProcessingSettings { ConnectionFilePath = Path.Combine(folder ?? LibraryFolder, "ComSettings.ini"), LastConnectionStatus = lastConnectionStatus };
-            Assert.Equal(folder == null, _device.Init(true, settings.ToJson(false, false, false, true)).Result);
-            return _device;
-        }
+        private IBankProcessing Create(bool lastConnectionStatus = false, string folder = null) =>
+            Create(new SberbankProcessing(), new BankProcessingSettings { ConnectionFilePath = Path.Combine(folder ?? LibraryFolder, "ComSettings.ini"), LastConnectionStatus = lastConnectionStatus },
+                folder == null);
 
-        private BankTransactionInfo Next(string eventName, bool success, Guid? commandId = null)
-        {
-            Assert.True(_events.TryTake(out var item, 15000), "терминал не ответил");
-            Assert.Equal(eventName, item.Event);
-            Assert.Equal(commandId ?? _commandId, item.Args.CommandId);
-            Assert.Equal(success, item.Args.OperationEvent != default(eBankProcessingOperationEvents));
-            Assert.Equal(success, string.IsNullOrEmpty(item.Args.TransactionInfo.Error));
-            return item.Args.TransactionInfo;
-        }
-
-        private BankTransactionInfo Pay(int amount, bool approved = true)
-        {
-            var commandId = Guid.NewGuid();
-            _device.Sale(new CardPayInfo(commandId, amount, ePosPayType.Sale));
-            return Next(nameof(_device.OperationChanged), approved, commandId);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             // терминал освобождается через секунду после события: проверка связи дожидается его,
             // иначе клиент освободил бы семафор операции раньше, чем она его отпустит

@@ -52,7 +52,7 @@ namespace Melmebex.BankProcessing.UCS
 		private string m_TerminalId;
 		private static readonly string m_Parm = "";
 		private object m_LockObj = new object();
-		private readonly bool m_InProgress;
+		private bool m_InProgress;
 
 		#endregion
 
@@ -282,8 +282,9 @@ namespace Melmebex.BankProcessing.UCS
 				try
 				{
 					m_Logger.Debug($"DoPOS(op:{operation}, amount:{amount}, rrn:{rrn}, commandId:{commandId})");
+					m_InProgress = true;
 
-					eftp_da = (UCSMA)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("77650708-430C-11d2-968D-00805F7C4E1C")));
+					eftp_da = new UCSMA();
 					var resLoad = eftp_da.Load(m_BinPath);
 					if (resLoad != "")
 					{
@@ -431,6 +432,7 @@ namespace Melmebex.BankProcessing.UCS
 				}
 				finally
 				{
+					m_InProgress = false;
 					if (eftp_da != null)
 					{
 						// закрываем и уничтожаем COM-объект
@@ -450,10 +452,10 @@ namespace Melmebex.BankProcessing.UCS
 			string res = eftp_da.eftp_do(handle, cmd, ref response_string);
 			m_Logger.Debug($"eftp_da.eftp_do(handle, cmd, ref res_str):res={res}, res_str={response_string}");
 
-			if (!CheckResponse(response_string, Enums.eBankProcessingOperation.Message, commandId))
+			if (!CheckResponse(response_string, index, commandId))
 				return false;
 
-			if (res != "result")
+			if (res != "" && res != "result")
             {
                 OnOperationChanged(index, commandId, new BankTransactionInfo { Error = GetError(response_string) });
                 return false;
@@ -507,7 +509,7 @@ namespace Melmebex.BankProcessing.UCS
 			eftp_da.eftp_destroy(handle);
 			eftp_da.Free();
 
-			eftp_da = (UCSMA)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("77650708-430C-11d2-968D-00805F7C4E1C")));
+			eftp_da = new UCSMA();
 			var resLoad = eftp_da.Load(m_BinPath);
 			if (resLoad != "")
 			{
@@ -558,7 +560,7 @@ namespace Melmebex.BankProcessing.UCS
 				{
 					m_Logger.Debug($"DoPing()");
 
-					eftp_da = (UCSMA)Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("77650708-430C-11d2-968D-00805F7C4E1C")));
+					eftp_da = new UCSMA();
 					var resLoad = eftp_da.Load(m_BinPath);
 					if (resLoad != "")
 					{
@@ -636,6 +638,7 @@ namespace Melmebex.BankProcessing.UCS
 					return Enums.eBankProcessingOperation.SendCmd.GetDescription()
 						+ m_TerminalId.PadLeft(8, '0')
 						+ Enums.eBankProcessingOperation.Refund.GetDescription()
+						+ rrn.PadLeft(12, '0')
 						+ amount.ToString().PadLeft(12, '0');
 
 				case Enums.eBankProcessingOperation.TotalReport:
@@ -675,7 +678,7 @@ namespace Melmebex.BankProcessing.UCS
 
             if (respString.StartsWith("TXT;p=ESC1;" + m_TerminalId.PadLeft(8, '0')))
             {
-                var slip = respString.Remove(0, 15);
+                var slip = respString.Remove(0, 19);
                 cardPayInfo.Slip = string.IsNullOrEmpty(cardPayInfo.Slip) ? slip : $"{cardPayInfo.Slip}\n{slip}";
             }
 
