@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices;
+using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
@@ -131,7 +132,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
             error = string.Empty;
 
             ReportEnvelope status = ReadStatus();
-            if (status == null || !status.Details.HasFlag(Features.ShiftOpened))
+            if (status == null || !status.Details.HasFlag(Features.ShiftExpired))
                 return true;
 
             CloseShiftResult closeShiftRes = CloseShift(kkmSerialNumber, fnSerialNumber, withCheck);
@@ -152,7 +153,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
             {
                 string error = string.Empty;
 
-                if (!ValidateArguments(kkmSerialnumber, fnSerialnumber, ref error))
+                if (!ValidateArguments(GetResult().SerialNumber, GetResult().FnNumber, ref error))
                     return new CloseShiftResult() { Error = error };
 
                 if (!withCheck)
@@ -204,7 +205,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
             if (status != null)
             {
                 if (status.Details.HasFlag(Features.ShiftOpened))
-                    CloseShift(kkmSerialNumber, fnSerialNumber, true);
+                    return true;
 
                 if (status.Details.HasFlag(Features.ShiftExpired))
                     return true;

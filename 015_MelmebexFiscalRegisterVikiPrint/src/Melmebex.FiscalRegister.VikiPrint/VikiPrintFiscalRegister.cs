@@ -128,7 +128,7 @@ public partial class VikiPrintFiscalRegister : GenericDevice<IFiscalRegister>, I
             var ffdParams = new FiscalResponse(connection.Process(new NumericParamsCommand(Constants.ach(51), Constants.ach(0), Constants.ach(0)), Constants.ach(0) != 0, Constants.ach(0) != 0, Constants.ach(6)), Constants.ach(0));
             if (ffdParams.Frame.IsSuccess)
             {
-                result.FfdVersion = ffdParams.ItemData?.StatusText;
+                result.FfdVersion = ffdParams.ItemData?.Label;
             }
 
             var regNumberResult = new ReplyData(connection.Process(new OptionalValueCommand((StatusCode)Constants.ach(3), default(int?)), Constants.ach(0) != 0, Constants.ach(0) != 0, Constants.ach(6)));

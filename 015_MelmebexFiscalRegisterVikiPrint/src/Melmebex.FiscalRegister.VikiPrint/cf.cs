@@ -34,6 +34,8 @@ internal abstract class SerialPortBase : IStreamProcessor, IDisposable
     protected abstract bool IsConnected();
     public abstract void Dispose();
     public abstract bool IsPortAvailable();
+    bool IStreamProcessor.IsReady() => IsPortAvailable();
+    ulong IStreamProcessor.TotalBytes => ErrorCount;
 
     /// <summary>
     /// komunikuje s fiskálním tiskovým strojem

@@ -320,7 +320,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 
 					var errorString = string.Empty;
 
-					if (!ValidateArguments(cashierName, cashierInn, ref errorString))
+					if (!ValidateArguments(GetResult().SerialNumber, GetResult().FnNumber, ref errorString))
 					{
 						return new FiscalRegisterDocumentResult() { Error = errorString };
 					}

@@ -204,7 +204,7 @@ namespace Melmebex.FiscalRegister.VikiPrint {
             if( !string.IsNullOrEmpty( error ) && !string.IsNullOrEmpty( fiscalNumber ) )
                 error = string.Concat( error, ResourceStrings.GetString( 46967 ), ReadFiscalNumber() );
             else
-                error = string.IsNullOrEmpty( fiscalNumber ) ? fiscalNumber : error;
+                error = string.IsNullOrEmpty( fiscalNumber ) ? error : fiscalNumber;
             if( !string.IsNullOrEmpty( error ) )
                 logger.Warn( string.Concat( ResourceStrings.GetString( 46961 ), error ) );
             result = string.IsNullOrEmpty( error );

@@ -7,11 +7,7 @@ using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Models.Devices;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Melmebex.FiscalRegister.VikiPrint.CommandModel;
-using Melmebex.FiscalRegister.VikiPrint.Consts;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
-using Melmebex.FiscalRegister.VikiPrint.Helper;
-using Melmebex.FiscalRegister.VikiPrint.Models;
 
 #endregion
 
@@ -216,8 +212,8 @@ namespace Melmebex.FiscalRegister.VikiPrint
 
 			            if (reply.Packet.IsSuccess && reply.Details != null)
 			            {
-			                fullStatus.TaxationType = reply.Details.TaxSystem;
-			                fullStatus.AgentSign = GetAgentSign(reply.Details.AgentSign);
+			                fullStatus.TaxationType = reply.Details.TaxationType;
+			                fullStatus.AgentSign = GetAgentSign(reply.Details.Request);
 			            }
 
 			            #endregion
@@ -249,8 +245,8 @@ namespace Melmebex.FiscalRegister.VikiPrint
 
 			            if (fiscalResponse.Frame.IsSuccess)
 			            {
-                            fullStatus.FdUnsendCount = fiscalResponse.ShiftDetails?.FdUnsendCount ?? 0;
-                            fullStatus.FdUnsendFrom = fiscalResponse.ShiftDetails?.FirstUnsendDocumentDate;
+                            fullStatus.FdUnsendCount = fiscalResponse.ShiftDetails?.BackupId ?? 0;
+                            fullStatus.FdUnsendFrom = fiscalResponse.ShiftDetails?.BackupDate;
 			            }
 
 			            #endregion

@@ -131,7 +131,7 @@ internal static class ByteConversionExtensions
     {
         try
         {
-            return Encoding.GetEncoding("ASCII").GetBytes(price.ToString("P" + new string('0', digits), CultureInfo.InvariantCulture));
+            return Encoding.GetEncoding("ASCII").GetBytes(price.ToString("F" + digits, CultureInfo.InvariantCulture));
         }
         catch (Exception)
         {
@@ -232,7 +232,7 @@ internal static class ByteConversionExtensions
                 case eTaxationType.DDK:
                     retVal |= (NotifyFlags)32;
                     break;
-                default:
+                case eTaxationType.Osn:
                     retVal |= (NotifyFlags)1;
                     break;
             }

@@ -18,6 +18,8 @@ class PrintCommandSender:IStreamProcessor, IDisposable {
 		SequenceNumber = localSequenceNumber + 1;
 		return FiscalMessage.Create(eCommandType.None, null);
 	}
+	bool IStreamProcessor.IsReady() => QuickMode();
+	ulong IStreamProcessor.TotalBytes => SequenceNumber;
 	public bool QuickMode(){
 		return false;
 	}

@@ -7,4 +7,7 @@ internal enum AccessFlags
     Access2 = 2,
     Access4 = 4,
     Access8 = 8,
+    Insurance = Access1,
+    PawnShop = Access2,
+    Marking = Access4,
 }

@@ -13,4 +13,10 @@ internal enum Features
     Feature128 = 128,
     Feature256 = 256,
     Feature512 = 512,
+    DateConfirmationRequired = Feature1,
+    ShiftOpened = Feature4,
+    OpenShift = Feature4,
+    ShiftExpired = Feature8,
+    RegistrationPending = Feature32,
+    DocumentOpen = Feature64,
 }

@@ -24,4 +24,8 @@ internal enum FiscalAlert
 
     [Description("Критическая ошибка ФН")]
     CriticalFnError = 128,
+
+    FnReplaceRequired = ReplacementDue,
+
+    FnResourceExhausted = ResourceExhausted,
 }

@@ -12,4 +12,13 @@ internal enum Options
     Option64 = 64,
     Option128 = 128,
     Option256 = 256,
+    Idle = Option1,
+    ShiftOpen = Option2,
+    ShiftExpired = Option4,
+    ReceiptOpen = Option8,
+    ServiceDocument = Option16,
+    ReportPrinting = Option32,
+    FnError = Option64,
+    PaperOut = Option128,
+    CoverOpen = Option256,
 }

@@ -6,4 +6,10 @@ internal enum Phase
     Phase3 = 3,
     Phase4 = 4,
     Phase5 = 5,
+    None = Phase0,
+    First = Phase1,
+    Second = Phase2,
+    Third = Phase3,
+    Fourth = Phase4,
+    Fifth = Phase5,
 }

@@ -7,4 +7,7 @@ internal enum ReportFlags
     Report2 = 2,
     Report16 = 16,
     Report32 = 32,
+    None = 0,
+    Default = None,
+    AdditionalAttribute = Report1,
 }

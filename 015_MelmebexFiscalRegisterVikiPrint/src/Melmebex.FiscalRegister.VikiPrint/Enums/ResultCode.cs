@@ -11,4 +11,13 @@ internal enum ResultCode
     Code8 = 8,
     Code9 = 9,
     Code100 = 100,
+    Undefined = Code0,
+    QrCode = Code1,
+    Ean13 = Code2,
+    Pdf417 = Code3,
+    FitIn = Code4,
+    Planet = Code5,
+    Codabar = Code6,
+    Postnet = Code7,
+    Code128 = Code8,
 }

@@ -227,7 +227,45 @@ namespace Melmebex.FiscalRegister.VikiPrint.Enums
 		/// <summary>
 		/// Ресет.
 		/// </summary>
-		Restart = 0x9C
+		Restart = 0x9C,
+
+		// Имена тех же команд в других файлах драйвера
+		None = Unknown,
+		ConnectionCheck = Ping,
+		CheckConnection = Ping,
+		ANSWER_SIMPLE = Ping,
+		eFM051CmdGetDiagnosticReport = Ping,
+		GET_STATUS = GetStatus,
+		eCmdGetGeneralAreasStatuses = GetKktInfo,
+		getAmountsInCashRegister = GetReceiptInfo,
+		GET_PRINTER_STATUS = GetPrinterInfo,
+		ReadFiscalNumber = GetErrorExt,
+		eFM051CmdSetDeviceDateTime = BeginSession,
+		eFM051CmdReadBonData = ReadSettingsTable,
+		DailyReport = WriteSettingsTable,
+		Info = ReadDateTime,
+		SetDateTime = WriteDateTime,
+		eFM051CmdCommentCmd = CloseShift,
+		eFM051CmdChangeMaster = OpenShift,
+		RegisterCheckProduct = AddPositionInfo,
+		ReceiptTotalAmount = OpenReceipt,
+		StartRegisterCheck = CloseReceipt,
+		CLOSE_DOCUMENT = CloseReceipt,
+		EndPrint = CloseReceipt,
+		CANCEL = CancelReceipt,
+		CUT_PAPER = Cut,
+		DrawingText = PrintText,
+		RegisterCheckPosition = AddPosition,
+		RegisterCheckSum = Pay,
+		eFM051CmdCash = OutInComeCash,
+		eFM051CmdSerialiseReceiptCmd = OpenDocCopy,
+		BuildCheck = OpenCorrectionReceipt,
+		SendText = OfdExchangeReport,
+		Fiscalization = Registration,
+		GET_FN_INFO = ReadFnData,
+		PeriodReport = ReadFnData,
+		FSFlashStorage = MarkingFFD12,
+		OpenBox = OpenCashDrawer
 		#endregion
 
 	}

@@ -125,6 +125,17 @@ namespace Melmebex.FiscalRegister.VikiPrint.Enums
         [Description("В переданном блоке данных, который должен содержать реквизиты в TLV формате отсутствуют необходимые реквизиты.")]
         MissRequiredProps = 0x7C,
         [Description("В реквизите 2007 содержится КМ, который ранее не проверялся в ФН")]
-        Props2007Failed = 0x7E
+        Props2007Failed = 0x7E,
+
+        // Имена тех же кодов в других файлах драйвера
+        Success = NoError,
+        WrongAnswer = DataError,
+        WrongCommand = IncorrectResponseCommandType,
+        CommandTimeout = Timeout,
+        InvalidState = IncorrectKktStatus,
+        InvalidFormat = IncorrectCommandFormat,
+        InvalidParameter = IncorrectFnParameter,
+        FRErrorFn = FnError,
+        OfdExchangeError = OfdSendError
     }
 }

@@ -143,7 +143,7 @@ internal class MarkingCodeResponse
             //Разделяем строки данных
             var responseParts = response.Split((char)Constants.ach(105));
 
-            if (responseParts.Length <= 1)
+            if (responseParts.Length < 6)
             {
                 break;
             }

@@ -141,7 +141,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
             builder.AppendLine(summaryLine, eAlignType.Left);
 
             ReplyParser reply = new ReplyParser(connection.Process(new IntegerCommand(Constants.Get(26), 0), false, false, Constants.Get(6)));
-            if (reply.Request.Success)
+            if (reply.Request.IsSuccess)
             {
                 builder.AppendLine(ResourceStrings.GetString(52537) + reply.Text, eAlignType.Left);
             }

@@ -7,7 +7,7 @@ using Melmebex.FiscalRegister.VikiPrint.Enums;
 class PrintLineCommand : PrintCommand
 {
     public PrintLineCommand(string title, int fontIndex, int lineFeeds = 6, int imageIndex = 255, int qrCodeIndex = 0)
-        : base(eCommandType.PrintText, GetData(title, fontIndex, lineFeeds, imageIndex, qrCodeIndex))
+        : base(eCommandType.PrintBarcode, GetData(title, fontIndex, lineFeeds, imageIndex, qrCodeIndex))
     {
     }
 

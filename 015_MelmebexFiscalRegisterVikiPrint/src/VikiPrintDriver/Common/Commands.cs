@@ -35,7 +35,7 @@ class PrintCommand
         String commandName;
         {
             commandId = (Byte)commandNum;
-            commandName = ((Byte)commandId).ToString("00");
+            commandName = ((Byte)commandId).ToString("X2");
         }
 
         // string to bayte array 

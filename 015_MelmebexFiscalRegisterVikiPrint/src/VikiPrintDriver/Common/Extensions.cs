@@ -25,7 +25,7 @@ static class PrintHelper
                 {
                     Str = HardwareConstants.ENCODING.GetString(buffer, start, 10);
 
-                    var parse = DateTime.TryParseExact(Str, "dd-MM-yy", new System.Globalization.CultureInfo("ru-RU"), System.Globalization.DateTimeStyles.None, out Date);
+                    var parse = DateTime.TryParseExact(Str, "dd-MM-yyyy", new System.Globalization.CultureInfo("ru-RU"), System.Globalization.DateTimeStyles.None, out Date);
 
                     if (parse) { return Date; }
                     return result;

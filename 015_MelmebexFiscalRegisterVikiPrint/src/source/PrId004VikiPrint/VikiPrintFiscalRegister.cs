@@ -252,7 +252,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
             if (!ValidateResult(reply.Packet, ref errorText))
                 return null;
 
-            if (reply.Packet.IsRegistered && reply.Details != null)
+            if (reply.Packet.IsSuccess && reply.Details != null)
                 taxationType = reply.Details.TaxationType;
 
             return taxationType;

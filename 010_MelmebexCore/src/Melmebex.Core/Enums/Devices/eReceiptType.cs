@@ -25,6 +25,17 @@ namespace Melmebex.Core.Enums.Devices
         withdrawCorrection = BUYBACK_CORRECTION,
         Purchase = BUY,
         // АТОЛ
-        Sell = SELL
+        Sell = SELL,
+
+        // Написания драйвера VikiPrint: тип чека и тип чека коррекции
+        Sale = SELL,
+        SaleReturn = SELL_RETURN,
+        PurchaseReturn = BUY_RETURN,
+        FiscalInvoice = SELL_RETURN_CORRECTION,
+        FiscalReceipt = BUY_CORRECTION,
+        NonFiscalInvoice = BUYBACK_CORRECTION,
+        BackIncome = SELL_RETURN_CORRECTION,
+        Consumption = BUY_CORRECTION,
+        BackConsumption = BUYBACK_CORRECTION
     }
 }

@@ -3,7 +3,6 @@ using System.Text;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 using Melmebex.Core.Models.Devices.FiscalRegister;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
-using Melmebex.FiscalRegister.VikiPrint.Helpers;
 
 internal class CheckPositionAgentCommand : PrintCommand
 {
@@ -33,7 +32,7 @@ internal class CheckPositionAgentCommand : PrintCommand
         result.Add(SerialConsts.FS);
         result.Add(SerialConsts.FS);
 
-        var agent = GetData(checkPosition.AgentPositionSign);
+        var agent = GetData((eAgentSign)checkPosition.AgentPositionSign);
         if (agent.HasValue)
         {
             result.AddRange(ByteConversionExtensions.IntToBytes((int)agent.Value, false));

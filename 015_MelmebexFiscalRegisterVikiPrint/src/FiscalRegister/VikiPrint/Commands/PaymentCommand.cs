@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
-using Melmebex.FiscalRegister.VikiPrint.Helpers;
 using Melmebex.Core.Enums.Devices.FiscalRegister;
 
 internal class PaymentCommand : PrintCommand
@@ -39,7 +38,7 @@ internal class PaymentCommand : PrintCommand
             case ePaymentType.Credit:
                 return 14;
             case ePaymentType.CreditPayment:
-                return 0;
+                return 14;
             default:
                 return 0;
         }

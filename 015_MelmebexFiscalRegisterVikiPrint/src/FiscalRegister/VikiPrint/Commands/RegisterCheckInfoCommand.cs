@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using Melmebex.Core.Models.Devices.FiscalRegister;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
-using Melmebex.FiscalRegister.VikiPrint.Helpers;
 using Melmebex.Core.Models.RemoteCommands;
 
 internal class RegisterCheckInfoCommand : PrintCommand

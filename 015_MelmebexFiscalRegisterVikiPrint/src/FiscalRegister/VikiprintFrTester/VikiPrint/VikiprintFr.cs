@@ -99,8 +99,8 @@ namespace Melmebex.FiscalRegister.VikiPrint
 
 		private bool ValidateTotal(List<TLVData> dataList)
 		{
-			var mainData = dataList.FirstOrDefault(x => x.Tag == 1055);
-			var otherData = dataList.Where(x => x.Tag != 1055)
+			var mainData = dataList.FirstOrDefault(x => x.Tag == 1020);
+			var otherData = dataList.Where(x => x.Tag != 1020)
 				.ToList();
 			var totalSum = (double)0;
 			if (mainData == null || !otherData.Any())
@@ -111,7 +111,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				{
 					case STLVData stlvData:
 						var data =
-							stlvData.TlvDatas.FirstOrDefault(x => x.Tag == 1005);
+							stlvData.TlvDatas.FirstOrDefault(x => x.Tag == 1043);
 						if (data != null && double.TryParse(data.ValueString,
 								NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var sum))
 							totalSum += sum;
@@ -150,8 +150,6 @@ namespace Melmebex.FiscalRegister.VikiPrint
 
 				while (tlvAnswer.Frame.Data.Length != 0 && tlvAnswer.Frame.IsSuccess)
 				{
-					tlvAnswer = new FiscalResponse(connection.Process(new NumericParamsCommand(14, 0, 0),
-						false, false, 6), 14);
 					if (tlvAnswer.TlvData != null)
 					{
 						if (answer.Frame.IsSuccess)
@@ -159,14 +157,16 @@ namespace Melmebex.FiscalRegister.VikiPrint
 							sTlvData.Add(tlvAnswer.TlvData);
 						}
 					}
+					tlvAnswer = new FiscalResponse(connection.Process(new NumericParamsCommand(14, 0, 0),
+						false, false, 6), 14);
 				}
 
 				if (!tlvAnswer.Frame.IsSuccess && (int)tlvAnswer.Frame.ErrorCode != 62)
 				{
-					if (!ValidateResult(answer.Frame, ref error)) return false;
+					if (!ValidateResult(tlvAnswer.Frame, ref error)) return false;
 				}
 
-				logger.Debug($"Tlv items: {sTlvData.ToJson(writeIndented: true)}");
+				logger.Debug($"Tlv items: {sTlvData.ToJson()}");
 				tries++;
 
 				if (!checkTotal)

@@ -1,4 +1,3 @@
-using Melmebex.Core.Extensions;
 using Melmebex.Core.Helpers;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Melmebex.Core.Helpers;
-using Melmebex.Core.Extensions;
 using Melmebex.FiscalRegister.VikiPrint.Enums;
 using System.Collections.Generic;
 using System.Linq;

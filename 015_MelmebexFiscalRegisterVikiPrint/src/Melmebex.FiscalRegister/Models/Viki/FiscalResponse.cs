@@ -90,7 +90,7 @@ class FiscalResponse
 
         switch (code)
         {
-            case 2:
+            case 9:
                 {
                     string[] fields = this.Payload.Split(new char[] { (char)Constants.ach(105) });
                     if (fields.Length == 0)
@@ -110,7 +110,7 @@ class FiscalResponse
                     this.ResultCode = (FiscalAlert)(int)alert;
                     return;
                 }
-            case 3:
+            case 7:
                 {
                     uint sequence;
                     if (string.IsNullOrEmpty(this.Payload) || !uint.TryParse(this.Payload, out sequence))
@@ -119,7 +119,7 @@ class FiscalResponse
                     this.Sequence = sequence;
                     return;
                 }
-            case 6:
+            case 21:
                 {
                     string[] fields = this.Payload.Split(new char[] { (char)Constants.ach(105) });
                     if (fields.Length < 3)
@@ -138,7 +138,7 @@ class FiscalResponse
                     this.Shift.State = (eShiftState)(state == 1 ? 1 : 0);
                     return;
                 }
-            case 7:
+            case 19:
                 {
                     string[] fields = this.Payload.Split(new char[] { (char)Constants.ach(105) });
                     if (fields.Length < 4)
@@ -168,7 +168,7 @@ class FiscalResponse
                     this.ShiftDetails.BackupDate = date;
                     return;
                 }
-            case 14:
+            case 17:
                 {
                     string[] fields = this.Payload.Split(new char[] { (char)Constants.ach(105) });
                     if (fields.Length < 5)
@@ -194,13 +194,12 @@ class FiscalResponse
                     this.ItemData.Precision = precision;
                     return;
                 }
-            case 16:
+            case 14:
                 this.TlvData = new TLVData(this.Frame.Data, true);
                 return;
             case 4:
             case 5:
             case 8:
-            case 9:
             case 10:
             case 11:
             case 12:

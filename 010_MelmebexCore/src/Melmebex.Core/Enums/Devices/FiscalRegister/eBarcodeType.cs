@@ -20,6 +20,11 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         Ean8 = EAN8,
         Ean13 = EAN13,
         QrCode = QR,
-        Code128 = CODE128
+        Code128 = CODE128,
+        // VikiPrint
+        Codabar = DataMatrix + 1,
+        FitInShort = DataMatrix + 2,
+        Planet = DataMatrix + 3,
+        PostNet = DataMatrix + 4
     }
 }

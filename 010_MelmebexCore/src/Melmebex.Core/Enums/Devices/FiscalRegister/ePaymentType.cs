@@ -9,6 +9,13 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         CARD,
         ADVANCE,
         CREDIT,
-        OTHER
+        OTHER,
+        // Написания драйвера VikiPrint
+        Cash = CASH,
+        Electronic = CARD,
+        Electron = CARD,
+        AdvancePayment = ADVANCE,
+        Credit = CREDIT,
+        CreditPayment = OTHER
     }
 }

@@ -35,6 +35,19 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         OnlyPatent = Vat120,
         OnlyUTII = Vat110,
         // АТОЛ
-        NoVat = VatNo
+        NoVat = VatNo,
+        // VikiPrint: ставка по номеру налоговой группы ККТ и суммы налога чека коррекции
+        Rate18 = Vat20,
+        Rate110 = Vat10,
+        Tax18110 = Vat120,
+        Tax020 = Vat110,
+        Rate0 = Vat0,
+        NotOnTax = VatNo,
+        T20 = Vat20,
+        T10 = Vat10,
+        T120 = Vat120,
+        T110 = Vat110,
+        T0 = Vat0,
+        None = VatNo
     }
 }

@@ -23,6 +23,12 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         [Description("ЕСХН")]
         Esn = 16,
         [Description("Патент")]
-        Patent = 32
+        Patent = 32,
+        // VikiPrint: биты систем налогообложения при регистрации
+        DDD = UsnIncome,
+        DDV = UsnIncomeOutcome,
+        Otsustvashto = Envd,
+        DDS = Esn,
+        DDK = Patent
     }
 }

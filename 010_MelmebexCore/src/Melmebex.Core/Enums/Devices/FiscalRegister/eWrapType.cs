@@ -7,6 +7,8 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
     {
         NoWrap,
         ByWords,
-        ByLetters
+        ByLetters,
+        Word = ByWords,
+        Wrap = ByLetters
     }
 }

@@ -6,14 +6,10 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
     /// <summary>
     /// Настройки подключения фискального регистратора
     /// </summary>
-    public class FiscalRegisterSettings
+    public class FiscalRegisterSettings : BaseDeviceSettings
     {
         #region Public Properties
 
-        /// <summary>
-        /// Освобождать порт после каждой операции
-        /// </summary>
-        public bool ReleaseConnection { get; set; }
         public eConnectionType ConnectionType { get; set; }
         public eCOMPort SerialPort { get; set; }
         public eBaudValues Baud { get; set; }

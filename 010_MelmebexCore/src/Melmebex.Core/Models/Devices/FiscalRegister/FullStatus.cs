@@ -22,6 +22,9 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
         public string OfdServer { get; set; }
         public string OfdPort { get; set; }
         public string OfdEmailSender { get; set; }
+        public uint FdNumber { get; set; }
+        public string FiscalSign { get; set; }
+        public DateTime FdDate { get; set; }
 
         #endregion Public Properties
     }

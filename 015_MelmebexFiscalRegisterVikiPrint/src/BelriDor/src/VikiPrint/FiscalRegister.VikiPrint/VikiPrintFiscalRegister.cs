@@ -79,7 +79,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                                     Error = "Для штриход-кода \"" + field.Content + "\" не выбран тип."
                                 };
                             }
-                            var barcodeType = field.BarcodeType.Value.ToViki();
+                            var barcodeType = field.BarcodeType.Value.ToResultCode();
                             if (barcodeType == ResultCode.Undefined)
                                 return new BaseFiscalRegisterResult
                                     {Error = "Чтобы печатать штрих-код, нужно указать тип."};
@@ -219,10 +219,10 @@ namespace Melmebex.FiscalRegister.VikiPrint
                     }
 
                     FillResult(document, false);
-                    bool isFfd12 = (int) lastResult.FfdVersionValue >= 5;
+                    bool isFfd12 = (int) lastResult.FfdVersionValue >= eFfdMode.Ffd120;
 
                     FiscalMessage response;
-                    if (info.IsCorrectionReceipt && (int) lastResult.FfdVersionValue < 3)
+                    if (info.IsCorrectionReceipt && (int) lastResult.FfdVersionValue < eFfdMode.Ffd105)
                     {
                         var correctionResult = ExecuteCommand(new CheckPrintCommand(info, ToTaxMode(info.TaxationType)), out response);
                         if (!correctionResult.Success)
@@ -261,17 +261,17 @@ namespace Melmebex.FiscalRegister.VikiPrint
                         return result;
                     }
 
-                    var openResult = info.IsCorrectionReceipt
-                        ? ExecuteCommand(new CorrectionReceiptCommand(info.Type, info.CorrectionInfo, ToTaxMode(info.TaxationType),
-                                                                      info.CashierName, info.CashierInn), out response)
-                        : ExecuteCommand(new LineItemCommand(GetReceiptFlags(info.Type, info.Print), info.CashierName, info.CashierInn,
-                                                             ToTaxMode(info.TaxationType), null), out response);
-
                     if (info.PositionsWithMark.Any() && !ValidatePositions(info.PositionsWithMark, ref message))
                     {
                         document.Error = message;
                         return result;
                     }
+
+                    var openResult = info.IsCorrectionReceipt
+                        ? ExecuteCommand(new CorrectionReceiptCommand(info.Type, info.CorrectionInfo, ToTaxMode(info.TaxationType),
+                                                                      info.CashierName, info.CashierInn), out response)
+                        : ExecuteCommand(new LineItemCommand(GetReceiptFlags(info.Type, info.Print), info.CashierName, info.CashierInn,
+                                                             ToTaxMode(info.TaxationType), null), out response);
 
                     if (!openResult.Success)
                     {

@@ -99,7 +99,7 @@ class FiscalizationCommand : PrintCommand
         if (form.Parameters.Encryption) flags |= ProcessFlags.Encryption;
         if (form.Parameters.OfflineMode) flags |= ProcessFlags.OfflineMode;
 
-        if (form.Parameters.AutoMode)
+        if (!string.IsNullOrEmpty(form.Parameters.AutoMode))
             flags |= ProcessFlags.Autonomous;
         if (form.Parameters.Service)
             flags |= ProcessFlags.Service;

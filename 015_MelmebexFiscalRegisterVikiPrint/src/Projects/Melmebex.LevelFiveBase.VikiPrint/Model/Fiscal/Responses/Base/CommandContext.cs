@@ -38,5 +38,16 @@ internal class CommandContext
 			this.options = value;
 		}
 	}
+	
+	/// <summary>
+	/// Системы налогообложения регистрации: биты <see cref="Options"/> в порядке <see cref="Melmebex.Core.Enums.Devices.FiscalRegister.eTaxationType"/>
+	/// </summary>
+	public Melmebex.Core.Enums.Devices.FiscalRegister.eTaxationType TaxationType
+	{
+		get
+		{
+			return (Melmebex.Core.Enums.Devices.FiscalRegister.eTaxationType)(int)this.options;
+		}
+	}
 	#endregion Properties
 }

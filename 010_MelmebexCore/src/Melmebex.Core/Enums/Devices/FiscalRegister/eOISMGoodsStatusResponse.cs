@@ -1,0 +1,9 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Статус товара по ответу ОИСМ
+    /// </summary>
+    public enum eOISMGoodsStatusResponse
+    {
+    }
+}

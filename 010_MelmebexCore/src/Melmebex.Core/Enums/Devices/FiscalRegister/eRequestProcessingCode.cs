@@ -1,0 +1,9 @@
+namespace Melmebex.Core.Enums.Devices.FiscalRegister
+{
+    /// <summary>
+    /// Код обработки запроса о коде маркировки
+    /// </summary>
+    public enum eRequestProcessingCode
+    {
+    }
+}
