@@ -167,9 +167,10 @@ namespace VikiPrintDevice
 
         private static decimal Amount(string text) => decimal.Parse(text, Invariant);
 
+        /// <summary>Печать строки, если документ печатается и в таблице 1 не стоит бит 128 "не печатать документы"</summary>
         private void Print(string line)
         {
-            if (doc == null || doc.Print)
+            if ((doc == null || doc.Print) && (Setting("1", "0") == "" || (int.Parse(Setting("1", "0")) & 128) == 0))
                 paper.WriteLine(line);
         }
 

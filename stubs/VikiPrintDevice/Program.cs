@@ -43,8 +43,8 @@ namespace VikiPrintDevice
             Console.OutputEncoding = new UTF8Encoding(false);
             new Thread(() => { Console.In.ReadToEnd(); Environment.Exit(0); }) { IsBackground = true }.Start();
             Console.WriteLine(slavePath);
-            var device = new Device(!args.Contains("new"), Console.Out);
-            bool silent = args.Contains("silent");
+            var device = new Device(!args.Contains("--new"), Console.Out);
+            bool silent = args.Contains("--silent");
             Console.Out.Flush();
 
             var frame = new List<byte>();

@@ -52,10 +52,11 @@ namespace Melmebex.Tests.VikiPrint
             return started;
         }
 
-        private IFiscalRegister Start(eCOMPort port, bool answers = true)
+        private IFiscalRegister Start(eCOMPort port, bool answers = true, bool releaseConnection = false)
         {
             var fr = Run(new VikiPrintFiscalRegister());
-            Assert.Equal(answers, fr.Init(true, new FiscalRegisterSettings { SerialPort = port }.ToJson(false, false, false, true)).Result);
+            var settings = new FiscalRegisterSettings { SerialPort = port, ReleaseConnection = releaseConnection };
+            Assert.Equal(answers, fr.Init(true, settings.ToJson(false, false, false, true)).Result);
             return fr;
         }
 
@@ -101,6 +102,25 @@ namespace Melmebex.Tests.VikiPrint
         }
 
         [Fact]
+        public void ShiftDocumentsWithoutPrintAreNotPrintedAndPrintingResumes()
+        {
+            Assert.True(_fr.OpenShift("Иванов", Inn, false, null).Success);
+            Assert.True(_fr.CloseShift("Иванов", Inn, false, null).Success);
+            Assert.True(_fr.XReport().Success);
+            Assert.True(_printer.Printed("ОТЧЁТ О СОСТОЯНИИ СЧЁТЧИКОВ, СМЕНА 1"));
+            Assert.DoesNotContain("СМЕНЫ 1", _printer.Paper);
+        }
+
+        [Fact]
+        public void WithAReleasedPortEachJobOpensItAgain()
+        {
+            _fr.Dispose();
+            var fr = Start(eCOMPort.COM5, releaseConnection: true);
+            Assert.True(fr.OpenShift("Иванов", Inn, true, null).Success);
+            Assert.Equal(eShiftState.Open, fr.GetFullInformation().ShiftState);
+        }
+
+        [Fact]
         public void RegisterCheckMakesTheReceiptInTheOpenShiftAndARetryFindsItInTheFn()
         {
             var id = Guid.NewGuid();
@@ -120,7 +140,7 @@ namespace Melmebex.Tests.VikiPrint
             Assert.Equal(2, results.Count);
             Assert.True(results[0].Success);
             var found = results[1];
-            Assert.Equal((id, sale.FdNumber, sale.FiscalSign, 1u, 180m, 100m, 80m), (found.CommandId, found.FdNumber, found.FiscalSign, found.ShiftNumber, found.Total, found.CashAmount, found.CardAmount));
+            Assert.Equal((id, sale.FdNumber, sale.FiscalSign, sale.FdDate, 1u, 180m, 100m, 80m), (found.CommandId, found.FdNumber, found.FiscalSign, found.FdDate, found.ShiftNumber, found.Total, found.CashAmount, found.CardAmount));
         }
 
         [Fact]
@@ -209,7 +229,7 @@ namespace Melmebex.Tests.VikiPrint
         [Fact]
         public void ANewRegisterIsResetAndRegistered()
         {
-            Run(new Printer(eCOMPort.COM6, "new"));
+            Run(new Printer(eCOMPort.COM6, "--new"));
             var fr = Start(eCOMPort.COM6);
             Assert.Equal(eFiscalStatus.ReadyForFiscalization, fr.GetFnState().Value);
             Assert.True(fr.ResetSettings().Success);
@@ -237,7 +257,7 @@ namespace Melmebex.Tests.VikiPrint
         [Fact]
         public void APrinterThatDoesNotAnswerGivesAnError()
         {
-            Run(new Printer(eCOMPort.COM6, "silent"));
+            Run(new Printer(eCOMPort.COM6, "--silent"));
             var fr = Start(eCOMPort.COM6, answers: false);
             Assert.Equal("Нет ответа от ККТ", fr.XReport().Error);
         }
