@@ -1,7 +1,7 @@
 // Stand-in for a VikiPrint fiscal register on a serial line, which cannot be had here: a program that opens a
 // pseudo-terminal, writes its slave path as the first line of stdout and answers the frames of the Melmebex VikiPrint
 // driver on it (see Device). What the printer prints goes to stdout line by line; the program ends when stdin closes.
-// Arguments: "new" - a register not registered yet (fiscal drive ready for registration); "silent" - a printer that does not answer.
+// Arguments: --new - a register not registered yet (fiscal drive ready for registration); --silent - a printer that does not answer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
