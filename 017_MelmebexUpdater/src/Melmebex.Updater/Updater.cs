@@ -148,7 +148,6 @@ namespace Melmebex.Updater
                 if (args.Length > 2)
                 {
                     this.isSelfUpdate = args[2].Equals("1", StringComparison.CurrentCultureIgnoreCase);
-                    int.TryParse(args[2], out this.waitTime);
                 }
 
                 if (args.Length > 3)
@@ -357,7 +356,7 @@ namespace Melmebex.Updater
             var safe = true;
             foreach (var entry in procs)
             {
-                if (entry.Id == current.Id || entry.HasExited || !entry.Responding)
+                if (entry.Id == current.Id || entry.HasExited)
                 {
                     continue;
                 }
@@ -537,23 +536,6 @@ namespace Melmebex.Updater
                     var filePath = entry.Replace(sourceFolder, results);
                     Log.Debug("Copying: '{0}' to '{1}'", entry, filePath);
                     File.Copy(entry, filePath, true);
-                }
-
-                if (runInstallers)
-                {
-                    if (Directory.Exists(temp))
-                    {
-                        var fileName = Directory.GetFiles(temp).FirstOrDefault(f =>
-                            f.EndsWith(".msi") || f.EndsWith(".exe"));
-                        if (fileName != null)
-                        {
-                            Log.Info("\r\nОБНАРУЖЕН СИСТЕМНЫЙ ФАЙЛ, ОБНОВЛЕНИЕ БУДЕТ ЗАПУЩЕНО...\r\nИмя файла, инициированного для запуска: " + fileName);
-
-                            process = Process.Start(fileName);
-                            process.WaitForExit(300000);
-                            Log.Debug(string.Format("Файл '{0}' выполнен, код выхода: {1}", fileName, process.ExitCode));
-                        }
-                    }
                 }
 
                 return eResult.eSuccess;
