@@ -19,5 +19,6 @@ namespace Melmebex.Core.Models
         public int? WebServerPort { get; set; }
         public bool UseWebServer { get; set; } = false;
         public int? CommunicationWebServerPort { get; set; }
+        public int DeleteItemsDaysBeforeToday { get; set; } = 30;
     }
 }

@@ -119,7 +119,7 @@ namespace Melmebex.BusinessLogic.BusinessLogic
             UpdateManager.RunFirstCheck();
 
             UpdateBankProcessing();
-            UpdateFiscalRegister();
+            UpdateFiscalRegister(true);
 
             RemoteCommandWorker = new RemoteCommandWorker();
 
@@ -297,7 +297,7 @@ namespace Melmebex.BusinessLogic.BusinessLogic
                                     ? $"MelmebexBusinessLogic.PrintBankProcessingSlip" +
                                       $"\nOperationEvent: {e.OperationEvent}" +
                                       $"\nCommandId: {(e.CommandId == null ? string.Empty : $"{e.CommandId:D}")}" +
-                                      $"\nSlipLines: {BankProcessing.Settings.PrintSlipCount}" +
+                                      $"\nSlipLines: {BankProcessing?.Settings?.PrintSlipCount}" +
                                       $"\nFRState: {FiscalRegister?.State}"
                                     : $"MelmebexBusinessLogic.PrintBankProcessingSlip" +
                                       $"\nOperationEvent: {e.OperationEvent}" +

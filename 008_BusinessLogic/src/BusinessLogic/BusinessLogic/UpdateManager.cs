@@ -271,7 +271,7 @@ namespace Melmebex.BusinessLogic.BusinessLogic
 
                 OnNewUpdateAvailable(new UpdateInfo()
                 {
-                    ShowDialog = false,
+                    ShowDialog = true,
                     Version = apiUpdateModel.Version,
                 });
             }
@@ -312,9 +312,9 @@ namespace Melmebex.BusinessLogic.BusinessLogic
 
                     Singleton<CommunicationServiceManager>.Instance.Stop();
 
-                    var arguments = @" "
+                    var arguments = @""""
                                     + updateFullPath
-                                    + @""" "
+                                    + @""" """
                                     + _appFullPath
                                     + @""" ";
                     process.StartInfo.Arguments = arguments;
@@ -333,7 +333,7 @@ namespace Melmebex.BusinessLogic.BusinessLogic
                 }
             }
             
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
             try
             {
                 _port = Core.Helpers.SettingsDataManager.Settings.WebServerPort ?? DEFAULT_PORT;
-                string prefix = string.Format("http://*:{0}" + ENDPOINT_URI + "/", _port);
+                string prefix = string.Format("http://localhost:{0}" + ENDPOINT_URI + "/", _port);
                 _httpListener = new HttpListener()
                 {
                     Prefixes = { prefix },

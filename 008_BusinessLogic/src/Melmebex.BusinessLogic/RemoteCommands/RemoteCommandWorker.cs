@@ -75,6 +75,8 @@ namespace Melmebex.BusinessLogic.RemoteCommands
         {
             try
             {
+                _sendCommandResults();
+
                 var commands = GetCommands();
                 _commandsHandle(commands);
             }
@@ -147,6 +149,8 @@ namespace Melmebex.BusinessLogic.RemoteCommands
 
         private void _sendCommandResults()
         {
+            lock (_locker)
+            {
             if (_commandRequests == null || !_commandRequests.Any())
             {
                 return;
@@ -169,6 +173,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
 
             _commandsHandle(result);
             SaveCommandRequestsToFile();
+            }
         }
 
         /// <summary>
@@ -177,12 +182,15 @@ namespace Melmebex.BusinessLogic.RemoteCommands
         private void _commandsHandle(string commands)
         {
             var commandList = Helpers.GetRemoteCommandsFromJson(commands);
+            lock (_locker)
+            {
             foreach (var command in commandList)
             {
                 _commands.Enqueue(command);
             }
 
             _commandsProcessing();
+            }
         }
 
         /// <summary>
@@ -206,11 +214,12 @@ namespace Melmebex.BusinessLogic.RemoteCommands
 
                 BaseCommandRequest result = null;
 
-                if (MelmebexBusinessLogic.Instance.FiscalRegister.Settings.ReleaseConnection && command.Settings?.FreePortAfterOperation == false)
+                var fiscalRegisterSettings = MelmebexBusinessLogic.Instance.FiscalRegister?.Settings;
+                if (fiscalRegisterSettings == null || fiscalRegisterSettings.ReleaseConnection && command.Settings?.FreePortAfterOperation == false)
                 {
                     result = new BaseCommandRequest
                     {
-                        Error = $"Данная ККТ недоступна, другой потребитель занял порт. Повторите попытку позднее.",
+                        Error = fiscalRegisterSettings == null ? "Не инициализирован ФР " : $"Данная ККТ недоступна, другой потребитель занял порт. Повторите попытку позднее.",
                         FinishedAt = DateTime.Now,
                         Id = command.Id,
                         Status = eCommandStatus.Error
@@ -286,6 +295,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
                         printInfos.Add(printInfo);
                         var printNoFiscal = fiscalRegister.PrintNonFiscal(printInfos);
                         result = printNoFiscal.GetBaseFiscalRegisterRequest(command.Id);
+                        IsCommandProcessing = false;
                         break;
 
                     case eCommandType.PrintNonFiscalSlip:
@@ -294,6 +304,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
                         if (!printNonFiscalSlip.BarcodesIsValid(out var printError))
                         {
                             result = printError.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
                             break;
                         }
 
@@ -309,6 +320,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
                             Cut = item.Cut
                         }).ToList());
                         result = barcodePrints.GetBaseFiscalRegisterRequest(command.Id);
+                        IsCommandProcessing = false;
                         break;
 
                     case eCommandType.OpenCashDrawer:

@@ -10,6 +10,8 @@ namespace Melmebex.Core.Helpers
         public const string LOGS_FOLDER_NAME = "Logs";
         public const string UPDATER_FOLDER_NAME = "Updater";
         public const string UPDATER_RELATIVE_PATH = "Updater/Melmebex.Updater.exe";
+        public const string APP_EXE_NAME = "Melmebex.Cashbox.exe";
+        public const string ALL_EXT_IN_TEMP = "*.*";
         public const int NUMBER_OF_LOGS_TO_KEEP = 30;
         public const int SCAN_FOLDERS_INTERVAL_IN_MILLIS = 60 * 60 * 1000;
 

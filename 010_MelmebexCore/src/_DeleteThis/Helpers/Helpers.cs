@@ -815,6 +815,9 @@ namespace Melmebex.Core.Helpers
                                             result.Add(basicCommand);
                                             break;
                                     }
+
+                                    // Команда, поля которой не разобрать, остаётся по своему id
+                                    result[result.Count - 1] = result[result.Count - 1] ?? new RemoteCommand { Id = basicCommand.Id, CommandType = eCommandType.Unknown, Success = false };
                                 }
                             }
                             catch (Exception e)

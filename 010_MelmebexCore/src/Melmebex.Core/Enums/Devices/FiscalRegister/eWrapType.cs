@@ -9,6 +9,8 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         ByWords,
         ByLetters,
         Word = ByWords,
-        Wrap = ByLetters
+        Wrap = ByLetters,
+        WrapWord = ByWords,
+        WrapString = ByLetters
     }
 }
