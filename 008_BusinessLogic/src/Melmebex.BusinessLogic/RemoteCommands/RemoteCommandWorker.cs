@@ -151,28 +151,28 @@ namespace Melmebex.BusinessLogic.RemoteCommands
         {
             lock (_locker)
             {
-            if (_commandRequests == null || !_commandRequests.Any())
-            {
-                return;
-            }
+                if (_commandRequests == null || !_commandRequests.Any())
+                {
+                    return;
+                }
 
-            foreach (var errorResult in _commandRequests.Where(e => e.ErrorDateTime.HasValue && e.ErrorDateTime.Value.AddDays(SettingsDataManager.Settings.DeleteItemsDaysBeforeToday) < DateTime.Now))
-            {
-                logger.Warn($"Команда {errorResult.Id} от {errorResult.ErrorDateTime} удалена из списка команд для отправки, не получилось отправить ее за {SettingsDataManager.Settings.DeleteItemsDaysBeforeToday} дней.");
-            }
+                foreach (var errorResult in _commandRequests.Where(e => e.ErrorDateTime.HasValue && e.ErrorDateTime.Value.AddDays(SettingsDataManager.Settings.DeleteItemsDaysBeforeToday) < DateTime.Now))
+                {
+                    logger.Warn($"Команда {errorResult.Id} от {errorResult.ErrorDateTime} удалена из списка команд для отправки, не получилось отправить ее за {SettingsDataManager.Settings.DeleteItemsDaysBeforeToday} дней.");
+                }
 
-            _commandRequests.RemoveAll(e => e.ErrorDateTime.HasValue && e.ErrorDateTime.Value.AddDays(SettingsDataManager.Settings.DeleteItemsDaysBeforeToday) < DateTime.Now);
+                _commandRequests.RemoveAll(e => e.ErrorDateTime.HasValue && e.ErrorDateTime.Value.AddDays(SettingsDataManager.Settings.DeleteItemsDaysBeforeToday) < DateTime.Now);
 
-            var result = SendResultWithResponse(_commandRequests, out bool sendResult);
-            if (sendResult)
-            {
-                _commandRequests.Clear();
-                logger.Info($"Сохраненные результаты команд отправлены, список очищен.");
+                var result = SendResultWithResponse(_commandRequests, out bool sendResult);
+                if (sendResult)
+                {
+                    _commandRequests.Clear();
+                    logger.Info($"Сохраненные результаты команд отправлены, список очищен.");
+                    SaveCommandRequestsToFile();
+                }
+
+                _commandsHandle(result);
                 SaveCommandRequestsToFile();
-            }
-
-            _commandsHandle(result);
-            SaveCommandRequestsToFile();
             }
         }
 
@@ -184,12 +184,12 @@ namespace Melmebex.BusinessLogic.RemoteCommands
             var commandList = Helpers.GetRemoteCommandsFromJson(commands);
             lock (_locker)
             {
-            foreach (var command in commandList)
-            {
-                _commands.Enqueue(command);
-            }
+                foreach (var command in commandList)
+                {
+                    _commands.Enqueue(command);
+                }
 
-            _commandsProcessing();
+                _commandsProcessing();
             }
         }
 
