@@ -102,7 +102,17 @@ namespace CloudApi
                 try
                 {
                     var context = _listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    ThreadPool.QueueUserWorkItem(_ =>
+                    {
+                        try
+                        {
+                            Handle(context);
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // The listener has answered the request itself (411 for a POST without a length).
+                        }
+                    });
                 }
                 catch (Exception)
                 {
@@ -157,7 +167,7 @@ namespace CloudApi
                         response.StatusCode = (int)HttpStatusCode.NotFound;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ObjectDisposedException))
                 {
                     Console.Error.WriteLine(ex);
                     response.StatusCode = (int)HttpStatusCode.InternalServerError;
