@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
+using Melmebex.Core.Helpers;
 using Xunit;
 
 namespace Melmebex.Tests.Updater
@@ -39,16 +40,11 @@ namespace Melmebex.Tests.Updater
         }
 
         /// <summary>
-        /// Копия собранного Updater: папка сборки рядом с тестами
+        /// Копия Updater, который сборка бизнес-логики кладёт туда, куда указывает Consts.UPDATER_RELATIVE_PATH
         /// </summary>
-        internal static void CopyUpdater(string target)
+        private static void CopyUpdater(string target)
         {
-            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
-            var repository = output;
-            while (!File.Exists(Path.Combine(repository.FullName, "Melmebex.sln")))
-                repository = repository.Parent;
-            var build = Path.Combine(repository.FullName, "017_MelmebexUpdater", "bin", output.Parent.Name, output.Name);
-
+            var build = Path.GetDirectoryName(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Consts.UPDATER_RELATIVE_PATH));
             Directory.CreateDirectory(target);
             foreach (var file in Directory.GetFiles(build))
                 File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
