@@ -99,11 +99,13 @@ namespace Melmebex.Tests.Updater
 
         private string Read(string file) => File.ReadAllText(Path.Combine(_app, file));
 
+        /// <summary>Ждать, пока программа запишет файл (он может уже быть, но ещё пустым)</summary>
         private bool WaitFor(string file)
         {
-            for (var i = 0; i < 100 && !File.Exists(Path.Combine(_app, file)); i++)
+            bool Written() => File.Exists(Path.Combine(_app, file)) && new FileInfo(Path.Combine(_app, file)).Length > 0;
+            for (var i = 0; i < 100 && !Written(); i++)
                 Thread.Sleep(100);
-            return File.Exists(Path.Combine(_app, file));
+            return Written();
         }
 
         [Fact]
