@@ -3,6 +3,7 @@ using NLog;
 using Melmebex.BusinessLogic.BusinessLogic;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums;
+using Melmebex.Core.Enums.Devices;
 using Melmebex.Core.Enums.Devices.BankProcessing;
 using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices;
@@ -21,7 +22,7 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
     private static NLog.Logger logger = LogManager.GetCurrentClassLogger();
 
     private bool _isEnable = true;
-    private string[] _bankProcessings = new[] {"APIService","IMEA", "IKSIS", "Ingenico", "Verifone" };
+    private string[] _bankProcessings = new[] { MagicConstants.InPas, MagicConstants.Selnevel, MagicConstants.Syvenex, MagicConstants.UCS, MagicConstants.PBF, MagicConstants.Sberbank, MagicConstants.Emulator };
     private string _bankProcessing = null;
     private eReconciliationTypes _ingenicoReconciliationType;
     private IBankProcessing _selectedBankProcessing;
@@ -76,6 +77,7 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
         set
         {
             _bankProcessing = value;
+            DisposeBankProcessing(SelectedBankProcessing);
             SelectedBankProcessing = Singleton<MelmebexBusinessLogic>.Instance.GetNewBankProcessingInstance(_bankProcessing);
         }
     }
@@ -239,7 +241,7 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
                     SettingsDataManager.Settings.BankProcessingSettings = new BankProcessingSettings();
                     SettingsDataManager.Settings.BankProcessingSettings.SoftwareType=SelectedBankProcessing.Name=="IKSIS"?(SyvenexNewWaySelected ? Consts.SYVENEX_NEWWAY : Consts.SYVENEX_UNIPAY) : null;
                     SettingsDataManager.Settings.BankProcessingSettings.TerminalId = SelectedBankProcessing.Settings.TerminalId;
-                    SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus = SelectedBankProcessing.State == eBankProcessingState.idle;
+                    SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus = SelectedBankProcessing.State == eDeviceStatus.Ready;
                     if (SelectedBankProcessing.ConnectionType==eConnectionType.connected)
                     {
                         SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath = DeviceSettingsPath;
@@ -273,7 +275,7 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
     private void SelectedBankProcessing_StateChanged(object sender, StateChangedArgs e)
     {
         logger.Debug(string.Format("Получено событие об изменении состояния у устройства {0}. Старое состояние {1}, новое состояние {2}", sender?.GetType().Name, e.OldState, e.NewState));
-        IsConnected = e.NewState == eBankProcessingState.idle;
+        IsConnected = e.NewState == eDeviceStatus.Ready;
         RaisePropertyChanged(nameof(IngenicoReconciliationType));
     }
 

@@ -16,6 +16,17 @@ namespace Melmebex.Core.Helpers
         public const int SCAN_FOLDERS_INTERVAL_IN_MILLIS = 60 * 60 * 1000;
 
         /// <summary>
+        /// Адрес формы фискализации на сервере (к нему добавляется id формы)
+        /// </summary>
+        public const string FISCALIZATION_URL = "api/devices/officeKKT/fiscalization/";
+
+        /// <summary>
+        /// Тип ПО терминала Syvenex (BankProcessingSettings.SoftwareType)
+        /// </summary>
+        public const string SYVENEX_NEWWAY = "NewWay";
+        public const string SYVENEX_UNIPAY = "UniPay";
+
+        /// <summary>
         /// Настройки печати слипа банковского терминала по умолчанию
         /// </summary>
         public static class BankProcessingSettings

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using NLog;
+using Melmebex.BusinessLogic.BusinessLogic;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums;
 using Melmebex.Core.Enums.Devices.BankProcessing;
@@ -265,6 +266,25 @@ internal class PageProcessor : DialogWindowBase, IDisposable
 
     #endregion
 
+    #region Constructors
+
+    /// <summary>
+    /// Settings of the connected bank processing device
+    /// </summary>
+    public PageProcessor()
+    {
+        _device = Singleton<MelmebexBusinessLogic>.Instance.BankProcessing;
+        Logs = new ObservableCollection<string>();
+        TestCommands = new List<string> { "Ping", "AcquiringReport" };
+        SelectedTestCommand = TestCommands[0];
+        IsEnabled = true;
+        _selectedFont = _device.Settings?.FontType ?? (uint)eFont.F01;
+        _device.OperationChanged += BankOnOperationChanged;
+        _device.ReconciliationFinish += FiscalOnOperationChanged;
+    }
+
+    #endregion
+
     #region Methods
 
     /// <summary>
@@ -316,7 +336,7 @@ internal class PageProcessor : DialogWindowBase, IDisposable
             _device.Dispose();
         }
         IsConfirmed = true;
-        DialogResult = false;
+        DialogResult = true;
     }
 
     /// <summary>
@@ -325,15 +345,18 @@ internal class PageProcessor : DialogWindowBase, IDisposable
     private void CloseWindowCommandExecute()
     {
         _log.Debug("CloseWindowCommandExecute started");
-        _device.Settings.Baud = SettingsDataManager.Settings.BankProcessingSettings.Baud;
-        _device.Settings.ConnectionFilePath = SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath;
-        _device.Settings.ConnectionType = SettingsDataManager.Settings.BankProcessingSettings.ConnectionType;
-        _device.Settings.FontType = SettingsDataManager.Settings.BankProcessingSettings.FontType;
-        _device.Settings.IP = SettingsDataManager.Settings.BankProcessingSettings.IP;
-        _device.Settings.Port = SettingsDataManager.Settings.BankProcessingSettings.Port;
-        _device.Settings.SerialPort = SettingsDataManager.Settings.BankProcessingSettings.SerialPort;
-        _device.Settings.TerminalId = SettingsDataManager.Settings.BankProcessingSettings.TerminalId;
-        _device.Settings.LastConnectionStatus = SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus;
+        if (SettingsDataManager.Settings.BankProcessingSettings != null)
+        {
+            _device.Settings.Baud = SettingsDataManager.Settings.BankProcessingSettings.Baud;
+            _device.Settings.ConnectionFilePath = SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath;
+            _device.Settings.ConnectionType = SettingsDataManager.Settings.BankProcessingSettings.ConnectionType;
+            _device.Settings.FontType = SettingsDataManager.Settings.BankProcessingSettings.FontType;
+            _device.Settings.IP = SettingsDataManager.Settings.BankProcessingSettings.IP;
+            _device.Settings.Port = SettingsDataManager.Settings.BankProcessingSettings.Port;
+            _device.Settings.SerialPort = SettingsDataManager.Settings.BankProcessingSettings.SerialPort;
+            _device.Settings.TerminalId = SettingsDataManager.Settings.BankProcessingSettings.TerminalId;
+            _device.Settings.LastConnectionStatus = SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus;
+        }
         IsConfirmed = true;
         DialogResult = true;
     }

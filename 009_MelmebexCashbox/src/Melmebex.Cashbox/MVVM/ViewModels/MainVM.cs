@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
 using NLog;
 using Melmebex.BusinessLogic.BusinessLogic;
 using Melmebex.Cashbox.MVVM.Views;
@@ -145,7 +144,7 @@ namespace Melmebex.Cashbox.MVVM.ViewModels
                     if (dialogResult == true)
                     {
                         Singleton<MelmebexBusinessLogic>.Instance.UpdateFiscalRegister(false);
-                        SelectedFiscalRegister = null;
+                        SelectedFiscalRegister = Singleton<MelmebexBusinessLogic>.Instance.FiscalRegister;
                     }
                     else
                         SelectedFiscalRegister = Singleton<MelmebexBusinessLogic>.Instance.FiscalRegister;
@@ -154,6 +153,7 @@ namespace Melmebex.Cashbox.MVVM.ViewModels
                 Logger.Debug($@"ByUser ""CashBoxSettings"" InvokeResult={dialogResult} ");
 
                 Singleton<MelmebexBusinessLogic>.Instance.ApiClient.ChangeToken(SettingsDataManager.Settings.Token);
+                Singleton<MelmebexBusinessLogic>.Instance.ApiClient.ChangeBaseUrl(SettingsDataManager.Settings.Connection);
             }));
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace Melmebex.Cashbox.MVVM.ViewModels
                     if (dialogResult == true)
                     {
                         Singleton<MelmebexBusinessLogic>.Instance.UpdateBankProcessing();
-                        SelectedBankProcessing = null;
+                        SelectedBankProcessing = Singleton<MelmebexBusinessLogic>.Instance.BankProcessing;
                     }
                     else
                         SelectedBankProcessing = Singleton<MelmebexBusinessLogic>.Instance.BankProcessing;

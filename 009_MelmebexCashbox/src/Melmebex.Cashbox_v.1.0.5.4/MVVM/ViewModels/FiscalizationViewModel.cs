@@ -116,7 +116,7 @@ internal class FiscalizationViewModel : DialogWindowBase
                 Form = MelmebexBusinessLogic.Instance.ApiClient.ApiRequest<FiscalizationForm>(
                     Consts.FISCALIZATION_URL + FormId, out var status);
                 logger.Debug($"{nameof(GetFiscalizationFormCommand)}. " +
-                    $"Response: {(Form is null ? "null" : Form.ToJson(false, false, false, logInProduction: true))}");
+                    $"Response: {(Form is null ? "null" : Form.ToJson(false, false, false, true))}");
 
                 if (Form is null)
                 {
@@ -139,7 +139,7 @@ internal class FiscalizationViewModel : DialogWindowBase
 
                 WriteLog($"Получена форма фискализации");
 
-                if (Form.Status != FiscalizationStatus.Created)
+                if (Form.Status != eFiscalizationFormStatus.Created)
                 {
                     WriteLog($"Форма имеет статус \"{Form.Status.GetDescription()}\", " +
                         $"и не может быть выполнена");
@@ -157,11 +157,11 @@ internal class FiscalizationViewModel : DialogWindowBase
 
                 }
 
-                if (!(Form.Type == RegistrationType.Primary && fnState.Value == eFiscalStatus.ReadyForFiscalization)
-                    && !(Form.Type != RegistrationType.Primary && fnState.Value == eFiscalStatus.FiscalMode))
+                if (!(Form.Type == RegistrationType.Registration && fnState.Value == eFiscalStatus.ReadyForFiscalization)
+                    && !(Form.Type != RegistrationType.Registration && fnState.Value == eFiscalStatus.FiscalMode))
                 {
                     WriteLog($"Формирование неинициализированного ФН может быть выполнено только после закрытия архива, " +
-                        $"{((Form.Type != RegistrationType.Primary) ? ", а перерегистрации кассы - после закрытия смены" : "")}. " +
+                        $"{((Form.Type != RegistrationType.Registration) ? ", а перерегистрации кассы - после закрытия смены" : "")}. " +
                         $"Текущее состояние - \"{fnState.Value.GetDescription()}\"");
                     return;
                 }
@@ -212,7 +212,7 @@ internal class FiscalizationViewModel : DialogWindowBase
                         }
                     }
 
-                    if (Form.Type == RegistrationType.Primary && FR.Name == "FPrint-55")
+                    if (Form.Type == RegistrationType.Registration && FR.ModelName == "FPrint-55")
                     {
                         var resetResult = FR.ResetSettings();
                         if (!resetResult.Success)
@@ -245,7 +245,7 @@ internal class FiscalizationViewModel : DialogWindowBase
                     WriteLog($"Данные после фискализации: №ФД {rresult.FdNumber}, ФП {rresult.FdDate}, РФ {rresult.FiscalSign}");
 
                     WriteLog("Передача ID фискализации в биллинг...");
-                    BaseFiscalOperationRequest fiscalizationResult = rresult.GetFiscalOperationResultByLiteStatus();
+                    BaseFiscalOperationRequest fiscalizationResult = rresult.GetFiscalOperationResultByLiteStatus(null);
                     fiscalizationResult.Type = "registration";
                     BaseCommandResponse resp = MelmebexBusinessLogic.Instance.ApiClient.SendPost<BaseFiscalOperationRequest, 
                         BaseCommandResponse>(Consts.FISCALIZATION_URL + FormId,
@@ -312,7 +312,7 @@ internal class FiscalizationViewModel : DialogWindowBase
 
         WriteLog("Рег. номер ККТ по данным ФН совпадает");
 
-        if (form.Type != RegistrationType.Primary)
+        if (form.Type != RegistrationType.Registration)
         {
             if (form.Device.RegistrationNumber != frstatus.RegNumber)
             {

@@ -11,6 +11,7 @@ namespace Melmebex.Core.Models.Fiscalization
         Registered,
         Cancel,
         Stoped,
-        Error
+        Error,
+        Created
     }
 }

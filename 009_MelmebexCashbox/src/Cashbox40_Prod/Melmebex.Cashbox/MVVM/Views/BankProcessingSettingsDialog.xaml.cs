@@ -52,7 +52,7 @@ namespace Melmebex.Cashbox.MVVM.Views
                 vm.Dispose();
                 if (!vm.IsConfirmed)
                 {
-                    DialogResult = true;
+                    DialogResult = false;
                 }
             }
             base.OnClosing(e);

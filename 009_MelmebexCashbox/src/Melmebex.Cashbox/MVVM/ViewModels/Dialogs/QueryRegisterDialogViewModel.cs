@@ -42,6 +42,7 @@ class QueryRegisterDialogViewModel : DialogWindowBase
             _error = value;
             Description = string.IsNullOrEmpty(_error) ? Description : string.Empty;
             RaisePropertyChanged(nameof(Error));
+            RaisePropertyChanged(nameof(HasError));
             RaisePropertyChanged(nameof(Description));
         }
     }
@@ -182,10 +183,10 @@ class QueryRegisterDialogViewModel : DialogWindowBase
                 }
             }
 
-            if (!(info.Value == eFiscalStatus.CloseShift && form.Type == RegistrationType.Open
-                || info.Value == eFiscalStatus.OpenShift && form.Type != RegistrationType.Open))
+            if (!(info.Value == eFiscalStatus.CloseShift && form.Type == RegistrationType.Registration
+                || info.Value == eFiscalStatus.OpenShift && form.Type != RegistrationType.Registration))
             {
-                Error = $"Попытка выполнить операцию \"{(form.Type == RegistrationType.Open ? "открытие смены" : "закрытие смены")}\" "
+                Error = $"Попытка выполнить операцию \"{(form.Type == RegistrationType.Registration ? "открытие смены" : "закрытие смены")}\" "
                     + $"в состоянии фискального регистратора \"{info.Value.GetDescription()}\"";
 
                 return;
