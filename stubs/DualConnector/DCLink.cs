@@ -1,11 +1,13 @@
 // Stand-in for the InPas COM class DualConnector.DCLink, which cannot be had here: it hands SA packets to the
-// pin pad (Terminal) and back. Like the COM object it is not IDisposable. Exchange returns 0 when the terminal
-// answered; a request for a terminal id that is not connected gets no answer and ends with 13 after the timeout.
+// pin pad (Terminal) and back. It is IDisposable, as the driver's using of it needs; disposing frees its resources.
+// Exchange returns 0 when the terminal answered; a request for a terminal id that is not connected gets no answer
+// and ends with 13 after the timeout.
+using System;
 using System.Threading;
 
 namespace DualConnector
 {
-    public class DCLink
+    public class DCLink : IDisposable
     {
         /// <summary>Код ошибки: нет ответа от терминала за отведённое время</summary>
         private const int TimeoutError = 13;
@@ -26,6 +28,8 @@ namespace DualConnector
             initialized = false;
             return 0;
         }
+
+        public void Dispose() => FreeResources();
 
         public int Exchange(ref ISAPacket request, ref ISAPacket response, int timeout)
         {

@@ -286,7 +286,7 @@ namespace Melmebex.BankProcessing.InPas
                         dcLink.FreeResources();
                         return bpoResult;
                     }
-                    finally { (dcLink as IDisposable)?.Dispose(); }
+                    finally { if (dcLink != null) ((IDisposable)dcLink).Dispose(); }
                 }
                 catch (Exception ex)
                 {
