@@ -110,7 +110,7 @@ namespace Melmebex.BankProcessing.Selnevel
             SelnevelResult result;
             lock (m_LockObj)
             {
-                result = Exchange(Request(eOperationCode.ConnectionTest), null, out string receipt);
+                result = Exchange(Request(eOperationCode.ConnectionTest), null);
             }
 
             bool success = result.ResultCode == eOperationResult.Success;
@@ -195,10 +195,10 @@ namespace Melmebex.BankProcessing.Selnevel
                     m_InProgress = true;
                     try
                     {
-                        var result = Exchange(Request(code, amount, rrn, authCode), OnIntermediateStatus, out string receipt);
+                        var result = Exchange(Request(code, amount, rrn, authCode), OnIntermediateStatus);
                         logger.Info($"{code} => {result}");
 
-                        var info = result.Transaction.ToBankProcessingTransactionInfo(receipt, result);
+                        var info = result.Transaction.ToBankProcessingTransactionInfo(result.Transaction.Receipt, result);
                         bool success = result.ResultCode == eOperationResult.Success;
                         if (code == eOperationCode.Reconciliation || code == eOperationCode.FullReport || code == eOperationCode.ShortReport)
                             PublishReconciliationFinish(success ? eBankProcessingOperationEvents.ReconciliationOK : eBankProcessingOperationEvents.Error, info, commandId);
@@ -234,10 +234,9 @@ namespace Melmebex.BankProcessing.Selnevel
         /// Сеанс с терминалом: запрос, затем сообщения терминала (статусы, печать слипа) до результата операции
         /// </summary>
         /// <param name="statusHandler">Получатель промежуточных статусов (null - не сообщать)</param>
-        private SelnevelResult Exchange(BerTag request, IntermediateStatusHandler statusHandler, out string receipt)
+        private SelnevelResult Exchange(BerTag request, IntermediateStatusHandler statusHandler)
         {
             var slip = new StringBuilder();
-            receipt = null;
             try
             {
                 using (var client = new TcpClient())
@@ -276,7 +275,6 @@ namespace Melmebex.BankProcessing.Selnevel
                     }
 
                     session.Close();
-                    receipt = slip.ToString();
                     return result;
                 }
             }
