@@ -16,11 +16,11 @@ namespace Melmebex.Tests
     {
         protected readonly BlockingCollection<(string Event, BankProcessingEventArgs Args, bool InProgress)> _events = new BlockingCollection<(string, BankProcessingEventArgs, bool)>();
         protected readonly Guid _commandId = Guid.NewGuid();
-        protected IBankProcessing _device;
+        protected IBankProcessing Device;
 
         protected IBankProcessing Create(IBankProcessing device, BankProcessingSettings settings, bool initialised = true)
         {
-            _device = device;
+            Device = device;
             device.OperationChanged += (s, e) => _events.Add((nameof(device.OperationChanged), e, device.InProgress));
             device.ReconciliationFinish += (s, e) => _events.Add((nameof(device.ReconciliationFinish), e, device.InProgress));
             Assert.Equal(initialised, device.Init(true, settings.ToJson(false, false, false, true)).Result);
@@ -28,13 +28,22 @@ namespace Melmebex.Tests
         }
 
         /// <summary>
+        /// Следующее событие: его имя и команда
+        /// </summary>
+        protected (string Event, BankProcessingEventArgs Args, bool InProgress) Take(string eventName, Guid? commandId, int timeoutMs = 15000)
+        {
+            Assert.True(_events.TryTake(out var item, timeoutMs), "терминал не ответил");
+            Assert.Equal(eventName, item.Event);
+            Assert.Equal(commandId, item.Args.CommandId);
+            return item;
+        }
+
+        /// <summary>
         /// Следующее событие: его имя, команда, успех (событие не default и нет текста ошибки)
         /// </summary>
         protected BankTransactionInfo Next(string eventName, bool success, Guid? commandId = null)
         {
-            Assert.True(_events.TryTake(out var item, 15000), "терминал не ответил");
-            Assert.Equal(eventName, item.Event);
-            Assert.Equal(commandId ?? _commandId, item.Args.CommandId);
+            var item = Take(eventName, commandId ?? _commandId);
             Assert.Equal(success, item.Args.OperationEvent != default(eBankProcessingOperationEvents));
             Assert.Equal(success, string.IsNullOrEmpty(item.Args.TransactionInfo.Error));
             Check(item);
@@ -51,10 +60,10 @@ namespace Melmebex.Tests
         protected BankTransactionInfo Pay(int amount, bool approved = true, Guid? commandId = null)
         {
             commandId = commandId ?? Guid.NewGuid();
-            _device.Sale(new CardPayInfo(commandId.Value, amount, ePosPayType.Sale));
-            return Next(nameof(_device.OperationChanged), approved, commandId);
+            Device.Sale(new CardPayInfo(commandId.Value, amount, ePosPayType.Sale));
+            return Next(nameof(Device.OperationChanged), approved, commandId);
         }
 
-        public virtual void Dispose() => _device?.Dispose();
+        public virtual void Dispose() => Device?.Dispose();
     }
 }

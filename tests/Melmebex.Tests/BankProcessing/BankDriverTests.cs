@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Concurrent;
 using Melmebex.Core.Devices.Interfaces;
 using Melmebex.Core.Enums.Devices.BankProcessing;
-using Melmebex.Core.Helpers;
 using Melmebex.Core.Models.Devices.BankProcessing;
 using Xunit;
 
@@ -13,31 +11,18 @@ namespace Melmebex.Tests.BankProcessing
     /// результат каждой команды - одно событие с её идентификатором. Стенды терминалов отклоняют оплату сверх средств на карте
     /// и отмену или возврат, не называющие оплату смены
     /// </summary>
-    public abstract class BankDriverTests : IDisposable
+    public abstract class BankDriverTests : BankProcessingDriverTests
     {
-        private readonly BlockingCollection<(string Event, BankProcessingEventArgs Args)> _events = new BlockingCollection<(string, BankProcessingEventArgs)>();
-        protected IBankProcessing Device;
-
         /// <summary>События драйвера: одобренная оплата, выполненная операция, ошибка</summary>
         protected abstract eBankProcessingOperationEvents Approved { get; }
         protected abstract eBankProcessingOperationEvents Done { get; }
         protected abstract eBankProcessingOperationEvents Failed { get; }
 
-        public virtual void Dispose() => Device.Dispose();
-
-        protected IBankProcessing Start(IBankProcessing device, BankProcessingSettings settings)
-        {
-            device.Init(true, settings.ToJson(false, false, false, true));
-            device.OperationChanged += (s, e) => _events.Add((nameof(device.OperationChanged), e));
-            device.ReconciliationFinish += (s, e) => _events.Add((nameof(device.ReconciliationFinish), e));
-            return device;
-        }
-
         /// <summary>Единственное событие команды: после него драйвер не шлёт ничего</summary>
         protected BankProcessingEventArgs Result(Guid commandId, string eventName, eBankProcessingOperationEvents operationEvent, int timeoutMs = 30000)
         {
-            Assert.True(_events.TryTake(out var e, timeoutMs), "нет события");
-            Assert.Equal((eventName, operationEvent, commandId), (e.Event, e.Args.OperationEvent, e.Args.CommandId.Value));
+            var e = Take(eventName, commandId, timeoutMs);
+            Assert.Equal(operationEvent, e.Args.OperationEvent);
             Assert.False(_events.TryTake(out var extra, 300), $"лишнее событие {extra.Args?.OperationEvent}: {extra.Args?.TransactionInfo?.Error}");
             return e.Args;
         }

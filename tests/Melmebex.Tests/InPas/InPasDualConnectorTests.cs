@@ -20,7 +20,7 @@ namespace Melmebex.Tests.InPas
         protected override eBankProcessingOperationEvents Done => eBankProcessingOperationEvents.FullOperationFinished;
         protected override eBankProcessingOperationEvents Failed => eBankProcessingOperationEvents.OperationError;
 
-        public InPasDualConnectorTests() => Device = Start(new InPasWebDualConnector(), new BankProcessingSettings { TerminalId = TerminalId });
+        public InPasDualConnectorTests() => Create(new InPasWebDualConnector(), new BankProcessingSettings { TerminalId = TerminalId });
 
         [Fact]
         public void PingLearnsTheTerminalIdAndSavesIt()
@@ -74,7 +74,7 @@ namespace Melmebex.Tests.InPas
         public void ExchangeWithATerminalThatDoesNotAnswerTimesOut()
         {
             Device.Dispose();
-            Device = Start(new InPasWebDualConnector(), new BankProcessingSettings { TerminalId = "99999999" });
+            Create(new InPasWebDualConnector(), new BankProcessingSettings { TerminalId = "99999999" });
 
             var e = Sale(100, Failed);
 

@@ -28,7 +28,7 @@ namespace Melmebex.Tests.PBF
         public PBFBankProcessingTests()
         {
             File.Delete(TerminalStateFile);
-            Device = Start(new PBF_BankProcessing(), new BankProcessingSettings { TerminalId = TerminalId, ConnectionFilePath = Path.Combine(Directory, "PBF.Utility.exe") });
+            Create(new PBF_BankProcessing(), new BankProcessingSettings { TerminalId = TerminalId, ConnectionFilePath = Path.Combine(Directory, "PBF.Utility.exe") });
         }
 
         public override void Dispose()
@@ -91,7 +91,7 @@ namespace Melmebex.Tests.PBF
         public void MissingUtilityGivesAFailureWithError()
         {
             Device.Dispose();
-            Device = Start(new PBF_BankProcessing(), new BankProcessingSettings { ConnectionFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "PBF.Utility.exe") });
+            Create(new PBF_BankProcessing(), new BankProcessingSettings { ConnectionFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "PBF.Utility.exe") }, false);
             Assert.Equal(eDeviceStatus.Error, Device.State);
 
             var e = Sale(100, Failed);

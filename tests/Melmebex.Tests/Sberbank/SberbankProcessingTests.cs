@@ -26,8 +26,8 @@ namespace Melmebex.Tests.Sberbank
         {
             // терминал освобождается через секунду после события: проверка связи дожидается его,
             // иначе клиент освободил бы семафор операции раньше, чем она его отпустит
-            _device?.Ping();
-            _device?.Dispose();
+            Device?.Ping();
+            base.Dispose();
         }
 
         [Theory]

@@ -73,7 +73,7 @@ namespace Melmebex.Tests.UCS
             Assert.Equal(DateTime.Today, info.DateTime);
             Assert.EndsWith("ОПЛАТА\nЧек: 0001\nКарта: 4000********0002\nСумма: 123.45 руб.\nКод ответа: 00\nКод авторизации: " + info.AuthCode +
                             "\nRRN: " + info.RRN + "\nОДОБРЕНО", info.Slip);
-            Assert.True(SpinWait.SpinUntil(() => !_device.InProgress, 5000));
+            Assert.True(SpinWait.SpinUntil(() => !Device.InProgress, 5000));
         }
 
         [Fact]
@@ -147,9 +147,8 @@ namespace Melmebex.Tests.UCS
             SetLink(false);
             device.Sale(new CardPayInfo(_commandId, 100, ePosPayType.Sale));
 
-            Assert.True(_events.TryTake(out var item, 15000), "терминал не ответил");
-            Assert.Equal((_commandId, default(eBankProcessingOperationEvents), "!!!Проверьте связь с эквайрингом!!!"),
-                (item.Args.CommandId, item.Args.OperationEvent, item.Args.TransactionInfo.Error));
+            var item = Take(nameof(device.OperationChanged), _commandId);
+            Assert.Equal((default(eBankProcessingOperationEvents), "!!!Проверьте связь с эквайрингом!!!"), (item.Args.OperationEvent, item.Args.TransactionInfo.Error));
         }
     }
 }
