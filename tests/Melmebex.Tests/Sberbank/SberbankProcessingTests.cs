@@ -46,10 +46,8 @@ namespace Melmebex.Tests.Sberbank
         [Fact]
         public void Sale_is_approved_with_the_transaction_data_and_the_whole_slip()
         {
-            var device = Create();
-            device.Sale(new CardPayInfo(_commandId, 12345, ePosPayType.Sale));
-
-            var info = Next(nameof(device.OperationChanged), true);
+            Create();
+            var info = Pay(12345);
             Assert.Equal(123.45m, info.Amount);
             Assert.Equal("0", info.ResponseCode);
             Assert.Equal("APPROVED", info.ResponseText);
@@ -142,8 +140,7 @@ namespace Melmebex.Tests.Sberbank
                 var device = Create(folder: folder);
 
                 Assert.False(device.Ping(true).Result);
-                device.Sale(new CardPayInfo(_commandId, 100, ePosPayType.Sale));
-                Assert.Equal("OperationChangedError: устройство эквайринга отключено", Next(nameof(device.OperationChanged), false).Error);
+                Assert.Equal("OperationChangedError: устройство эквайринга отключено", Pay(100, false).Error);
                 device.AcquiringReport(eAcquiringReportType.Short, _commandId);
                 Next(nameof(device.ReconciliationFinish), false);
             }
