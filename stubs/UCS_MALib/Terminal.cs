@@ -101,7 +101,7 @@ namespace UCS_MALib
 
             var slip = new List<string>
             {
-                code == '1' ? "ОПЛАТА" : code == '2' ? "ОТМЕНА" : "ВОЗВРАТ",
+                Title(code),
                 "Чек: " + number.ToString("D4"),
                 "Карта: " + Card,
                 "Сумма: " + Money(amount) + " руб.",
@@ -122,16 +122,17 @@ namespace UCS_MALib
             var total = payments.Sum(o => o.Amount) - returns.Sum(o => o.Amount);
             var slip = new List<string> { code == '4' ? "ИТОГИ ДНЯ" : code == '5' ? "ЖУРНАЛ ОПЕРАЦИЙ" : "КРАТКИЙ ОТЧЕТ" };
             if (code == '5')
-                slip.AddRange(batch.Select(o => $"{o.Number:D4} {(o.Code == '1' ? "ОПЛАТА" : o.Code == '2' ? "ОТМЕНА" : "ВОЗВРАТ")} {o.Rrn} {Money(o.Amount)}"));
+                slip.AddRange(batch.Select(o => $"{o.Number:D4} {Title(o.Code)} {o.Rrn} {Money(o.Amount)}"));
             slip.Add($"Оплаты: {payments.Count} на {Money(payments.Sum(o => o.Amount))} руб.");
             slip.Add($"Возвраты: {returns.Count} на {Money(returns.Sum(o => o.Amount))} руб.");
             slip.Add($"Итого: {Money(total)} руб.");
+            var result = "00" + code + total.ToString("D12") + DateTime.Now.ToString("yyyyMMdd");
             if (code != '4')
-                return Answer("00" + code + total.ToString("D12") + DateTime.Now.ToString("yyyyMMdd"), slip);
+                return Answer(result, slip);
 
             slip.Add("ИТОГИ СОВПАЛИ");
             batch.Clear();
-            return Answer("00" + code + total.ToString("D12") + DateTime.Now.ToString("yyyyMMdd"), slip)
+            return Answer(result, slip)
                 .Concat(new[] { "ESC1;p=CLOSE_REPORT;p=" + id, "ESC1;p=END;" });
         }
 
@@ -140,6 +141,8 @@ namespace UCS_MALib
             var header = new[] { "UCS", "Терминал: " + id, "Мерчант: " + Merchant.TrimStart('0'), "Дата: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") };
             return new[] { "ESC1;p=RESULT;p=" + id + result }.Concat(header.Concat(slip).Select(line => "TXT;p=ESC1;" + id + line));
         }
+
+        private static string Title(char code) => code == '1' ? "ОПЛАТА" : code == '2' ? "ОТМЕНА" : "ВОЗВРАТ";
 
         private static string Money(long kopecks) => (kopecks / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
     }
