@@ -9,7 +9,7 @@ namespace Melmebex.Core.Helpers
         public const string SETTINGS_FILE_NAME = "Settings.json";
         public const string LOGS_FOLDER_NAME = "Logs";
         public const string UPDATER_FOLDER_NAME = "Updater";
-        public const string UPDATER_RELATIVE_PATH = "Updater/Melmebex.Updater.exe";
+        public const string UPDATER_RELATIVE_PATH = UPDATER_FOLDER_NAME + "/Melmebex.Updater.exe";
         public const string APP_EXE_NAME = "Melmebex.Cashbox.exe";
         public const string ALL_EXT_IN_TEMP = "*.*";
         public const int NUMBER_OF_LOGS_TO_KEEP = 30;
