@@ -1,6 +1,6 @@
-// Part of the stand-in terminal: the pseudo-terminal that plays its serial line. The driver opens the serial end
-// (SlavePath, linked as COMn); the terminal reads and writes the other end. The terminal keeps the serial end open
-// itself, in raw mode, so that the line stays up between the driver's opens.
+// Part of the stand-in terminal, linked into the VikiPrint stand-in too: the pseudo-terminal that plays a serial line.
+// The driver opens the serial end (SlavePath, linked as COMn); the stand-in reads and writes the other end. It keeps
+// the serial end open itself, in raw mode, so that the line stays up between the driver's opens.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
