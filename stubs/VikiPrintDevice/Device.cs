@@ -21,7 +21,6 @@ namespace VikiPrintDevice
             NoFnData = 0x48, NotRegisteredValue = 0x59, MarkNotChecked = 0x7E;
 
         private static readonly Encoding Text = Encoding.GetEncoding(1251);
-        private static readonly Encoding FnText = Encoding.GetEncoding(866);
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
         private class DeviceError : Exception
