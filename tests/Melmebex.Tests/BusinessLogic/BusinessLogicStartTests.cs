@@ -59,7 +59,8 @@ namespace Melmebex.Tests.BusinessLogic
 
                 var result = run.Api.WaitForResult(id, TimeSpan.FromSeconds(15));
                 Assert.Equal("Success", (string)result["status"]);
-                Assert.DoesNotContain(id.ToString(), File.ReadAllText(requestsFile));
+                // файл переписывается после ответа сервера
+                Assert.True(WaitUntil(() => !File.ReadAllText(requestsFile).Contains(id.ToString())));
             }
         }
 
