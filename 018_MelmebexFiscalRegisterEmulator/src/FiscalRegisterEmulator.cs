@@ -273,8 +273,10 @@ namespace Melmebex.FiscalRegister.Emulator
                 {
                     if (item.PrintType == ePrintType.Barcode)
                         builder.AppendLine($"[{item.BarcodeType}: {item.Content}]", item.Align);
+                    else if (item.WrapType == eWrapType.NoWrap)
+                        builder.AppendLineWithoutFormatting(item.Content);
                     else if (!string.IsNullOrEmpty(item.Content))
-                        foreach (var line in item.WrapType == eWrapType.NoWrap ? new[] { item.Content } : item.Content.WrapStringByLines(LineLength, item.WrapType))
+                        foreach (var line in item.Content.WrapStringByLines(LineLength, item.WrapType))
                             builder.AppendLine(line, item.Align);
                     if (item.Cut)
                         builder.AppendDashesLine();

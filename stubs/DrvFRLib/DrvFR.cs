@@ -254,7 +254,7 @@ namespace DrvFRLib
 
         public int ResetSettings() => Run(e => e.SessionOpen ? 22 : Do(() =>
         {
-            foreach (string key in e.Table.Keys.Where(k => !k.StartsWith("18,")).ToList())
+            foreach (string key in e.Table.Keys.Where(k => !k.StartsWith("18,") && k != "20,1,1").ToList())
                 e.Table.Remove(key);
         }));
 
@@ -264,7 +264,8 @@ namespace DrvFRLib
 
         public int GetCashReg() => Run(e =>
         {
-            ContentsOfCashRegister = RegisterNumber == 241 ? e.Cash : e.CashRegisters.TryGetValue(RegisterNumber, out decimal v) ? v : 0;
+            // наличность в кассе: регистры 241, 29 и 66
+            ContentsOfCashRegister = RegisterNumber == 241 || RegisterNumber == 29 || RegisterNumber == 66 ? e.Cash : e.CashRegisters.TryGetValue(RegisterNumber, out decimal v) ? v : 0;
             return 0;
         });
 

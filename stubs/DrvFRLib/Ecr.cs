@@ -68,7 +68,8 @@ namespace DrvFRLib
         public Ecr()
         {
             FnExpiry = Now.Date.AddMonths(15);
-            Table["18,1,1"] = "0012345678901234";
+            // заводской номер ККТ: в таблице 18 и в поле 1 таблицы 20
+            Table["18,1,1"] = Table["20,1,1"] = "0012345678901234";
             Table["13,1,13"] = 4;
             Table["17,1,17"] = 4;
             AddDocument(1, new List<byte[]> { Tlv(1018, Inn), Tlv(1037, RegNumber) });

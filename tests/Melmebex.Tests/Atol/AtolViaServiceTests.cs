@@ -41,9 +41,10 @@ namespace Melmebex.Tests.Atol
             RegisterSettings = new FiscalRegisterSettings { ConnectionType = eConnectionType.Tcp, IP = "127.0.0.1", Port = Port };
             File.Delete(StateFile);
             File.Delete(InDlls("FnDocsCache.json"));
-            // настройки программы в каталоге службы: порт службы и ККТ, которую служба создаёт сама при перезапуске
-            File.WriteAllText(InDlls("Settings.json"), JsonConvert.SerializeObject(new Settings { CommunicationWebServerPort = Port, FiscalRegisterSettings = RegisterSettings }));
+            // настройки службы: ККТ, которую служба создаёт сама при перезапуске; порт службы - в сохранённых настройках программы
+            File.WriteAllText(InDlls("Settings.json"), JsonConvert.SerializeObject(new Settings { FiscalRegisterSettings = RegisterSettings }));
             SettingsDataManager.Settings.CommunicationWebServerPort = Port;
+            SettingsDataManager.SaveSettings();
         }
 
         public virtual void Dispose()

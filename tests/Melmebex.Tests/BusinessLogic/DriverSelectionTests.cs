@@ -7,7 +7,6 @@ using Melmebex.Core.Helpers;
 using Melmebex.Core.Models;
 using Melmebex.Core.Models.Devices.BankProcessing;
 using Melmebex.Core.Models.Devices.FiscalRegister;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -70,11 +69,15 @@ namespace Melmebex.Tests.BusinessLogic
             }
         }
 
-        private static void KKMPoll(string name, FiscalRegisterSettings settings, Action<CashboxRun> prepare = null)
+        /// <summary>
+        /// Опрос ККТ: системы налогообложения и признак агента уходят в облако именами своих перечислений
+        /// </summary>
+        private static void KKMPoll(string name, FiscalRegisterSettings settings, string taxationAndAgent, Action<CashboxRun> prepare = null)
         {
             var result = Run(name, s => { s.SelectedFiscalRegister = name; s.FiscalRegisterSettings = settings; }, new { command = "KKMPoll" }, prepare);
             Assert.False(string.IsNullOrEmpty((string)result["modelName"]), name + ": " + result);
             Assert.NotEqual("Эмулятор ФР", (string)result["modelName"]);
+            Assert.Equal(taxationAndAgent, result["taxationType"] + " / " + result["agentSign"]);
         }
 
         private static void CardPay(string name, BankProcessingSettings settings, Action<CashboxRun> prepare = null)
@@ -91,22 +94,17 @@ namespace Melmebex.Tests.BusinessLogic
         [Fact]
         public void EachRealDriver_SelectableBySavedName()
         {
-            KKMPoll(MagicConstants.ShtrihM, new FiscalRegisterSettings { ConnectionType = eConnectionType.TCP, IP = "127.0.0.1", Port = StandInPort });
+            KKMPoll(MagicConstants.ShtrihM, new FiscalRegisterSettings { ConnectionType = eConnectionType.TCP, IP = "127.0.0.1", Port = StandInPort }, "Osn / Undefined");
 
-            // ATOL через службу LibraryHandler (DLLs/): порт службы в настройках программы и в настройках службы
-            var atol = new FiscalRegisterSettings { ConnectionType = eConnectionType.Tcp, IP = "127.0.0.1", Port = StandInPort };
-            KKMPoll(MagicConstants.AtolViaService, atol, run =>
-            {
-                run.Settings.CommunicationWebServerPort = StandInPort + 1;
-                File.WriteAllText(Path.Combine(run.Folder, "DLLs", Consts.SETTINGS_FILE_NAME),
-                    JsonConvert.SerializeObject(new Settings { CommunicationWebServerPort = StandInPort + 1, FiscalRegisterSettings = atol }));
-            });
+            // ATOL через службу LibraryHandler (DLLs/): порт службы только в настройках программы
+            KKMPoll(MagicConstants.AtolViaService, new FiscalRegisterSettings { ConnectionType = eConnectionType.Tcp, IP = "127.0.0.1", Port = StandInPort }, "Osn / ",
+                run => run.Settings.CommunicationWebServerPort = StandInPort + 1);
 
             using (new StandIn("MercuryKkmService.exe", StandInPort.ToString()))
-                KKMPoll(MagicConstants.Mercury, new FiscalRegisterSettings { ConnectionType = eConnectionType.TCP, IP = "127.0.0.1", Port = StandInPort, SerialPort = eCOMPort.COM3, Baud = eBaudValues.B115200 });
+                KKMPoll(MagicConstants.Mercury, new FiscalRegisterSettings { ConnectionType = eConnectionType.TCP, IP = "127.0.0.1", Port = StandInPort, SerialPort = eCOMPort.COM3, Baud = eBaudValues.B115200 }, "Osn, UsnIncome / CommissionAgent");
 
             using (var printer = new StandIn("VikiPrintDevice.exe"))
-                KKMPoll(MagicConstants.VikiPrint, new FiscalRegisterSettings { SerialPort = eCOMPort.COM1 }, run => Link(printer, run));
+                KKMPoll(MagicConstants.VikiPrint, new FiscalRegisterSettings { SerialPort = eCOMPort.COM1 }, "Osn, UsnIncome / Undefined", run => Link(printer, run));
 
             // Терминалы с COM-драйвером (его стенд в папке программы)
             CardPay(MagicConstants.InPas, new BankProcessingSettings { TerminalId = "10000001" });

@@ -143,9 +143,9 @@ namespace Melmebex.Tests.BusinessLogic
         {
             var printed = _run.OutputCount;
 
-            Success(_run.Result(new { command = "PrintNonFiscal", text = "Спасибо за покупку!", alignment = "Center", wrap = "WrapString" }));
+            Success(_run.Result(new { command = "PrintNonFiscal", text = "Спасибо за покупку!\nЖдём вас снова", alignment = "Center", wrap = "WrapString" }));
 
-            Assert.Contains(_run.Printed(printed), p => p.Contains("Спасибо за покупку!"));
+            Assert.Contains(_run.Printed(printed), p => string.Join("|", p.Split('\n').Select(l => l.Trim())).Contains("Спасибо за покупку!|Ждём вас снова|"));
             _run.Send("processing");
             Assert.Equal("False", _run.WaitFor("processing", printed));
         }
@@ -206,7 +206,8 @@ namespace Melmebex.Tests.BusinessLogic
             Assert.Contains("123.45", (string)result["slip"]);
             Assert.Equal(CashboxRun.SerialNumber, (string)result["serialNumber"]);
             Assert.NotNull(_run.WaitFor("printed", printed));
-            Assert.Equal(2, _run.Printed(printed).Sum(p => p.Split(new[] { rrn }, StringSplitOptions.None).Length - 1));
+            // слип печатается строками терминала, как он их дал
+            Assert.Equal(2, _run.Printed(printed).Sum(p => p.Split(new[] { (string)result["slip"] }, StringSplitOptions.None).Length - 1));
         }
 
         [Fact]

@@ -68,8 +68,8 @@ namespace Melmebex.Tests.ShtrihM
             Assert.True(_fr.Ping().Result);
             var info = _fr.GetFullInformation();
             Assert.True(info.Success, info.Error);
-            Assert.Equal(("0000000001012345", "9999078900001234", "7701234567", eShiftState.Closed, 48u),
-                (info.RegNumber, info.FnNumber, info.CompanyInn, info.ShiftState.Value, info.LineLength));
+            Assert.Equal(("0000000001012345", "9999078900001234", "0012345678901234", "7701234567", eShiftState.Closed, 48u),
+                (info.RegNumber, info.FnNumber, info.SerialNumber, info.CompanyInn, info.ShiftState.Value, info.LineLength));
         }
 
         [Theory]
@@ -123,9 +123,10 @@ namespace Melmebex.Tests.ShtrihM
         public void CashIncomeAndOutcomeMoveTheBalanceAndADeviceErrorReachesTheResult()
         {
             Assert.True(_fr.OpenShift("Иванов", Inn, true, null).Success);
-            Assert.True(_fr.CashIncome(500m, "Иванов", Inn).Success);
-            Assert.True(_fr.CashOutcome(200m, "Иванов", Inn).Success);
+            var income = _fr.CashIncome(500m, "Иванов", Inn);
+            var outcome = _fr.CashOutcome(200m, "Иванов", Inn);
             var sale = _fr.RegisterCheck(Check(Guid.NewGuid())).Single();
+            Assert.Equal((true, 500m, true, 300m, 400m), (income.Success, income.CashBalance, outcome.Success, outcome.CashBalance, sale.CashBalance));
             Assert.True(_fr.XReport().Success);
             var info = _fr.GetFullInformation();
             Assert.Equal((400m, sale.FdNumber.Value), (info.CashBalance, info.FdLastDoc));

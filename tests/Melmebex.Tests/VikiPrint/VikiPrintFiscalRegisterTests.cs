@@ -126,7 +126,7 @@ namespace Melmebex.Tests.VikiPrint
             var id = Guid.NewGuid();
             var sale = _fr.RegisterCheck(Check(id)).Single();
             Assert.True(sale.Success, sale.Error);
-            Assert.Equal((3u, 1u, 180m, 100m, 80m), (sale.FdNumber.Value, sale.ShiftNumber, sale.Total, sale.CashAmount, sale.CardAmount));
+            Assert.Equal((3u, 1u, 180m, 100m, 80m, 100m), (sale.FdNumber.Value, sale.ShiftNumber, sale.Total, sale.CashAmount, sale.CardAmount, sale.CashBalance));
             Assert.True(_printer.Printed("Хлеб 2.00 x 50.00\nОбувь 1.00 x 80.00 [КМ]"));
 
             // второй чек - в той же смене, смена не переоткрывается

@@ -95,7 +95,7 @@ namespace Melmebex.Core.Helpers
 
                 if (lastNewLine > 0 && shrinkByNewLine)
                 {
-                    length = lastNewLine;
+                    length = lastNewLine + 1;
                     yield return part.Substring(0, lastNewLine);
                 }
                 else

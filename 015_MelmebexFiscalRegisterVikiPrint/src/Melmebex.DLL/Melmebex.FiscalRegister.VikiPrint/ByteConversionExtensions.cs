@@ -217,19 +217,19 @@ internal static class ByteConversionExtensions
         {
             switch (taxGroup)
             {
-                case eTaxationType.DDD:
+                case eTaxationType.UsnIncome:
                     retVal |= (NotifyFlags)2;
                     break;
-                case eTaxationType.DDV:
+                case eTaxationType.UsnIncomeOutcome:
                     retVal |= (NotifyFlags)4;
                     break;
-                case eTaxationType.Otsustvashto:
+                case eTaxationType.Envd:
                     retVal |= (NotifyFlags)8;
                     break;
-                case eTaxationType.DDS:
+                case eTaxationType.Esn:
                     retVal |= (NotifyFlags)16;
                     break;
-                case eTaxationType.DDK:
+                case eTaxationType.Patent:
                     retVal |= (NotifyFlags)32;
                     break;
                 case eTaxationType.Osn:

@@ -38,7 +38,7 @@ namespace Melmebex.Core.Helpers.JsonConverters
             }
             catch
             {
-                return eTaxationType.Zero;
+                return eTaxationType.Undefined;
             }
         }
 

@@ -76,7 +76,7 @@ internal class CheckPositionAgentCommand : PrintCommand
 
     private static ConfigFlags? GetData(eAgentSign agentSign)
     {
-        if (agentSign == eAgentSign.None)
+        if (agentSign == eAgentSign.Undefined)
         {
             return null;
         }

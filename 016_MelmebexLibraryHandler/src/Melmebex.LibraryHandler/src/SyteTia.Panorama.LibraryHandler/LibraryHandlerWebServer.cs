@@ -37,7 +37,10 @@ namespace Melmebex.LibraryHandlerService
             {
                 _logger.Debug($"Конструктор {nameof(LibraryHandlerWebServer)} (без параметров)");
 
-                _port = SettingsDataManager.Settings.CommunicationWebServerPort ?? DEFAULT_PORT;
+                // порт, на который шлёт клиент программы: из настроек программы (папка над DLLs/), иначе из своих
+                string programSettingsFile = Path.Combine("..", Consts.SETTINGS_FILE_NAME).GetFullPath();
+                _port = (File.Exists(programSettingsFile) ? File.ReadAllText(programSettingsFile).JsonToObject<Settings>()?.CommunicationWebServerPort : null)
+                    ?? SettingsDataManager.Settings.CommunicationWebServerPort ?? DEFAULT_PORT;
                 string _prefix = $"http://localhost:{_port}/";
 
                 _httpListener = new HttpListener

@@ -24,12 +24,6 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         [Description("Комиссионер")]
         CommissionAgent = 32,
         [Description("Агент")]
-        Agent = 64,
-        // Написания драйвера VikiPrint
-        None = Undefined,
-        BankPaymentAgent = BankPayingAgent,
-        BankPaymentSubagent = BankPayingSubagent,
-        PaymentAgent = PayingAgent,
-        PaymentSubagent = PayingSubagent
+        Agent = 64
     }
 }

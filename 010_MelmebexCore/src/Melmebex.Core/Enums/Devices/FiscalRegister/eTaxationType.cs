@@ -11,7 +11,6 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
     {
         [Description("Не определена")]
         Undefined = 0,
-        Zero = Undefined,
         [Description("ОСН")]
         Osn = 1,
         [Description("УСН доход")]
@@ -23,12 +22,6 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         [Description("ЕСХН")]
         Esn = 16,
         [Description("Патент")]
-        Patent = 32,
-        // VikiPrint: биты систем налогообложения при регистрации
-        DDD = UsnIncome,
-        DDV = UsnIncomeOutcome,
-        Otsustvashto = Envd,
-        DDS = Esn,
-        DDK = Patent
+        Patent = 32
     }
 }

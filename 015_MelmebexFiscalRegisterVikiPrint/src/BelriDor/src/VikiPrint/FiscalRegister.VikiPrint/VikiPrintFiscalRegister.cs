@@ -362,6 +362,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                         return result;
                     }
 
+                    FillResult(document, false);
                     document.FdNumber = (uint) documentInfo.Total;
                     document.FiscalSign = documentInfo.Note;
                     document.FdDate = documentInfo.Date ?? DateTime.Now;

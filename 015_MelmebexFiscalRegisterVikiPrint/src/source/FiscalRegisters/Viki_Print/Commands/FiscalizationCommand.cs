@@ -123,16 +123,16 @@ class FiscalizationCommand : PrintCommand
             {
                 switch (agentFlag)
                 {
-                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.BankPaymentAgent:
+                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.BankPayingAgent:
                         flags |= ProcessFlags.BankPaymentAgent;
                         break;
-                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.BankPaymentSubagent:
+                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.BankPayingSubagent:
                         flags |= ProcessFlags.BankPaymentSubagent;
                         break;
-                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.PaymentAgent:
+                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.PayingAgent:
                         flags |= ProcessFlags.PaymentAgent;
                         break;
-                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.PaymentSubagent:
+                    case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.PayingSubagent:
                         flags |= ProcessFlags.PaymentSubagent;
                         break;
                     case Melmebex.Core.Enums.Devices.FiscalRegister.eAgentSign.Attorney:
