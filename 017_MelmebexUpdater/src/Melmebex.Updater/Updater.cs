@@ -534,6 +534,12 @@ namespace Melmebex.Updater
                 foreach (var entry in Directory.GetFiles(sourceFolder, "*", SearchOption.AllDirectories))
                 {
                     var filePath = entry.Replace(sourceFolder, results);
+                    if (!runInstallers && filePath.StartsWith(AppDomain.CurrentDomain.BaseDirectory))
+                    {
+                        // Бекап не пишется поверх работающего апдейтера (его сборок и открытого лога).
+                        continue;
+                    }
+
                     Log.Debug("Copying: '{0}' to '{1}'", entry, filePath);
                     File.Copy(entry, filePath, true);
                 }

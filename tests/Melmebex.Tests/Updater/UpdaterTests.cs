@@ -133,18 +133,21 @@ namespace Melmebex.Tests.Updater
         }
 
         [Fact]
-        public void FailingInstaller_RestoresBackupAndReturnsError()
+        public void FailingInstaller_RestoresBackupReturnsErrorAndStartsProgramAgain()
         {
             File.WriteAllText(Path.Combine(_new, "data.txt"), "new");
             Directory.CreateDirectory(Path.Combine(_new, "PMBAK.msi"));
             WriteProgram(Path.Combine(_new, "PMBAK.msi", "setup.exe"), "data.txt", " broken", 3);
             Zip();
 
-            Assert.Equal(eErrorRunningFile, RunUpdater(_zip, Path.Combine(_app, "App.exe")));
+            // Updater в папке программы (Updater/), как его запускает бизнес-логика
+            var updater = Path.Combine(_app, "Updater");
+            CopyUpdater(updater);
+            Assert.Equal(eErrorRunningFile, RunUpdaterFrom(Path.Combine(updater, "Melmebex.Updater.exe"), _zip, Path.Combine(_app, "App.exe")));
 
             Assert.Equal("old", Read("data.txt"));
-            Thread.Sleep(1000);
-            Assert.False(File.Exists(Path.Combine(_app, "started.txt")));
+            Assert.True(WaitFor("started.txt"));
+            Assert.Equal("1", Read("started.txt"));
         }
 
         [Fact]
