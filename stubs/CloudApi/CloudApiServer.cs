@@ -1,6 +1,6 @@
 // Stand-in for the cloud API that commands the cash desk (the vendor's server cannot be had here). Only what the
-// program calls: it hands out queued commands, each once, records the results the cash desk posts, and offers an
-// update zip. Commands come from QueueCommand or from *.json files dropped into <folder>/commands; each posted
+// program calls: it hands out queued commands, each once, records the results the cash desk posts, offers an
+// update zip and the fiscalization forms it was given. Commands come from QueueCommand or from *.json files dropped into <folder>/commands; each posted
 // result is kept in Results and written to <folder>/results.
 using System;
 using System.Collections.Generic;
@@ -20,6 +20,7 @@ namespace CloudApi
         private const string CommandsPath = "/api/devices/officeKKT/commands";
         private const string UpdatePath = "/v3/download/";
         private const string DownloadPath = "/download/";
+        private const string FiscalizationPath = "/api/devices/officeKKT/fiscalization/";
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _token;
@@ -27,6 +28,7 @@ namespace CloudApi
         private readonly object _lock = new object();
         private readonly Queue<JToken> _commands = new Queue<JToken>();
         private readonly List<JObject> _results = new List<JObject>();
+        private readonly Dictionary<string, JObject> _forms = new Dictionary<string, JObject>();
         private string _updateFile;
         private string _updateVersion;
 
@@ -74,6 +76,13 @@ namespace CloudApi
         {
             _updateVersion = version;
             _updateFile = zipFile;
+        }
+
+        /// <summary>Offers the fiscalization form under its id.</summary>
+        public void SetForm(string id, string json)
+        {
+            lock (_lock)
+                _forms[id] = JObject.Parse(json);
         }
 
         /// <summary>The result posted for the command, waiting for it up to the timeout.</summary>
@@ -162,6 +171,10 @@ namespace CloudApi
                         response.ContentLength64 = zip.Length;
                         response.OutputStream.Write(zip, 0, zip.Length);
                     }
+                    else if (request.HttpMethod == "GET" && path.StartsWith(FiscalizationPath) && TryGetForm(path.Substring(FiscalizationPath.Length), out var form))
+                    {
+                        Reply(response, form);
+                    }
                     else
                     {
                         response.StatusCode = (int)HttpStatusCode.NotFound;
@@ -192,6 +205,12 @@ namespace CloudApi
                 _commands.Clear();
                 return new JObject { ["result"] = commands };
             }
+        }
+
+        private bool TryGetForm(string id, out JObject form)
+        {
+            lock (_lock)
+                return _forms.TryGetValue(id, out form);
         }
 
         private void Record(JArray results)

@@ -242,7 +242,7 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
                     SettingsDataManager.Settings.BankProcessingSettings.SoftwareType=SelectedBankProcessing.Name=="IKSIS"?(SyvenexNewWaySelected ? Consts.SYVENEX_NEWWAY : Consts.SYVENEX_UNIPAY) : null;
                     SettingsDataManager.Settings.BankProcessingSettings.TerminalId = SelectedBankProcessing.Settings.TerminalId;
                     SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus = SelectedBankProcessing.State == eDeviceStatus.Ready;
-                    if (SelectedBankProcessing.ConnectionType==eConnectionType.connected)
+                    if ((SelectedBankProcessing.ConnectionType & eConnectionType.connected) != 0)
                     {
                         SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath = DeviceSettingsPath;
                     }

@@ -20,6 +20,7 @@ namespace Melmebex.Core.Enums
         COM = Com,
         TCP = Tcp,
         EMULATOR = Emulator,
-        connected = Com
+        // терминалы, которые читают файл настроек (ConnectionFilePath): COM, библиотека банка, консольная утилита
+        connected = Com | Driver | Console
     }
 }

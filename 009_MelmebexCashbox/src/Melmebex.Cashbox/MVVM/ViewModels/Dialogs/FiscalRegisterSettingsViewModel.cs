@@ -120,7 +120,8 @@ internal class FiscalRegisterSettingsViewModel : DialogWindowBase
     #region Commands
 
     /// <summary>
-    /// Проверка связи: новый экземпляр выбранного драйвера инициализируется введёнными настройками и освобождается
+    /// Проверка связи: работающий ФР бизнес-логики, если выбран он (Ping(true), как в диалоге банковского терминала);
+    /// иначе новый экземпляр выбранного драйвера инициализируется введёнными настройками и освобождается
     /// </summary>
     public RelayCommand PingCommand => _pingCommand ?? (_pingCommand = new RelayCommand(() =>
     {
@@ -130,17 +131,21 @@ internal class FiscalRegisterSettingsViewModel : DialogWindowBase
         var json = Settings.ToJson(false, false, false, true);
         Task.Factory.StartNew(() =>
         {
-            var device = Singleton<MelmebexBusinessLogic>.Instance.GetNewFiscalRegisterInstance(name);
+            var running = Singleton<MelmebexBusinessLogic>.Instance.FiscalRegister;
+            var device = running != null && name == SettingsDataManager.Settings.SelectedFiscalRegister
+                ? running
+                : Singleton<MelmebexBusinessLogic>.Instance.GetNewFiscalRegisterInstance(name);
             try
             {
-                PollDeviceInfo info = device.Init(false, json);
+                PollDeviceInfo info = device == running ? device.Ping(true) : device.Init(false, json);
                 ConnectionResult = info.Result
                     ? $"Всё ОК: {device.ModelName} № {device.SerialNumber}"
                     : "Не ОК \n" + (string.IsNullOrEmpty(info.Error) ? string.Empty : "Текст ошибки: " + info.Error);
             }
             finally
             {
-                device.Dispose();
+                if (device != running)
+                    device.Dispose();
             }
         }).ContinueWith(t => IsEnable = true);
     }));

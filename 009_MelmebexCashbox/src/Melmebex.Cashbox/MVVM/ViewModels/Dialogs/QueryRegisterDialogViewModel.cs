@@ -183,8 +183,9 @@ class QueryRegisterDialogViewModel : DialogWindowBase
                 }
             }
 
-            if (!(info.Value == eFiscalStatus.CloseShift && form.Type == RegistrationType.Registration
-                || info.Value == eFiscalStatus.OpenShift && form.Type != RegistrationType.Registration))
+            var shiftState = _register.GetFullInformation().ShiftState;
+            if (!(shiftState == eShiftState.Closed && form.Type == RegistrationType.Registration
+                || shiftState == eShiftState.Opened && form.Type != RegistrationType.Registration))
             {
                 Error = $"Попытка выполнить операцию \"{(form.Type == RegistrationType.Registration ? "открытие смены" : "закрытие смены")}\" "
                     + $"в состоянии фискального регистратора \"{info.Value.GetDescription()}\"";

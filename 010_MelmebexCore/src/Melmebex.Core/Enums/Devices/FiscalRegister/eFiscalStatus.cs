@@ -9,8 +9,6 @@ namespace Melmebex.Core.Enums.Devices.FiscalRegister
         ReadyForFiscalization = 1,
         FiscalMode = 3,
         PostFiscalMode = 7,
-        CloseShift = 16,
-        OpenShift = 17,
         ModeInternetNotConfigured = 18
     }
 }
