@@ -1,7 +1,7 @@
 // Stand-in for the cloud API that commands the cash desk (the vendor's server cannot be had here). Only what the
 // program calls: it hands out queued commands, each once, records the results the cash desk posts, offers an
-// update zip and the fiscalization forms it was given. Commands come from QueueCommand or from *.json files dropped into <folder>/commands; each posted
-// result is kept in Results and written to <folder>/results.
+// update zip and the fiscalization forms it was given. Commands come from QueueCommand or from *.json files dropped
+// into <folder>/commands; each posted result is kept in Results and written to <folder>/results.
 using System;
 using System.Collections.Generic;
 using System.IO;

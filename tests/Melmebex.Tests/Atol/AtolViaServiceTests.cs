@@ -61,7 +61,7 @@ namespace Melmebex.Tests.Atol
         /// <summary>Состояние ККТ стенда: лента, денежный ящик</summary>
         protected JObject Register => JObject.Parse(File.ReadAllText(StateFile));
 
-        protected static bool Wait(Func<bool> condition, int seconds = 30)
+        internal static bool Wait(Func<bool> condition, int seconds = 30)
         {
             var stopwatch = Stopwatch.StartNew();
             while (!condition() && stopwatch.Elapsed.TotalSeconds < seconds)

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CloudApi;
 using Melmebex.BusinessLogic.BusinessLogic;
 using Melmebex.Core.Helpers;
@@ -22,23 +20,16 @@ namespace Melmebex.Tests.Cashbox
     /// </summary>
     public class CashboxDialogTests
     {
-        private static bool Wait(Func<bool> condition)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (!condition() && stopwatch.Elapsed.TotalSeconds < 30)
-                Thread.Sleep(50);
-            return condition();
-        }
-
         [Fact]
         public void QueryRegister_PassesOnlyWithTheShiftStateTheFormAsksFor()
         {
             var register = new Melmebex.FiscalRegister.Emulator.FiscalRegisterEmulator();
             var logic = Singleton<MelmebexBusinessLogic>.Instance;
+            // клиент облачного API, который бизнес-логика создаёт в Init()
+            var apiClient = typeof(MelmebexBusinessLogic).GetProperty(nameof(MelmebexBusinessLogic.ApiClient));
             using (var api = new CloudApiServer(22380, "query-token", Path.Combine(Path.GetTempPath(), "melmebex-query-" + Guid.NewGuid().ToString("N"))))
             {
-                // клиент облачного API, который бизнес-логика создаёт в Init()
-                typeof(MelmebexBusinessLogic).GetProperty(nameof(MelmebexBusinessLogic.ApiClient)).SetValue(logic, new WebApiClient(api.Url, "query-token"));
+                apiClient.SetValue(logic, new WebApiClient(api.Url, "query-token"));
                 api.SetForm("form-1", "{\"success\": true, \"formId\": \"form-1\", \"status\": \"Executed\", \"type\": \"Registration\"}");
                 Assert.True(register.Init(false, new FiscalRegisterSettings
                 {
@@ -48,18 +39,18 @@ namespace Melmebex.Tests.Cashbox
                 {
                     // регистрация (открытие смены) - при закрытой смене
                     var passed = new QueryRegisterDialogViewModel(register, "form-1");
-                    Assert.True(Wait(() => passed.DialogResult == true || passed.HasError), passed.Error);
+                    Assert.True(LibraryHandlerTestBase.Wait(() => passed.DialogResult == true || passed.HasError), passed.Error);
                     Assert.True(passed.DialogResult);
 
                     Assert.True(register.OpenShift("Иванов", null, false, null).Success);
                     var refused = new QueryRegisterDialogViewModel(register, "form-1");
-                    Assert.True(Wait(() => refused.HasError));
+                    Assert.True(LibraryHandlerTestBase.Wait(() => refused.HasError));
                     Assert.StartsWith("Попытка выполнить операцию \"открытие смены\"", refused.Error);
                 }
                 finally
                 {
                     register.Dispose();
-                    typeof(MelmebexBusinessLogic).GetProperty(nameof(MelmebexBusinessLogic.ApiClient)).SetValue(logic, null);
+                    apiClient.SetValue(logic, null);
                 }
             }
         }
@@ -71,7 +62,7 @@ namespace Melmebex.Tests.Cashbox
             using (var dialog = new BankProcessingViewModel { BankProcessing = MagicConstants.Sberbank, DeviceSettingsPath = file })
             {
                 dialog.PingCommand.Execute(null);
-                Assert.True(Wait(() => dialog.ConnectionResult != null));
+                Assert.True(LibraryHandlerTestBase.Wait(() => dialog.ConnectionResult != null));
                 Assert.Equal("Всё ОК", dialog.ConnectionResult);
                 dialog.ConnectCommand.Execute(null);
             }
