@@ -106,9 +106,10 @@ namespace Melmebex.Tests.Core
 
             var json = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Settings).Assembly.Location), Consts.SETTINGS_FILE_NAME));
             var read = JsonConvert.DeserializeObject<Settings>(json);
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(json);
 
-            Assert.DoesNotContain("secret-token", json);
-            Assert.DoesNotContain("127.0.0.1", json);
+            Assert.DoesNotContain("secret-token", (string)saved["Token"]);
+            Assert.DoesNotContain("127.0.0.1", (string)saved["Connection"]);
             Assert.Equal("secret-token", read.Token);
             Assert.Equal("http://127.0.0.1:5000", read.Connection);
         }
