@@ -98,6 +98,7 @@ namespace Melmebex.Tests.Syvenex
         [Fact]
         public void Ping_reads_the_terminal_and_saves_its_result_as_the_connection_status()
         {
+            SettingsDataManager.Settings.BankProcessingSettings = null;
             var device = Start();
 
             Assert.True(device.Ping(true).Result);
