@@ -207,6 +207,16 @@ internal static class ByteConverter
 
 	public static string ToCompactHexString(this byte[] data)
 	{
-		return ToHexString(data).Replace("00", "").Replace("DD", "").Replace("DE", "").Replace("DF", "").Replace("E0", "").Replace("FF", "");
+		var result = new StringBuilder();
+		for (var i = 0; i < data.Length; i++)
+		{
+			var cur = data[i];
+			if (cur == 0x00 || cur == 0xDD || cur == 0xDE || cur == 0xDF || cur == 0xE0 || cur == 0xFF)
+				continue;
+
+			result.AppendFormat("{0:X02}", cur);
+		}
+
+		return result.ToString();
 	}
 }
