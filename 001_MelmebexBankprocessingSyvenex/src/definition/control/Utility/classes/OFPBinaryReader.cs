@@ -184,7 +184,7 @@ internal class Record
 		{
 			string s = Text;
 			decimal result;
-			if ( Decimal.TryParse( s, System.Globalization.NumberStyles.AllowDecimalPoint, null, out result ) )
+			if ( Decimal.TryParse( s, System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out result ) )
 				return result;
 			return 0.0M;
 		}
