@@ -59,11 +59,11 @@ namespace DualConnector
                         if (amount <= 0 || amount > authorised.Amount) return Deny(response, "13", "НЕВЕРНАЯ СУММА");
                         authorised.Amount = amount;
                         Book(authorised);
-                        return Approve(response, authorised, null);
+                        return Approve(response, authorised);
                     case Sale:
                         if (amount <= 0) return Deny(response, "13", "НЕВЕРНАЯ СУММА");
                         if (amount > funds) return Deny(response, "51", "НЕДОСТАТОЧНО СРЕДСТВ");
-                        return Approve(response, Authorise(Sale, amount, null), "00");
+                        return Approve(response, Authorise(Sale, amount, null));
                     case Cancel:
                     case Refund:
                         var original = batch.LastOrDefault(o => o.Booked && o.Code == Sale
@@ -72,7 +72,7 @@ namespace DualConnector
                         if (amount <= 0 || amount > original.Amount - original.Reversed) return Deny(response, "13", "НЕВЕРНАЯ СУММА");
                         var operation = Authorise(request.OperationCode, amount, original);
                         if (request.OperationCode == Cancel) Book(operation);
-                        return Approve(response, operation, "00");
+                        return Approve(response, operation);
                     case CloseBatch:
                         var closing = batch;
                         closedBatch = batch;
@@ -110,11 +110,11 @@ namespace DualConnector
             if (operation.Original != null) operation.Original.Reversed += operation.Amount;
         }
 
-        /// <summary>Одобрение: авторизация несёт код ответа хоста, завершение проходит в терминале без него; слип только у проведённой операции</summary>
-        private static ISAPacket Approve(ISAPacket response, Operation operation, string responseCode)
+        /// <summary>Одобрение с кодом ответа хоста 00, у авторизации и у её завершения; слип только у проведённой операции</summary>
+        private static ISAPacket Approve(ISAPacket response, Operation operation)
         {
             response.Status = StatusOk;
-            response.ResponseCodeHost = responseCode;
+            response.ResponseCodeHost = "00";
             response.TextResponse = "ОДОБРЕНО";
             response.Amount = operation.Amount.ToString();
             response.ReferenceNumber = operation.Rrn;

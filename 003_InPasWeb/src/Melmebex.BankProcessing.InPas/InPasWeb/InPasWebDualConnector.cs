@@ -281,6 +281,7 @@ namespace Melmebex.BankProcessing.InPas
                         {
                             if (string.IsNullOrEmpty(response.AuthorizationCode)) response.AuthorizationCode = authorizationCode;
                             if (string.IsNullOrEmpty(response.ReferenceNumber)) response.ReferenceNumber = request.ReferenceNumber;
+                            response.ProcessingFlag = request.ProcessingFlag;
                         }
                         var bpoResult = ParseCheckResult(response, commandId);
                         dcLink.FreeResources();
@@ -356,7 +357,9 @@ namespace Melmebex.BankProcessing.InPas
                 || result.ResponseCode == "85"
                 || result.ResponseCode == "91"
                 || result.ResponseCode == "XX")
-                && (operationType == eOperationCode.Sale || operationType == eOperationCode.Refund))
+                && (operationType == eOperationCode.Sale || operationType == eOperationCode.Refund)
+                && packet.ProcessingFlag != (int)eProcessingFlag.CardAuthorizedComplition
+                && packet.ProcessingFlag != (int)eProcessingFlag.CardAuthorizationReversal)
                 ConfirmOperation(operationType, result, commandId);
             else OnOperationChanged(operationType, result, status, packet, commandId);
             return result;
