@@ -101,7 +101,7 @@ namespace Melmebex.BankProcessing.Sberbank.External
         /// <summary>
         /// Следующий
         /// </summary>
-        [MarshalAs(UnmanagedType.LPStruct)] public IntPtr pNextItem;
+        [MarshalAs(UnmanagedType.SysInt)] public IntPtr pNextItem;
     }
 
     #endregion
