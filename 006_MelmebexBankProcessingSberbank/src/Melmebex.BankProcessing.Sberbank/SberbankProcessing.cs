@@ -156,7 +156,7 @@ internal class SberbankPaymentClient : IDisposable
             {
                 mCurrentLogger.Error("Job was cancelled by wait timeout");
                 mTaskCanceler.Cancel();
-                SetTerminalState(eCommandType.Payment, false);
+                paymentTask.Wait();
             }
         });
     }
@@ -174,7 +174,7 @@ internal class SberbankPaymentClient : IDisposable
             {
                 mCurrentLogger.Error("Job was cancelled by wait timeout");
                 mTaskCanceler.Cancel();
-                SetTerminalState(eCommandType.Payment, false);
+                slipPaymentTask.Wait();
             }
         });
     }
