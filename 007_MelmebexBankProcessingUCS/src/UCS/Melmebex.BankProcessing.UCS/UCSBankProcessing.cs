@@ -399,6 +399,7 @@ namespace Melmebex.BankProcessing.UCS
 					{
 						if (!closeReportAvaible)
 						{
+							OnOperationChanged(operation, commandId, new BankTransactionInfo { Error = GetError(lastResponse) });
 							return false;
 						}
 					}
