@@ -253,5 +253,17 @@ namespace Melmebex.Tests.BusinessLogic
             Assert.Equal("Error", (string)results[0]["status"]);
             Success(results[1]);
         }
+
+        [Fact]
+        public void CommandThatThrows_ResultsOfEarlierCommandsStillSent()
+        {
+            var poll = Guid.NewGuid();
+            _run.Api.QueueCommand(new JObject { ["command"] = "KKMPoll", ["id"] = poll }.ToString());
+            _run.Api.QueueCommand(new JObject { ["command"] = "PrintNonFiscalSlip", ["id"] = Guid.NewGuid() }.ToString());
+            if (_run.Settings.UseWebServer)
+                _run.Pull();
+
+            Success(_run.Api.WaitForResult(poll, TimeSpan.FromSeconds(30)));
+        }
     }
 }

@@ -204,6 +204,8 @@ namespace Melmebex.BusinessLogic.RemoteCommands
             }
 
             var results = new List<BaseCommandRequest>();
+            try
+            {
             while (_commands.Count > 0)
             {
                 var command = _commands.Dequeue();
@@ -359,7 +361,9 @@ namespace Melmebex.BusinessLogic.RemoteCommands
                     results.Add(result);
                 }
             }
-
+            }
+            finally
+            {
             foreach (var result in results)
             {
                 if (!string.IsNullOrEmpty(result?.Error))
@@ -370,6 +374,7 @@ namespace Melmebex.BusinessLogic.RemoteCommands
 
             var resultResponse = SendResultWithResponse(results, out bool sendResult);
             _commandsHandle(resultResponse);
+            }
         }
 
         /// <summary>
