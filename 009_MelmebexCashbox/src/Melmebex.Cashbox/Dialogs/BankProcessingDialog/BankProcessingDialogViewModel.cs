@@ -316,7 +316,7 @@ internal class PageProcessor : DialogWindowBase, IDisposable
     private void SaveCommandExecute()
     {
         _log.Info("SaveCommandExecute");
-        SettingsDataManager.Settings.BankProcessingSettings = _device.Settings;
+        SettingsDataManager.Settings.BankProcessingSettings = _device.Settings.ToJson().JsonToObject<BankProcessingSettings>();
         SettingsDataManager.SaveSettings();
         IsConfirmed = true;
         DialogResult = true;
