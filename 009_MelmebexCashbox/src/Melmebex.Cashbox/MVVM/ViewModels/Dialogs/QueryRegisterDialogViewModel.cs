@@ -161,7 +161,7 @@ class QueryRegisterDialogViewModel : DialogWindowBase
 
             var info = _register.GetFnState();
 
-            if (info == null || !info.Success || info.Value == null)
+            if (info == null || !info.Success || info.Value == null || info.Value == eFiscalStatus.Initialized)
             {
                 if (info?.Value == eFiscalStatus.Initialized)
                 {
