@@ -225,8 +225,16 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
                         {
                             info = SelectedBankProcessing?.Ping(true);
                         }
-                        ConnectionResult = info.Result ? "Всё ОК" : "Не ОК \n" + (string.IsNullOrEmpty(info.Error) ? string.Empty : "Текст ошибки: " + info.Error);
-                    }).ContinueWith(t => IsEnable = true);
+                        ConnectionResult = info != null && info.Result ? "Всё ОК" : "Не ОК \n" + (string.IsNullOrEmpty(info?.Error) ? string.Empty : "Текст ошибки: " + info.Error);
+                    }).ContinueWith(t =>
+                    {
+                        if (t.IsFaulted)
+                        {
+                            logger.Error(t.Exception, "Ошибка проверки подключения устройства");
+                            ConnectionResult = "Не ОК \n" + "Текст ошибки: " + t.Exception.GetBaseException().Message;
+                        }
+                        IsEnable = true;
+                    });
                 }));
         }
     }
@@ -239,12 +247,15 @@ internal class BankProcessingViewModel : DialogWindowBase, IDisposable
                 {
                     logger.Info("Нажатие на 'Закрыть'");
                     SettingsDataManager.Settings.BankProcessingSettings = new BankProcessingSettings();
-                    SettingsDataManager.Settings.BankProcessingSettings.SoftwareType=SelectedBankProcessing.Name=="IKSIS"?(SyvenexNewWaySelected ? Consts.SYVENEX_NEWWAY : Consts.SYVENEX_UNIPAY) : null;
-                    SettingsDataManager.Settings.BankProcessingSettings.TerminalId = SelectedBankProcessing.Settings.TerminalId;
-                    SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus = SelectedBankProcessing.State == eDeviceStatus.Ready;
-                    if ((SelectedBankProcessing.ConnectionType & eConnectionType.connected) != 0)
+                    if (SelectedBankProcessing != null)
                     {
-                        SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath = DeviceSettingsPath;
+                        SettingsDataManager.Settings.BankProcessingSettings.SoftwareType=SelectedBankProcessing.Name=="IKSIS"?(SyvenexNewWaySelected ? Consts.SYVENEX_NEWWAY : Consts.SYVENEX_UNIPAY) : null;
+                        SettingsDataManager.Settings.BankProcessingSettings.TerminalId = SelectedBankProcessing.Settings.TerminalId;
+                        SettingsDataManager.Settings.BankProcessingSettings.LastConnectionStatus = SelectedBankProcessing.State == eDeviceStatus.Ready;
+                        if ((SelectedBankProcessing.ConnectionType & eConnectionType.connected) != 0)
+                        {
+                            SettingsDataManager.Settings.BankProcessingSettings.ConnectionFilePath = DeviceSettingsPath;
+                        }
                     }
                     SettingsDataManager.Settings.BankProcessingSettings.ReconciliationType = IngenicoReconciliationType;
                     SettingsDataManager.Settings.SelectedBankProcessing = _selectedBankProcessing?.Name;
