@@ -66,7 +66,9 @@ namespace Melmebex.Core.Helpers
             try
             {
                 //удаляем старые документы
-                var countRemoved = Receipts.RemoveAll(ReceiptTimeOlder);
+                int countRemoved;
+                lock (_sync)
+                    countRemoved = Receipts.RemoveAll(ReceiptTimeOlder);
                 if (countRemoved > 0)
                 {
                     Logger.Debug($"Удалено {countRemoved} чеков из кэша");
@@ -126,6 +128,7 @@ namespace Melmebex.Core.Helpers
 
         public void AddDoc(SaleResult result, bool saveCacheImmediately = false)
         {
+            lock (_sync)
             if (result.Success
                 && Receipts.All(d => d.CommandId != result.CommandId && d.FdNumber != result.FdNumber))
             {
