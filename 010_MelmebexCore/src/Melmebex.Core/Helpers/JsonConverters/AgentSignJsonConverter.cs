@@ -20,7 +20,7 @@ namespace Melmebex.Core.Helpers.JsonConverters
                 {
                     var isParsingSuccess = Enum.TryParse(reader.Value.ToString().FirstLetterToUpper(), out eAgentSign fAgentSign);
                     if (isParsingSuccess) {
-                        frv |= fAgentSign;
+                        frv = (frv ?? eAgentSign.Undefined) | fAgentSign;
                     }
                     return frv;
                 }
