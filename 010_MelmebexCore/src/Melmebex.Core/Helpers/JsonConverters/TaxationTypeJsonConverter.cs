@@ -46,7 +46,7 @@ namespace Melmebex.Core.Helpers.JsonConverters
         {
             var enumString = value.ToString();
             var flags = enumString.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries);
-            var result = flags.Select(e => $"'{e.FirstCharToLowerCase()}'");
+            var result = flags.Select(e => $"\"{e.FirstCharToLowerCase()}\"");
             writer.WriteRawValue($@"[{ string.Join(", ", result)}]");
         }
         public override bool CanConvert(System.Type objectType)
