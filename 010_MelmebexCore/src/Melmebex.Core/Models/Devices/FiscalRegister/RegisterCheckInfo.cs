@@ -141,7 +141,7 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
                 return false;
             }
 
-            if (Type == eReceiptType.SELL_CORRECTION || Type == eReceiptType.BUY_CORRECTION)
+            if (IsCorrectionReceipt)
             {
                 if (CorrectionInfo == null)
                 {
