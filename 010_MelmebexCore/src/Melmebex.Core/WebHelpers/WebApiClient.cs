@@ -496,7 +496,7 @@ namespace Melmebex.Core.WebHelpers
 		            {
 		                timer.Elapsed += (e, timerEventArgs) => cancellationTokenSource.Cancel();
 
-		                response = Task.Factory.StartNew(() => _webApi.GetAsync(url, cancellationTokenSource.Token), cancellationTokenSource.Token).Result.Result;
+		                response = Task.Factory.StartNew(() => _webApi.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationTokenSource.Token), cancellationTokenSource.Token).Result.Result;
 
 		                if (response != null)
 		                {
@@ -506,11 +506,11 @@ namespace Melmebex.Core.WebHelpers
 		                    }
 		                    else
 		                    {
-		                        timer.Stop();
-
 		                        using (var httpPackageStream = new FileStream(destinationPath, FileMode.CreateNew))
 		                        {
-		                            response.Content.CopyToAsync(httpPackageStream).Wait();
+		                            var contentStream = response.Content.ReadAsStreamAsync().Result;
+		                            contentStream.CopyToAsync(httpPackageStream, 81920, cancellationTokenSource.Token).Wait();
+		                            timer.Stop();
 		                            return true;
 		                        }
 		                    }
