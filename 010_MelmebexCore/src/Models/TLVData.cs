@@ -118,13 +118,13 @@ namespace Melmebex.Core.Models.Devices.FiscalRegister
                         break;
                     case 2:
                     case 3:
-                        Value = BitConverter.ToUInt16(bytesInHexFormat, 5) / 100d;
-                        break;
                     case 4:
                     case 5:
                     case 6:
                     case 7:
-                        Value = BitConverter.ToUInt32(bytesInHexFormat, 5) / 100d;
+                        var amountBytes = new byte[8];
+                        Array.Copy(bytesInHexFormat, 5, amountBytes, 0, len);
+                        Value = BitConverter.ToUInt64(amountBytes, 0) / 100d;
                         break;
                     case 8:
                         Value = BitConverter.ToDouble(bytesInHexFormat, 5) / 100d;
