@@ -619,9 +619,9 @@ namespace Melmebex.Core.Helpers
                     }
                 }
 
-                if (registrationInfo.Device.RegistrationNumber != fiscalRegisterResult?.RegNumber)
+                if (registrationInfo.Device.RegistrationNumber != fiscalRegisterResult?.RegNumber?.TrimEnd('\0'))
                 {
-                    if (registrationInfo.Device.FnNumber != fiscalRegisterResult?.FnNumber)
+                    if (registrationInfo.Device.FnNumber != fiscalRegisterResult?.FnNumber?.TrimEnd('\0'))
                     {
                         error = "Номер ФН в данных регистрации " + registrationInfo.Device.FnNumber +
                                 " отличается от Номера ФН в настройках коннектора. " + fiscalRegisterResult.FnNumber +
