@@ -97,7 +97,7 @@ namespace Melmebex.FiscalRegister.Atol.Serialization.Models.Reports.Response
                 Total = this.Total,
                 CardAmount = this.CardAmount,
                 CashAmount = this.CashAmount,
-                FfdVersion = FfdVersion == 3 ? "1.1" : FfdVersion == 8 ? "1.2" : FfdVersion == 9 ? "1.05" : FfdVersion == 5 ? "1.2" : "1.2",
+                FfdVersion = FfdVersion == 3 ? "1.1" : FfdVersion == 8 ? "1.2" : FfdVersion == 9 ? "1.05" : FfdVersion == 5 ? "1.2" : FfdVersion == 2 ? "1.05" : FfdVersion == 1 ? "1.0" : "1.2",
                 ShiftNumber = ShiftNumber,
                 FdDate = FdDate,
                 RegNumber = RegNumber,
