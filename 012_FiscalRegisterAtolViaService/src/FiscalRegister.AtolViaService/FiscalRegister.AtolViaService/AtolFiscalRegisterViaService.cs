@@ -342,7 +342,7 @@ namespace Melmebex.FiscalRegister.AtolViaService
                         response.Data = resultObj.ConvertJObject<OkDataType>();
                     if (code != HttpStatusCode.OK)
                         response.Error = string.Format("HTTP {0}", code);
-                    if (code == HttpStatusCode.ServiceUnavailable)
+                    if (code == HttpStatusCode.ServiceUnavailable && request.Type != eCommandType.SetFiscalRegisterSettings)
                     {
                         log.Debug("Сервис обновлен. Выполнение повторного Init");
                         if (this.InternalRequest<PollDeviceInfo, CommunicationServiceRequest>(new CommunicationServiceRequest(eCommandType.SetFiscalRegisterSettings, Settings), out var initResult, 0))
