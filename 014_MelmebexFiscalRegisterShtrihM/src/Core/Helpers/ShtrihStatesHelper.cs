@@ -88,7 +88,7 @@ internal static class FiscalExtensions
 
         int result = 0;
         if (values.Length == IntConstants.ez(1))
-            return result;
+            return values[0];
 
         foreach (int value in values)
             result |= value;
