@@ -139,6 +139,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
         {
             var ECRStatus = GetEcrModes();
             string errorDescription = String.Empty;
+            readyStateError = null;
 
             if (ECRStatus.Item1 == eMode.ShiftExpired)
             {
@@ -148,10 +149,16 @@ namespace Melmebex.FiscalRegister.ShtrihM
             if (!InvokeDeviceFunction(driver.GetECRStatus, ref errorDescription, false, null))
             {
                 logger.Warn("Нет связи с ФР: " + errorDescription);
+                readyStateError = "Нет связи с ФР: " + errorDescription;
                 return false;
             }
             return (driver.IsFM24HoursOver);
         }
+
+        /// <summary>
+        /// Ошибка связи при последней проверке статуса
+        /// </summary>
+        private string readyStateError;
 
         /// <summary>
         /// Коды режима и подрежима ККМ
@@ -414,6 +421,11 @@ namespace Melmebex.FiscalRegister.ShtrihM
                     return false;
                 }
                 WaitUntilReady(15);
+            }
+            else if (readyStateError != null)
+            {
+                errorDescription = readyStateError;
+                return false;
             }
             return true;
         }
