@@ -205,6 +205,7 @@ namespace Melmebex.Tests.ShtrihM
             };
             var check = _fr.PreRegistrationChecks(form);
             Assert.True(check.Success, check.Error);
+            Assert.StartsWith("* Для выполнения перерегистрации", check.Error);
 
             var doc = _fr.Registration(form);
             Assert.True(doc.Success, doc.Error);

@@ -252,7 +252,7 @@ namespace Melmebex.FiscalRegister.ShtrihM
 					BaseFiscalRegisterResult result = new BaseFiscalRegisterResult();
 					deviceFfdVersion = ReadFnValue(13, 1, 13);
 					result.FfdVersion = GetFfdVersionName(deviceFfdVersion);
-					if (registrationInfo.Type == RegistrationType.Registration)
+					if (registrationInfo.Type == RegistrationType.Reregistration)
 					{
 						if (result.FfdVersionValue == eFfdMode.Ffd110 && registrationInfo.Parameters.FfdVersionEnum < eFfdVersion.ffd1_05 ||
 						   result.FfdVersionValue < eFfdMode.Ffd110 && registrationInfo.Parameters.FfdVersionEnum == eFfdVersion.ffd1_05)
