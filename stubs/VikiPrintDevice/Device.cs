@@ -346,9 +346,9 @@ namespace VikiPrintDevice
                 tags.Add(Tlv.Money(1020, total));
                 tags.Add(Tlv.Money(1031, cashPaid));
                 tags.Add(Tlv.Money(1081, closing.Payments.Where(p => p.Type == 1).Sum(p => p.Amount)));
-                tags.Add(Tlv.Money(1215, closing.Payments.Where(p => p.Type == 106).Sum(p => p.Amount)));
+                tags.Add(Tlv.Money(1215, closing.Payments.Where(p => p.Type == 13).Sum(p => p.Amount)));
                 tags.Add(Tlv.Money(1216, closing.Payments.Where(p => p.Type == 14).Sum(p => p.Amount)));
-                tags.Add(Tlv.Money(1217, closing.Payments.Where(p => p.Type != 0 && p.Type != 1 && p.Type != 14 && p.Type != 106).Sum(p => p.Amount)));
+                tags.Add(Tlv.Money(1217, closing.Payments.Where(p => p.Type != 0 && p.Type != 1 && p.Type != 14 && p.Type != 13).Sum(p => p.Amount)));
                 if (closing.Attribute != null)
                     tags.Add(Tlv.String(1192, closing.Attribute));
                 if (f.Length > 7 && f[7] != "")

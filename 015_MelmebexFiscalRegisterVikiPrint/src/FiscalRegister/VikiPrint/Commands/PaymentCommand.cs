@@ -34,7 +34,7 @@ internal class PaymentCommand : PrintCommand
             case ePaymentType.Electronic:
                 return 1;
             case ePaymentType.AdvancePayment:
-                return 106;
+                return 13;
             case ePaymentType.Credit:
                 return 14;
             case ePaymentType.CreditPayment:
