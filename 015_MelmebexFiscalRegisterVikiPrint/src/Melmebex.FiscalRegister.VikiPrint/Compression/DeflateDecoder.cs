@@ -362,8 +362,15 @@ internal sealed class DeflateDecoder
 
         internal void ReadBytes(byte[] data, int offset, int count)
         {
-            int read = stream.Read(data, offset, count);
-            bitsRead += read << 3;
+            int total = 0;
+            while (total < count)
+            {
+                int read = stream.Read(data, offset + total, count - total);
+                if (read <= 0)
+                    throw new EndOfStreamException();
+                total += read;
+            }
+            bitsRead += (long)total << 3;
         }
     }
 
