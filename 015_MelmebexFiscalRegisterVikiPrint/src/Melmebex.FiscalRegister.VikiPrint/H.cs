@@ -61,7 +61,7 @@ internal class ReplyData
 		}
 		StatusCode eErrorCode = (StatusCode)res;
 
-		Message = Encoding.GetEncoding(ResourceStrings.GetString(34493)).GetString(Packet.Data, i + 1, Packet.Data.Length - (i + 2));
+		Message = Encoding.GetEncoding(ResourceStrings.GetString(34493)).GetString(Packet.Data, i + 1, Math.Max(0, Packet.Data.Length - (i + 2)));
 
 		switch (eErrorCode)
 		{
