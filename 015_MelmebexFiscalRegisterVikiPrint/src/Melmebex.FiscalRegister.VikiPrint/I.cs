@@ -63,23 +63,23 @@ internal class StatusReport
 		ValidationState = (eMarkingCodeValidationState)__ValidationState;
 
 		int __IsValid;
-		if (!TryParse(fields[2], out __IsValid)) return;
+		if (fields.Length <= 2 || !TryParse(fields[2], out __IsValid)) return;
 		IsValid = __IsValid == 1;
 
 		int __Checksum;
-		if (!TryParse(fields[3], out __Checksum)) return;
+		if (fields.Length <= 3 || !TryParse(fields[3], out __Checksum)) return;
 		Checksum = __Checksum;
 
 		int __Code;
-		if (!TryParse(fields[4], out __Code)) return;
+		if (fields.Length <= 4 || !TryParse(fields[4], out __Code)) return;
 		Code = __Code;
 
 		int __Level;
-		if (!TryParse(fields[5], out __Level)) return;
+		if (fields.Length <= 5 || !TryParse(fields[5], out __Level)) return;
 		Level = __Level;
 
 		int __FillState;
-		if (!TryParse(fields[6], out __FillState)) return;
+		if (fields.Length <= 6 || !TryParse(fields[6], out __FillState)) return;
 		FillState = (eNotificationStorageFillState)__FillState;
 	}
 
