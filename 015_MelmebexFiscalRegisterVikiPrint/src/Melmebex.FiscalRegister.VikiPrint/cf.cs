@@ -101,6 +101,8 @@ internal abstract class SerialPortBase : IStreamProcessor, IDisposable
 
             Console.WriteLine(string.Format("ReadBytes({0}, {1} ms", type, s.ElapsedMilliseconds));
             stringBuilder.AddRange(buffer);
+            while ((buffer = ReadBytes(PollDelayMs, 127)).Length > 0)
+                stringBuilder.AddRange(buffer);
             return FiscalMessage.Create(type, stringBuilder.ToArray());
         }
         Logger.Log(verbose ? LogLevel.Trace : LogLevel.Debug, "No response received: TIMEOUT");
