@@ -86,7 +86,7 @@ class FiscalResponse
             return;
         }
 
-        this.Payload = System.Text.Encoding.GetEncoding(ResourceStrings.GetString(36784)).GetString(this.Frame.Data, pos + 1, this.Frame.Data.Length - (pos + 2));
+        this.Payload = System.Text.Encoding.GetEncoding(ResourceStrings.GetString(36784)).GetString(this.Frame.Data, pos + 1, Math.Max(0, this.Frame.Data.Length - (pos + 2)));
 
         switch (code)
         {
