@@ -141,7 +141,7 @@ internal class ResponseParser
 		}
 
 
-		var splitted = allString.Split((char)0xFF);
+		var splitted = allString.Split(Encoding.GetEncoding(1251).GetChars(new byte[] { 0xFF })[0]);
 		if (splitted.Length <= 1)
 		{
 			return;
