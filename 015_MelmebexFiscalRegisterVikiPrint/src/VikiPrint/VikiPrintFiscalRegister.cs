@@ -145,7 +145,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 					RunCheckTask();
 				}
 
-				if (Settings.ReleaseConnection)
+				if (Settings.ReleaseConnection && this.connection != null)
 					this.connection.CanRead();
 
 				IsInitialized = true;
