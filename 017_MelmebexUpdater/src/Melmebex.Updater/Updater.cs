@@ -426,7 +426,10 @@ namespace Melmebex.Updater
 
                 Log.Info("Start to backup; target folder: '" + backupPath + "'");
                 
-                this.CopyFolder(path, backupPath);
+                if (!this.CopyFolder(path, backupPath))
+                {
+                    return eResult.eErrorCopyingFile;
+                }
 
                 return eResult.eSuccess;
             }
@@ -510,7 +513,11 @@ namespace Melmebex.Updater
                         Log.Info("\r\nОбнаружен файл для запуска: " + exeFileName);
 
                         process = Process.Start(exeFileName);
-                        process.WaitForExit(300000);
+                        if (!process.WaitForExit(300000))
+                        {
+                            process.Kill();
+                            process.WaitForExit();
+                        }
                         Log.Debug(string.Format("Файл '{0}' выполнен, код выхода: {1}", exeFileName, process.ExitCode));
 
                         if (process.ExitCode != 0)
@@ -521,7 +528,7 @@ namespace Melmebex.Updater
                 }
 
                 var path = this.clientPath;
-                var results = Path.GetFullPath(!this.isSelfUpdate ? Path.GetDirectoryName(path) : Directory.GetParent(Path.GetDirectoryName(path)).FullName);
+                var results = Path.GetFullPath(!this.isSelfUpdate || !runInstallers ? Path.GetDirectoryName(path) : Directory.GetParent(Path.GetDirectoryName(path)).FullName);
                 foreach (
                     var entry in
                         Directory.GetDirectories(sourceFolder, "*", SearchOption.AllDirectories))
@@ -799,9 +806,9 @@ namespace Melmebex.Updater
 
                 if (values.Contains("BuildNumber"))
                 {
-                    key.SetValue("BuildNumber", version.FileMajorPart, RegistryValueKind.DWord);
+                    key.SetValue("BuildNumber", version.FileBuildPart, RegistryValueKind.DWord);
                     Log.Debug(string.Format("Запись ключа BuildNumber исполнена {0}",
-                        version.FileMajorPart));
+                        version.FileBuildPart));
                 }
 
                 if (values.Contains("KeyMajor"))
