@@ -49,7 +49,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                 }
                 finally
                 {
-                    if (Settings.ReleaseConnection)
+                    if (Settings.ReleaseConnection && connection != null)
                         connection.CanRead();
                 }
             }

@@ -381,7 +381,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 						ClearPrintFlags();
 					}
 
-					if (Settings.ReleaseConnection)
+					if (Settings.ReleaseConnection && this.connection != null)
 						this.connection.CanRead();
 				}
 			}
@@ -437,7 +437,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 					return new BaseFiscalRegisterResult() { Error = "Неизвестный формат данных: " + ex.Message };
 				} finally
 				{
-					if (Settings.ReleaseConnection)
+					if (Settings.ReleaseConnection && this.connection != null)
 						this.connection.CanRead();
 				}
 			}

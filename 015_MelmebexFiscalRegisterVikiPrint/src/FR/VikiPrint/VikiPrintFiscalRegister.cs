@@ -42,7 +42,7 @@ namespace Melmebex.FiscalRegister.VikiPrint {
                     logger.Warn( ex, "" );
                     result.Error = "Ошибка при выполнении команды: " + ex.Message;
                 } finally {
-                    if( Settings.ReleaseConnection )
+                    if( Settings.ReleaseConnection && connection != null )
                         connection.CanRead();
                 }
             }
@@ -83,7 +83,7 @@ namespace Melmebex.FiscalRegister.VikiPrint {
                     result.Error = "Ошибка при выполнении команды: " + ex.Message;
                 }
                 finally {
-                    if (Settings.ReleaseConnection)
+                    if (Settings.ReleaseConnection && connection != null)
                         connection.CanRead();
                 }
             }
@@ -150,7 +150,7 @@ namespace Melmebex.FiscalRegister.VikiPrint {
                 result = new OfdExchangeStatusResult { Error = "Ошибка при выполнении команды: " + ex.Message };
 
             } finally {
-                if( Settings.ReleaseConnection )
+                if( Settings.ReleaseConnection && connection != null )
                     connection.CanRead();
             }
         }

@@ -53,7 +53,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 			    }
 			    finally
 			    {
-			        if (Settings.ReleaseConnection)
+			        if (Settings.ReleaseConnection && connection != null)
 			        {
 			            connection.CanRead();
 			        }
@@ -106,7 +106,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 			    }
 			    finally
 			    {
-			        if (Settings.ReleaseConnection)
+			        if (Settings.ReleaseConnection && connection != null)
 			        {
 			            connection.CanRead();  
 			        }
@@ -158,7 +158,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 			    }
 			    finally
 			    {
-			        if (Settings.ReleaseConnection)
+			        if (Settings.ReleaseConnection && connection != null)
 			        {
 			            connection.CanRead(); 
 			        }
@@ -426,7 +426,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 			    }
 			    finally
 			    {
-			        if (Settings.ReleaseConnection)
+			        if (Settings.ReleaseConnection && connection != null)
 			        {
 			            connection.CanRead();
 			        }

@@ -71,7 +71,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -115,7 +115,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -155,7 +155,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -229,7 +229,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -363,7 +363,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				finally
 				{
 					if (!registrationInfo.Print) ClearPrintFlags();
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}

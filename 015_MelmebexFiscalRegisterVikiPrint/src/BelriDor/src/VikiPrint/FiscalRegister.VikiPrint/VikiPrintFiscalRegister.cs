@@ -131,7 +131,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                 }
                 finally
                 {
-                    if (Settings.ReleaseConnection)
+                    if (Settings.ReleaseConnection && connection != null)
                         connection.CanRead();
                 }
             }
@@ -380,7 +380,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                 }
                 finally
                 {
-                    if (Settings.ReleaseConnection)
+                    if (Settings.ReleaseConnection && connection != null)
                         connection.CanRead();
                 }
             }
