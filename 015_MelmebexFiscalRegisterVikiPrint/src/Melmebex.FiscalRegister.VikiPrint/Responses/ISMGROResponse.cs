@@ -98,7 +98,7 @@ internal class StatusInfo
                     .GetString(
                         Response.Data,
                         delimiterPosition + 1,
-                        Response.Data.Length - (delimiterPosition + 2));
+                        Math.Max(0, Response.Data.Length - (delimiterPosition + 2)));
 
                 int tmpVal;
                 if (int.TryParse(code, out tmpVal))
