@@ -1,20 +1,17 @@
-using pnjhb = Melmebex.FiscalRegister.Mercury.OwnerInfo;
-using pnjhf = Melmebex.FiscalRegister.Mercury.RequestWithLogin;
-using pnjhp = global::UserAttribute;
-using pnjhq = Melmebex.FiscalRegister.Mercury.FnKktInfo;
+using Melmebex.FiscalRegister.Mercury;
 
-internal class RegistrationRequest : pnjhf
+internal class RegistrationRequest : RequestWithLogin
 {
     private System.DateTime dateTime;
-    private pnjhb owner;
-    private pnjhq kkt;
+    private OwnerInfo owner;
+    private FnKktInfo kkt;
     private OfdInfo ofd;
     private OismInfo oism;
     private int[] taxSystems;
     private int[] agentTypes;
     private string senderEmail;
     private string siteFns;
-    private pnjhp orAttribute;
+    private UserAttribute orAttribute;
     private System.Nullable<int> mlxwyValue;
 [Newtonsoft.Json.JsonPropertyAttribute("dateTime")]
     public System.DateTime DateTime
@@ -29,7 +26,7 @@ internal class RegistrationRequest : pnjhf
         }
     }
 [Newtonsoft.Json.JsonPropertyAttribute("owner")]
-    public pnjhb Owner
+    public OwnerInfo Owner
     {
         get
         {
@@ -41,7 +38,7 @@ internal class RegistrationRequest : pnjhf
         }
     }
 [Newtonsoft.Json.JsonPropertyAttribute("kkt")]
-    public pnjhq Kkt
+    public FnKktInfo Kkt
     {
         get
         {
@@ -125,7 +122,7 @@ internal class RegistrationRequest : pnjhf
         }
     }
 [Newtonsoft.Json.JsonPropertyAttribute("orAttribute")]
-    public pnjhp OrAttribute
+    public UserAttribute OrAttribute
     {
         get
         {

@@ -1,6 +1,6 @@
-using pnjhe = Melmebex.FiscalRegister.Mercury.RequestWithAuth;
+using Melmebex.FiscalRegister.Mercury;
 
-internal class MarkCodeCheckRequest : pnjhe
+internal class MarkCodeCheckRequest : RequestWithAuth
 {
     private string markCode;
     private int plannedStatus;

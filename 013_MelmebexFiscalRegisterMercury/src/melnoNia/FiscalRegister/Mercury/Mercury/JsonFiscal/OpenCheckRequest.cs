@@ -1,6 +1,6 @@
-using pnjhf = Melmebex.FiscalRegister.Mercury.RequestWithLogin;
+using Melmebex.FiscalRegister.Mercury;
 
-internal class OpenCheckRequest : pnjhf
+internal class OpenCheckRequest : RequestWithLogin
 {
     private Melmebex.FiscalRegister.Mercury.Enums.eCheckType checkType;
     private Melmebex.FiscalRegister.Mercury.Enums.eTaxSystem taxSystem;

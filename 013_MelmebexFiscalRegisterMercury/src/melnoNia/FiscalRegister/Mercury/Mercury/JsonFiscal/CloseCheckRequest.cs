@@ -1,6 +1,6 @@
-using pnjhe = Melmebex.FiscalRegister.Mercury.RequestWithAuth;
+using Melmebex.FiscalRegister.Mercury;
 
-internal class CloseCheckRequest : pnjhe
+internal class CloseCheckRequest : RequestWithAuth
 {
     private string sendCheckTo;
     private string addInfo;

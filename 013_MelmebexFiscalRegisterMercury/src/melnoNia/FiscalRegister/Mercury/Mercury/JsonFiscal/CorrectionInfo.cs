@@ -29,7 +29,7 @@ internal class CorrectionInfo
         }
     }
 [Newtonsoft.Json.JsonPropertyAttribute("causeDocDate")]
-[Newtonsoft.Json.JsonConverter(typeof(pnjii), "yyyy-MM-dd")]
+[Newtonsoft.Json.JsonConverter(typeof(DateFormatConverter), "yyyy-MM-dd")]
     public System.DateTime CauseDocDate
     {
         get

@@ -1,0 +1,7 @@
+internal class DateFormatConverter : Newtonsoft.Json.Converters.IsoDateTimeConverter
+{
+    public DateFormatConverter(string format)
+    {
+        DateTimeFormat = format;
+    }
+}

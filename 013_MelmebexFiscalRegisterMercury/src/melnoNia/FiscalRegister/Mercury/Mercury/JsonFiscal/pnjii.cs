@@ -1,7 +1,0 @@
-internal class pnjii : Newtonsoft.Json.Converters.IsoDateTimeConverter
-{
-    public pnjii(string format)
-    {
-        DateTimeFormat = format;
-    }
-}
