@@ -21,21 +21,21 @@ internal static class FiscalExtensions
         Permissions result = default;
 
         if (regParams.Encryption)
-            result |= (Permissions)IntConstants.ez(1);
+            result |= (Permissions)IntConstants.Get(1);
         if (regParams.OfflineMode)
-            result |= (Permissions)IntConstants.ez(2);
+            result |= (Permissions)IntConstants.Get(2);
 
         if (!string.IsNullOrEmpty(regParams.AutoMode))
-            result |= (Permissions)IntConstants.ez(3);
+            result |= (Permissions)IntConstants.Get(3);
 
         if (regParams.Service)
-            result |= (Permissions)IntConstants.ez(4);
+            result |= (Permissions)IntConstants.Get(4);
 
         if (regParams.Bso)
-            result |= (Permissions)IntConstants.ez(5);
+            result |= (Permissions)IntConstants.Get(5);
 
         if (regParams.Internet)
-            result |= (Permissions)IntConstants.ez(6);
+            result |= (Permissions)IntConstants.Get(6);
 
         return result;
     }
@@ -45,19 +45,19 @@ internal static class FiscalExtensions
         Options result = default;
 
         if (regParams.Excise)
-            result |= (Options)IntConstants.ez(1);
+            result |= (Options)IntConstants.Get(1);
         if (regParams.Gambling)
-            result |= (Options)IntConstants.ez(2);
+            result |= (Options)IntConstants.Get(2);
         if (regParams.Lottery)
-            result |= (Options)IntConstants.ez(3);
+            result |= (Options)IntConstants.Get(3);
         if (regParams.MachineInstallation)
-            result |= (Options)IntConstants.ez(4);
+            result |= (Options)IntConstants.Get(4);
         if (regParams.Marking)
-            result |= (Options)IntConstants.ez(5);
+            result |= (Options)IntConstants.Get(5);
         if (regParams.PawnShop)
-            result |= (Options)IntConstants.ez(6);
+            result |= (Options)IntConstants.Get(6);
         if (regParams.Insurance)
-            result |= (Options)IntConstants.ez(7);
+            result |= (Options)IntConstants.Get(7);
 
         return result;
     }
@@ -66,17 +66,17 @@ internal static class FiscalExtensions
     {
         RegistrationReason reason = regReason.Value;
 
-        if ((int)reason == IntConstants.ez(8))
-            return (Phase)IntConstants.ez(1);
+        if ((int)reason == IntConstants.Get(8))
+            return (Phase)IntConstants.Get(1);
 
         if (reason == 0)
-            return (Phase)IntConstants.ez(2);
+            return (Phase)IntConstants.Get(2);
 
-        if ((int)reason == IntConstants.ez(1))
-            return (Phase)IntConstants.ez(8);
+        if ((int)reason == IntConstants.Get(1))
+            return (Phase)IntConstants.Get(8);
 
-        if ((int)reason == IntConstants.ez(2))
-            return (Phase)IntConstants.ez(3);
+        if ((int)reason == IntConstants.Get(2))
+            return (Phase)IntConstants.Get(3);
 
         return default;
     }
@@ -87,7 +87,7 @@ internal static class FiscalExtensions
             return 0;
 
         int result = 0;
-        if (values.Length == IntConstants.ez(1))
+        if (values.Length == IntConstants.Get(1))
             return values[0];
 
         foreach (int value in values)
@@ -97,24 +97,24 @@ internal static class FiscalExtensions
     }
 
     public static Token ToBarcodeSymbology(this eBarcodeType barcodeType) =>
-        ((int)barcodeType - IntConstants.ez(1)) switch
+        ((int)barcodeType - IntConstants.Get(1)) switch
         {
-            0 => (Token)IntConstants.ez(2),
-            1 => (Token)IntConstants.ez(3),
-            2 => (Token)IntConstants.ez(4),
-            3 => (Token)IntConstants.ez(8),
-            4 => (Token)IntConstants.ez(9),
-            _ => (Token)IntConstants.ez(10)
+            0 => (Token)IntConstants.Get(2),
+            1 => (Token)IntConstants.Get(3),
+            2 => (Token)IntConstants.Get(4),
+            3 => (Token)IntConstants.Get(8),
+            4 => (Token)IntConstants.Get(9),
+            _ => (Token)IntConstants.Get(10)
         };
 
     public static Status ToBarcodeKind(this eBarcodeType printType)
     {
-        if ((int)printType == IntConstants.ez(2))
-            return (Status)IntConstants.ez(11);
+        if ((int)printType == IntConstants.Get(2))
+            return (Status)IntConstants.Get(11);
 
-        if ((int)printType == IntConstants.ez(8))
-            return (Status)IntConstants.ez(1);
+        if ((int)printType == IntConstants.Get(8))
+            return (Status)IntConstants.Get(1);
 
-        return (Status)IntConstants.ez(10);
+        return (Status)IntConstants.Get(10);
     }
 }

@@ -16,6 +16,4 @@ internal static class IntConstants
     };
 
     public static int Get(int id) => values[id];
-
-    public static int ez(int id) => values[id];
 }
