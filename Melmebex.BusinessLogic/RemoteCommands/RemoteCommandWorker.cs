@@ -206,174 +206,174 @@ namespace Melmebex.BusinessLogic.RemoteCommands
             var results = new List<BaseCommandRequest>();
             try
             {
-            while (_commands.Count > 0)
-            {
-                var command = _commands.Dequeue();
-
-                logger.Info($"В обработку команда: Id {command.Id} Тип {command.CommandType}, команда {command.ToJson()}");
-                LastCommandDateTime = DateTime.Now;
-                IsCommandProcessing = true;
-
-                BaseCommandRequest result = null;
-
-                var fiscalRegisterSettings = MelmebexBusinessLogic.Instance.FiscalRegister?.Settings;
-                if (fiscalRegisterSettings == null || fiscalRegisterSettings.ReleaseConnection && command.Settings?.FreePortAfterOperation == false)
+                while (_commands.Count > 0)
                 {
-                    result = new BaseCommandRequest
+                    var command = _commands.Dequeue();
+
+                    logger.Info($"В обработку команда: Id {command.Id} Тип {command.CommandType}, команда {command.ToJson()}");
+                    LastCommandDateTime = DateTime.Now;
+                    IsCommandProcessing = true;
+
+                    BaseCommandRequest result = null;
+
+                    var fiscalRegisterSettings = MelmebexBusinessLogic.Instance.FiscalRegister?.Settings;
+                    if (fiscalRegisterSettings == null || fiscalRegisterSettings.ReleaseConnection && command.Settings?.FreePortAfterOperation == false)
                     {
-                        Error = fiscalRegisterSettings == null ? "Не инициализирован ФР " : $"Данная ККТ недоступна, другой потребитель занял порт. Повторите попытку позднее.",
-                        FinishedAt = DateTime.Now,
-                        Id = command.Id,
-                        Status = eCommandStatus.Error
-                    };
-
-                    results.Add(result);
-                    continue;
-                }
-
-                switch (command.CommandType)
-                {
-                    case eCommandType.KKMPoll:
-                        result = MelmebexBusinessLogic.Instance.FiscalRegister.GetFullInformation()?.GetKKMInfoRequest(command.Id, MelmebexBusinessLogic.Instance.BankProcessing?.Name);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.RegisterCheck:
-                        var requestCheck = (RegisterCheckInfo)command;
-                        var registerResult = MelmebexBusinessLogic.Instance.FiscalRegister.RegisterCheck(requestCheck);
-                        if (registerResult != null && registerResult.Any())
+                        result = new BaseCommandRequest
                         {
-                            var registerResults = registerResult.Select(e => e.GetRegisterReceiptRequest(e.CommandId));
-                            results.AddRange(registerResults);
-                        }
-                        IsCommandProcessing = false;
-                        break;
+                            Error = fiscalRegisterSettings == null ? "Не инициализирован ФР " : $"Данная ККТ недоступна, другой потребитель занял порт. Повторите попытку позднее.",
+                            FinishedAt = DateTime.Now,
+                            Id = command.Id,
+                            Status = eCommandStatus.Error
+                        };
 
-                    case eCommandType.OpenShift:
-                        var openShift = (OpenCloseShiftCommandResponse)command;
-                        result = MelmebexBusinessLogic.Instance.FiscalRegister.OpenShift(openShift.CashierName, openShift.CashierInn, openShift.Print, command.Settings?.CheckTimeDifference)?.GetFiscalOperationResultByLiteStatus(command.Id);
-                        IsCommandProcessing = false;
-                        break;
+                        results.Add(result);
+                        continue;
+                    }
 
-                    case eCommandType.CloseShift:
-                        var closeShift = (OpenCloseShiftCommandResponse)command;
-                        var closeShiftResult = MelmebexBusinessLogic.Instance.FiscalRegister.CloseShift(closeShift.CashierName, closeShift.CashierInn, closeShift.Print, command.Settings?.CheckTimeDifference);
-                        result = closeShiftResult?.GetCloseShiftRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.XReport:
-                        var xReport = MelmebexBusinessLogic.Instance.FiscalRegister.XReport();
-                        result = xReport.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.CashIn:
-                        var paymentIn = (CashInOutComeCommandResponse)command;
-                        var cashIn = MelmebexBusinessLogic.Instance.FiscalRegister.CashIncome(paymentIn.Amount, paymentIn.CashierName, paymentIn.CashierInn);
-                        result = cashIn.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.CashOut:
-                        var paymentOut = (CashInOutComeCommandResponse)command;
-                        var cashOutcome = MelmebexBusinessLogic.Instance.FiscalRegister.CashOutcome(paymentOut.Amount, paymentOut.CashierName, paymentOut.CashierInn);
-                        result = cashOutcome.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.PrintDuplicateCheck:
-                        var duplicateCheck = (PrintDocumentByNumberCommandResponse)command;
-                        var printDuplicate = MelmebexBusinessLogic.Instance.FiscalRegister.PrintDocumentByNumber(duplicateCheck.FdNumber);
-                        result = printDuplicate.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.PrintNonFiscalCheck:
-                        var printNonFiscalCheck = (PrintNonFiscalCommandResponse)command;
-                        var fiscalRegister = MelmebexBusinessLogic.Instance.FiscalRegister;
-                        var printInfos = new List<PrintInfo>();
-                        var printInfo = new PrintInfo { Content = printNonFiscalCheck.Text, Font = printNonFiscalCheck.Font != default ? printNonFiscalCheck.Font : (MelmebexBusinessLogic.Instance.BankProcessing?.Settings?.FontType ?? 1), DelayBetweenPrint = 0, WrapType = printNonFiscalCheck.Wrap == eWrapType.WrapString ? eWrapType.WrapWord : printNonFiscalCheck.Wrap, Align = printNonFiscalCheck.Alignment, PrintType = ePrintType.SimpleText };
-                        printInfos.Add(printInfo);
-                        var printNoFiscal = fiscalRegister.PrintNonFiscal(printInfos);
-                        result = printNoFiscal.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
-
-                    case eCommandType.PrintNonFiscalSlip:
-                        var printNonFiscalSlip = (PrintSlipCommandResponse)command;
-
-                        if (!printNonFiscalSlip.BarcodesIsValid(out var printError))
-                        {
-                            result = printError.GetBaseFiscalRegisterRequest(command.Id);
+                    switch (command.CommandType)
+                    {
+                        case eCommandType.KKMPoll:
+                            result = MelmebexBusinessLogic.Instance.FiscalRegister.GetFullInformation()?.GetKKMInfoRequest(command.Id, MelmebexBusinessLogic.Instance.BankProcessing?.Name);
                             IsCommandProcessing = false;
                             break;
-                        }
 
-                        var barcodePrints = MelmebexBusinessLogic.Instance.FiscalRegister.PrintNonFiscal(printNonFiscalSlip.Items.Select(item => new PrintInfo
-                        {
-                            Content = item.Content,
-                            DelayBetweenPrint = 0,
-                            Font = item.Font != 0 ? item.Font : (MelmebexBusinessLogic.Instance.BankProcessing?.Settings?.FontType ?? 1),
-                            WrapType = item.Wrap,
-                            Align = item.Alignment,
-                            BarcodeType = item.BarcodeType,
-                            PrintType = item.Type,
-                            Cut = item.Cut
-                        }).ToList());
-                        result = barcodePrints.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
+                        case eCommandType.RegisterCheck:
+                            var requestCheck = (RegisterCheckInfo)command;
+                            var registerResult = MelmebexBusinessLogic.Instance.FiscalRegister.RegisterCheck(requestCheck);
+                            if (registerResult != null && registerResult.Any())
+                            {
+                                var registerResults = registerResult.Select(e => e.GetRegisterReceiptRequest(e.CommandId));
+                                results.AddRange(registerResults);
+                            }
+                            IsCommandProcessing = false;
+                            break;
 
-                    case eCommandType.OpenCashDrawer:
-                        var cashDrawer = MelmebexBusinessLogic.Instance.FiscalRegister.OpenCashDrawer();
-                        result = cashDrawer.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
+                        case eCommandType.OpenShift:
+                            var openShift = (OpenCloseShiftCommandResponse)command;
+                            result = MelmebexBusinessLogic.Instance.FiscalRegister.OpenShift(openShift.CashierName, openShift.CashierInn, openShift.Print, command.Settings?.CheckTimeDifference)?.GetFiscalOperationResultByLiteStatus(command.Id);
+                            IsCommandProcessing = false;
+                            break;
 
-                    case eCommandType.SetDateTime:
-                        var setDateTime = (SetDateTimeCommandResponse)command;
-                        var setDateTimeResult = MelmebexBusinessLogic.Instance.FiscalRegister.SetDateTime(setDateTime.DateTime);
-                        result = setDateTimeResult.GetBaseFiscalRegisterRequest(command.Id);
-                        IsCommandProcessing = false;
-                        break;
+                        case eCommandType.CloseShift:
+                            var closeShift = (OpenCloseShiftCommandResponse)command;
+                            var closeShiftResult = MelmebexBusinessLogic.Instance.FiscalRegister.CloseShift(closeShift.CashierName, closeShift.CashierInn, closeShift.Print, command.Settings?.CheckTimeDifference);
+                            result = closeShiftResult?.GetCloseShiftRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
 
-                    case eCommandType.CurrentStateReport:
-                        result = MelmebexBusinessLogic.Instance.FiscalRegister.ReportOfdExchangeStatus().GetCurrentStateReportResult(command.Id);
-                        IsCommandProcessing = false;
-                        break;
+                        case eCommandType.XReport:
+                            var xReport = MelmebexBusinessLogic.Instance.FiscalRegister.XReport();
+                            result = xReport.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
 
-                    case eCommandType.CardPay:
-                    case eCommandType.Cancel:
-                    case eCommandType.Refund:
-                    case eCommandType.AcquiringReport:
-                        _bankProcessingOperationHandle(command);
-                        break;
+                        case eCommandType.CashIn:
+                            var paymentIn = (CashInOutComeCommandResponse)command;
+                            var cashIn = MelmebexBusinessLogic.Instance.FiscalRegister.CashIncome(paymentIn.Amount, paymentIn.CashierName, paymentIn.CashierInn);
+                            result = cashIn.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
 
-                    case eCommandType.Unknown:
-                        result = new BaseCommandRequest { Error = $"Этот тип команд еще не поддерживается.", Status = eCommandStatus.Error, Id = command.Id };
-                        IsCommandProcessing = false;
-                        break;
+                        case eCommandType.CashOut:
+                            var paymentOut = (CashInOutComeCommandResponse)command;
+                            var cashOutcome = MelmebexBusinessLogic.Instance.FiscalRegister.CashOutcome(paymentOut.Amount, paymentOut.CashierName, paymentOut.CashierInn);
+                            result = cashOutcome.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.PrintDuplicateCheck:
+                            var duplicateCheck = (PrintDocumentByNumberCommandResponse)command;
+                            var printDuplicate = MelmebexBusinessLogic.Instance.FiscalRegister.PrintDocumentByNumber(duplicateCheck.FdNumber);
+                            result = printDuplicate.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.PrintNonFiscalCheck:
+                            var printNonFiscalCheck = (PrintNonFiscalCommandResponse)command;
+                            var fiscalRegister = MelmebexBusinessLogic.Instance.FiscalRegister;
+                            var printInfos = new List<PrintInfo>();
+                            var printInfo = new PrintInfo { Content = printNonFiscalCheck.Text, Font = printNonFiscalCheck.Font != default ? printNonFiscalCheck.Font : (MelmebexBusinessLogic.Instance.BankProcessing?.Settings?.FontType ?? 1), DelayBetweenPrint = 0, WrapType = printNonFiscalCheck.Wrap == eWrapType.WrapString ? eWrapType.WrapWord : printNonFiscalCheck.Wrap, Align = printNonFiscalCheck.Alignment, PrintType = ePrintType.SimpleText };
+                            printInfos.Add(printInfo);
+                            var printNoFiscal = fiscalRegister.PrintNonFiscal(printInfos);
+                            result = printNoFiscal.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.PrintNonFiscalSlip:
+                            var printNonFiscalSlip = (PrintSlipCommandResponse)command;
+
+                            if (!printNonFiscalSlip.BarcodesIsValid(out var printError))
+                            {
+                                result = printError.GetBaseFiscalRegisterRequest(command.Id);
+                                IsCommandProcessing = false;
+                                break;
+                            }
+
+                            var barcodePrints = MelmebexBusinessLogic.Instance.FiscalRegister.PrintNonFiscal(printNonFiscalSlip.Items.Select(item => new PrintInfo
+                            {
+                                Content = item.Content,
+                                DelayBetweenPrint = 0,
+                                Font = item.Font != 0 ? item.Font : (MelmebexBusinessLogic.Instance.BankProcessing?.Settings?.FontType ?? 1),
+                                WrapType = item.Wrap,
+                                Align = item.Alignment,
+                                BarcodeType = item.BarcodeType,
+                                PrintType = item.Type,
+                                Cut = item.Cut
+                            }).ToList());
+                            result = barcodePrints.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.OpenCashDrawer:
+                            var cashDrawer = MelmebexBusinessLogic.Instance.FiscalRegister.OpenCashDrawer();
+                            result = cashDrawer.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.SetDateTime:
+                            var setDateTime = (SetDateTimeCommandResponse)command;
+                            var setDateTimeResult = MelmebexBusinessLogic.Instance.FiscalRegister.SetDateTime(setDateTime.DateTime);
+                            result = setDateTimeResult.GetBaseFiscalRegisterRequest(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.CurrentStateReport:
+                            result = MelmebexBusinessLogic.Instance.FiscalRegister.ReportOfdExchangeStatus().GetCurrentStateReportResult(command.Id);
+                            IsCommandProcessing = false;
+                            break;
+
+                        case eCommandType.CardPay:
+                        case eCommandType.Cancel:
+                        case eCommandType.Refund:
+                        case eCommandType.AcquiringReport:
+                            _bankProcessingOperationHandle(command);
+                            break;
+
+                        case eCommandType.Unknown:
+                            result = new BaseCommandRequest { Error = $"Этот тип команд еще не поддерживается.", Status = eCommandStatus.Error, Id = command.Id };
+                            IsCommandProcessing = false;
+                            break;
+                    }
+
+                    if (result != null)
+                    {
+                        results.Add(result);
+                    }
                 }
-
-                if (result != null)
-                {
-                    results.Add(result);
-                }
-            }
             }
             finally
             {
-            foreach (var result in results)
-            {
-                if (!string.IsNullOrEmpty(result?.Error))
+                foreach (var result in results)
                 {
-                    result.Error = Helpers.GetErrorTips(result.Error);
+                    if (!string.IsNullOrEmpty(result?.Error))
+                    {
+                        result.Error = Helpers.GetErrorTips(result.Error);
+                    }
                 }
-            }
 
-            var resultResponse = SendResultWithResponse(results, out bool sendResult);
-            _commandsHandle(resultResponse);
+                var resultResponse = SendResultWithResponse(results, out bool sendResult);
+                _commandsHandle(resultResponse);
             }
         }
 

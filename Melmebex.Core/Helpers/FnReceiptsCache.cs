@@ -129,10 +129,12 @@ namespace Melmebex.Core.Helpers
         public void AddDoc(SaleResult result, bool saveCacheImmediately = false)
         {
             lock (_sync)
-            if (result.Success
-                && Receipts.All(d => d.CommandId != result.CommandId && d.FdNumber != result.FdNumber))
             {
-                Receipts.Add(result);
+                if (result.Success
+                    && Receipts.All(d => d.CommandId != result.CommandId && d.FdNumber != result.FdNumber))
+                {
+                    Receipts.Add(result);
+                }
             }
 
             if (saveCacheImmediately)
