@@ -349,7 +349,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
                             {
                                 var statusReport = new PrinterStatusReport(connection.Process(new PrintCommand(eCommandType.GET_PRINTER_STATUS, new byte[0]), false, false, 6));
                                 logger.Info(string.Format(ResourceStrings.GetString(41194), statusReport));
-                                if (statusReport.Packet.IsSuccess && (int) statusReport.PrinterStatus != 0)
+                                if (statusReport.Packet.IsSuccess && statusReport.PrinterStatus != eVikiPrintPrinterStatus.OK)
                                 {
                                     FillResult(document, false);
                                     document.Error = string.Empty;

@@ -24,7 +24,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 			{
 				try
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (Settings.ReleaseConnection)
 					{
 						if (!TryConnect(out error))
 						{
@@ -71,7 +71,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
+					if (Settings.ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -86,7 +86,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				{
 					logger.Debug("OpenCashDrawer");
 
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (Settings.ReleaseConnection)
 					{
 						if (!TryConnect(out string error))
 						{
@@ -115,7 +115,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
+					if (Settings.ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -132,7 +132,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				{
 					logger.Debug(string.Format("SetDateTime {0}", dateTime));
 
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (Settings.ReleaseConnection)
 					{
 						if (!TryConnect(out string error))
 						{
@@ -155,7 +155,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
+					if (Settings.ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -170,7 +170,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				{
 					logger.Debug("PreRegistrationChecks");
 
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (Settings.ReleaseConnection)
 					{
 						if (!TryConnect(out string error))
 						{
@@ -229,7 +229,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				}
 				finally
 				{
-					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
+					if (Settings.ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
@@ -243,7 +243,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				{
 					logger.Debug("Registration " + CoreHelpers.Extensions.ToJson(registrationInfo, false, false, false, true));
 
-					if (((BaseDeviceSettings)Settings).ReleaseConnection)
+					if (Settings.ReleaseConnection)
 					{
 						if (!TryConnect(out string error))
 						{
@@ -363,7 +363,7 @@ namespace Melmebex.FiscalRegister.VikiPrint
 				finally
 				{
 					if (!registrationInfo.Print) ClearPrintFlags();
-					if (((BaseDeviceSettings)Settings).ReleaseConnection && connection != null)
+					if (Settings.ReleaseConnection && connection != null)
 						connection.CanRead();
 				}
 			}
