@@ -207,16 +207,6 @@ internal static class ByteConverter
 
 	public static string ToCompactHexString(this byte[] data)
 	{
-		var result = new StringBuilder();
-		for (var i = 0; i < data.Length; i++)
-		{
-			var cur = data[i];
-			if (cur == 0x00 || cur == 0xDD || cur == 0xDE || cur == 0xDF || cur == 0xE0 || cur == 0xFF)
-				continue;
-
-			result.AppendFormat("{0:X02}", cur);
-		}
-
-		return result.ToString();
+		return ToHexString(Array.FindAll(data, b => b != 0x00 && b != 0xDD && b != 0xDE && b != 0xDF && b != 0xE0 && b != 0xFF));
 	}
 }
