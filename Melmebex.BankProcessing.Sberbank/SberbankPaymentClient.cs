@@ -156,7 +156,6 @@ internal class SberbankPaymentClient : IDisposable
             {
                 mCurrentLogger.Error("Job was cancelled by wait timeout");
                 mTaskCanceler.Cancel();
-                paymentTask.Wait();
             }
         });
     }
@@ -174,7 +173,6 @@ internal class SberbankPaymentClient : IDisposable
             {
                 mCurrentLogger.Error("Job was cancelled by wait timeout");
                 mTaskCanceler.Cancel();
-                slipPaymentTask.Wait();
             }
         });
     }
