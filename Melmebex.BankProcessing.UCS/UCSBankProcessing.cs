@@ -295,11 +295,11 @@ namespace Melmebex.BankProcessing.UCS
 					handle = eftp_da.eftp_create(m_LogPath);
 
 					if (operation == Enums.eBankProcessingOperation.Message)
-						return DoPOS_Eft(eftp_da, handle, operation, commandId);
+						return DoPOS_Eft(ref eftp_da, ref handle, operation, commandId);
 
 					if (string.IsNullOrEmpty(m_TerminalId))
 					{
-						if (!DoPOS_Eft(eftp_da, handle, operation, commandId))
+						if (!DoPOS_Eft(ref eftp_da, ref handle, operation, commandId))
 							return false;
 					}
 
@@ -444,7 +444,7 @@ namespace Melmebex.BankProcessing.UCS
 			}
 		}
 
-		private bool DoPOS_Eft(UCSMA eftp_da, string handle, Enums.eBankProcessingOperation index, Guid? commandId = null)
+		private bool DoPOS_Eft(ref UCSMA eftp_da, ref string handle, Enums.eBankProcessingOperation index, Guid? commandId = null)
 		{
 			var cmd = m_Parm;
 			string response_string = "";
@@ -519,7 +519,7 @@ namespace Melmebex.BankProcessing.UCS
 			}
 
 			handle = eftp_da.eftp_create(m_LogPath);
-			return DoPOS_Eft(eftp_da, handle, operation, commandId);
+			return DoPOS_Eft(ref eftp_da, ref handle, operation, commandId);
 		}
 
 		private bool CheckResponse(string response, Enums.eBankProcessingOperation operation, Guid? commandId = null)
