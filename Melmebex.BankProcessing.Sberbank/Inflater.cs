@@ -467,8 +467,10 @@ internal sealed class Inflater
         /// </summary>
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            BitPosition += read << 3;
+            int read, total = 0;
+            while (total < count && (read = stream.Read(buffer, offset + total, count - total)) > 0)
+                total += read;
+            BitPosition += total << 3;
         }
     }
 
@@ -519,7 +521,7 @@ internal sealed class Inflater
 
             if (count >= size)
             {
-                Array.Copy(source, offset, buffer, 0, size);
+                Array.Copy(source, offset + count - size, buffer, 0, size);
                 position = 0;
                 return;
             }
