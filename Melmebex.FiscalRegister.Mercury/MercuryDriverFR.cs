@@ -343,8 +343,10 @@ namespace Melmebex.FiscalRegister.Mercury
 
 			internal void ReadBytes(byte[] buffer, int offset, int count)
 			{
-				int read = _stream.Read(buffer, offset, count);
-				BitsRead += read << 3;
+				int read, total = 0;
+				while (total < count && (read = _stream.Read(buffer, offset + total, count - total)) > 0)
+					total += read;
+				BitsRead += total << 3;
 			}
 		}
 
